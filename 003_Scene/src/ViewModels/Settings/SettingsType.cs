@@ -1,0 +1,11 @@
+namespace Scene.ViewModels.Settings
+{
+     /// <summary>
+     /// The two settings pages, account and miscellaneous.
+     /// </summary>
+     public enum SettingsType
+     {
+          Account,
+          Misc
+     }
+}

@@ -1,0 +1,10 @@
+namespace Scene.Model.Server.Values
+{
+
+    public enum RnDeviceAuthTokenType
+    {
+
+        URL = 0
+        
+    }
+}

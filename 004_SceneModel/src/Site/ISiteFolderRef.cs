@@ -1,0 +1,12 @@
+namespace Scene.Model.Site
+{
+
+    public interface ISiteFolderRef
+    {
+
+        string RelativePath { get; }
+
+        string DevicePath { get; }
+
+    }
+}

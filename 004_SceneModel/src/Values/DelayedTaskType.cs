@@ -1,0 +1,12 @@
+namespace Scene.Model.Values
+{
+
+    public enum DelayedTaskType
+    {
+
+        DirectoryDelete     = 0,
+
+        LocalPixnailDelete  = 10
+
+    }
+}

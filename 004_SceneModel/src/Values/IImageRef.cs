@@ -1,0 +1,12 @@
+using System;
+
+namespace Scene.Model.Values
+{
+
+    public interface IImageRef : IDisposable
+    {
+
+        object GetBitmap();
+
+    }
+}

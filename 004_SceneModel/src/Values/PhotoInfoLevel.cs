@@ -1,0 +1,11 @@
+namespace Scene.Model.Values
+{
+
+    public enum PhotoInfoLevel
+    {
+
+        Basic = 1,
+        Full
+
+    }
+}

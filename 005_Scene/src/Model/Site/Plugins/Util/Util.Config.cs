@@ -1,0 +1,8 @@
+using Bootstrap;
+using Scene.Model.Files;
+using System.Xml.Schema;
+using System.Xml.Serialization;
+
+namespace Scene.Model.Site.Plugins.Util
+{
+}
