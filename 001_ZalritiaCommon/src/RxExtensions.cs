@@ -18,6 +18,14 @@ namespace Zalritia.Common
             return (int)status >= AsyncOperationStatusCompletedStart;
         }
 
+        extension(IAsyncState state)
+        {
+            public bool IsSucceeded
+            {
+                get { return state.Status == AsyncOperationStatus.Succeeded; }
+            }
+        }
+
         public static bool IsSuspendRequired(this SuspendStatus status)
         {
             return status == SuspendStatus.Suspending || status == SuspendStatus.Suspended;

@@ -584,6 +584,11 @@ namespace Zalritia.Common.Async
             this.Status = AsyncOperationStatus.Canceled;
         }
 
+        public bool Succeeded()
+        {
+            return this.Succeeded(default(T));
+        }
+
         // Succeeded, Failed, Canceled のいずれかならバイパス
         public bool Succeeded(T result)
         {

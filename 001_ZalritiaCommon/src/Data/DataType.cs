@@ -20,6 +20,18 @@ namespace Zalritia.Common.Data {
 		Time = 17,
 		AnsiStringFixedLength = 22,
 		StringFixedLength = 23,
-		DateTime2 = 26
+		DateTime2 = 26,
+		DateTime2WithTZ = 27,
+		Money = 4,
+		// Names the callers use for the types above; each shares its value with the DbType it
+		// maps to, so the dialects' checks of the first name cover it.
+		Int = Int32,
+		Long = Int64,
+		Int8 = SByte,
+		Bytes = Binary,
+		Float = Single,
+		NString = String,
+		NChar = StringFixedLength,
+		KeyString = String
 	}
 }

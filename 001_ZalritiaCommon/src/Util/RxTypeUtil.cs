@@ -53,7 +53,7 @@ namespace Zalritia.Common.Util {
 		/// constant names with
 		/// <see cref="EnumNameAttribute"/> is supported.</para>
 		/// </summary>
-		public static T ToEnum<T>( string s, bool ignoreCase, T defaultValue ) {
+		public static T ToEnum<T>( this string s, bool ignoreCase, T defaultValue ) {
 			if( string.IsNullOrEmpty( s ) ) {
 				return defaultValue;
 			}
@@ -565,7 +565,7 @@ namespace Zalritia.Common.Util {
 		/// Converts the <see cref="DateTime"/> instance as second.
 		/// </summary>
 		/// <seealso cref="DateTime.Ticks"/>
-		public static long ToTicksInSecond( DateTime d ) {
+		public static long ToTicksInSecond( this DateTime d ) {
 			return d.Ticks / TimeSpan.TicksPerSecond;
 		}
 
@@ -578,7 +578,7 @@ namespace Zalritia.Common.Util {
 		/// <summary>
 		/// Converts the DateTime(UTC) into Java compatible long value.
 		/// </summary>
-		public static long ToJavaTime( DateTime d ) {
+		public static long ToJavaTime( this DateTime d ) {
 			// ToUniversalTime treats an Unspecified Kind as local time, so the same clock reading
 			// gives different results on machines in different zones.
 			return ( d.ToUniversalTime().Ticks - JavaTimeStart ) / TimeSpan.TicksPerMillisecond;
@@ -597,7 +597,7 @@ namespace Zalritia.Common.Util {
 		/// <summary>
 		/// Converts the Java time into DateTime instance.
 		/// </summary>
-		public static DateTime FromJavaTime( long d ) {
+		public static DateTime FromJavaTime( this long d ) {
 			// Negative values give instants before 1970; values outside the DateTime range make
 			// the constructor throw.
 			return new DateTime( d * TimeSpan.TicksPerMillisecond + JavaTimeStart
@@ -757,7 +757,7 @@ namespace Zalritia.Common.Util {
 		/// Any exceptions will be logged and suppressed.
 		/// </summary>
 		/// <returns>null</returns>
-		public static T SafeDispose<T>( T toDispose ) where T : IDisposable {
+		public static T SafeDispose<T>( this T toDispose ) where T : IDisposable {
 			// The cast to object lets the null check work for unconstrained generic T; value types
 			// are never null and are always disposed.
 			if( ( object )toDispose != null ) {
@@ -778,7 +778,7 @@ namespace Zalritia.Common.Util {
 		/// Any exceptions will be logged and suppressed.
 		/// </summary>
 		/// <returns>null</returns>
-		public static T SafeCancel<T>( T toCancel ) where T : ICancelable {
+		public static T SafeCancel<T>( this T toCancel ) where T : ICancelable {
 			if( ( object )toCancel != null ) {
 				try {
 					toCancel.Cancel();
@@ -795,7 +795,7 @@ namespace Zalritia.Common.Util {
 		/// <c>null</c>, just returns null).
 		/// </summary>
 		/// <returns>Always <c>null</c>.</returns>
-		public static T SafeCancelOrAbort<T>( T toCancel )
+		public static T SafeCancelOrAbort<T>( this T toCancel )
 			where T : IRxAsyncOperation {
 			if( ( object )toCancel == null ) {
 				return default( T );
@@ -834,7 +834,7 @@ namespace Zalritia.Common.Util {
 		/// Any exceptions will be logged and suppressed. 
 		/// </summary>
 		/// <returns>null</returns>
-		public static T CleanUp<T>( T toDispose ) {
+		public static T CleanUp<T>( this T toDispose ) {
 			if( ( object )toDispose == null ) {
 				return default(T);
 			}
@@ -959,11 +959,18 @@ namespace Zalritia.Common.Util {
 		/// <summary>
 		/// Determines if the specified collection is <c>null</c> or empty.
 		/// </summary>
-		public static bool IsNullOrEmpty<T>( ICollection<T> collection ) {
+		public static bool IsNullOrEmpty<T>( this ICollection<T> collection ) {
 			if( collection == null ) {
 				return true;
 			}
 			return collection.Count == 0;
+		}
+
+		/// <summary>
+		/// Determines if the specified list is <c>null</c> or empty.
+		/// </summary>
+		public static bool IsNullOrEmpty<T>( List<T> list ) {
+			return IsNullOrEmpty( (ICollection<T>) list );
 		}
 
 		/// <summary>
@@ -1141,7 +1148,7 @@ namespace Zalritia.Common.Util {
 		/// <summary>
 		/// Gets the specified type of error from this object or its inner exceptions.
 		/// </summary>
-		public static T GetError<T>( Exception error ) where T : Exception {
+		public static T GetError<T>( this Exception error ) where T : Exception {
 			if( error == null ) {
 				return default( T );
 			}

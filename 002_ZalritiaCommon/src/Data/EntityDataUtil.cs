@@ -3,7 +3,6 @@ using System.Linq;
 using System.Text;
 using Zalritia.Common.Data.Sql;
 using Zalritia.Common.Logging;
-using Zalritia.Common.Script;
 using Zalritia.Common.Util;
 using System.Collections.Generic;
 using Zalritia.Common.Data.Schema;
@@ -108,7 +107,7 @@ namespace Zalritia.Common.Data
 				if ( where != null )
 					b.SetSql( "WHERE", where );
 				if ( sorts != null )
-					b.SetSql( "ORDER", where );
+					b.SetSql( "ORDER", sorts );
 				b.Build();
 
 				return Load<T>( stmt, d );

@@ -102,5 +102,13 @@ namespace Scene.Model.Server
 
         ExternalServerError = 50001,
 
+        // Names the app uses for the codes above.
+        UnknownError = Unknown,
+        AccountIdIsNotExist = UserDeleted,
+        ActivationCodeInvalid = LicenseeReferenceToken,
+        DeviceError = BadRequest,
+        DeviceNotOwned = Unauthorized,
+        DeviceDeleted = ExpiredDeviceAuthToken,
+
     }
 }

@@ -1,8 +1,8 @@
 using System;
-using Resources = Scene.Resources.ModelTexts;
-
 namespace Scene.Model.Server
 {
+    using Resources = Scene.Resources.ModelTexts;
+
     /// <summary>
     /// Network-level failure. The one-argument constructors default to ServerErrorType.Network, and
     /// the type-taking constructor lets RequestTimeout share this class.

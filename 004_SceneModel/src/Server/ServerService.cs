@@ -639,7 +639,7 @@ namespace Scene.Model.Server
 
             protected bool IsAvailable
             {
-                get { return _owner.Host.NetworkAvailability != NetworkAvailability.Unavailable; }
+                get { return _owner.Host.NetworkAvailability != NetworkAvailability.None; }
             }
 
             /// <summary>

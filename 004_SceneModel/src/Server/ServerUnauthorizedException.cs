@@ -1,8 +1,8 @@
 using System;
-using Resources = Scene.Resources.ModelTexts;
-
 namespace Scene.Model.Server
 {
+    using Resources = Scene.Resources.ModelTexts;
+
     /// <summary>
     /// Authorization failure. Constructors without a type use Unauthorized. ReauthorizationRequired
     /// and AuthorizedUserDoesNotMatch reuse this class with their own type.

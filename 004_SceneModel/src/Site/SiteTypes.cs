@@ -9,7 +9,8 @@ namespace Scene.Model.Site
 
         Unknown     = 0,
         External    = 1,
-        LocalFolder = 2
+        LocalFolder = 2,
+        Local       = LocalFolder
 
     }
 
@@ -20,7 +21,16 @@ namespace Scene.Model.Site
         Detached    = 1,
         Offline     = 2,
         Deleted     = 3,
-        Ready       = 4
+        Ready       = 4,
+        Unknown     = 5,
+
+        // Names the callers use for the statuses above.
+        LastTry     = Unknown,
+        NotFound    = Deleted,
+        Unavailable = Offline,
+        Normal      = Ready,
+        Connected   = Ready,
+        Activated   = Ready
 
     }
 }

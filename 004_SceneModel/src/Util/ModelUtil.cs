@@ -69,7 +69,7 @@ namespace Scene.Model.Util {
 		/// <summary>
 		/// A null string gives default(T); an empty string still goes to the serializer.
 		/// </summary>
-		public static T FromJson<T>(string json) {
+		public static T FromJson<T>(this string json) {
 			if (null == json) {
 				return default(T);
 			}
@@ -158,7 +158,7 @@ namespace Scene.Model.Util {
 				out d);
 		}
 
-		public static DateTime? ParseLongDateUtcOrNull(string s) {
+		public static DateTime? ParseLongDateUtcOrNull(this string s) {
 			DateTime d;
 			if (TryParseLongDateUtc(s, out d)) {
 				return d;
@@ -187,7 +187,7 @@ namespace Scene.Model.Util {
 			return d.ToUniversalTime().ToString(ShortDateFormat, CultureInfo.InvariantCulture);
 		}
 
-		public static DateTime? ParseShortDateLocalOrNull(string s) {
+		public static DateTime? ParseShortDateLocalOrNull(this string s) {
 			DateTime d;
 			if (TryParseShortDateLocal(s, out d)) {
 				return d;

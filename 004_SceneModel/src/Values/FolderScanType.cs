@@ -6,7 +6,10 @@ namespace Scene.Model.Values
 
         Auto        = 0,
 
-        Excluded    = 9
+        Excluded    = 9,
+
+        NotScanned  = Auto,
+        Exclude     = Excluded
 
     }
 }

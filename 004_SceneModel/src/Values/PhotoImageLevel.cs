@@ -13,7 +13,8 @@ namespace Scene.Model.Values
         None = 0,
         
         Pixnail     = 1 << 5,
-        Original    = 1 << 15
+        Original    = 1 << 15,
+        Max         = Original
 
     }
 }

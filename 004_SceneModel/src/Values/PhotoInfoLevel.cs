@@ -5,7 +5,13 @@ namespace Scene.Model.Values
     {
 
         Basic = 1,
-        Full
+        Full,
+
+        // Names the sync logic uses: values without EXIF are the basic level, with EXIF the full.
+        Values = Basic,
+        ValuesWithEXIF = Full,
+        Properties = Basic,
+        Partial = Basic
 
     }
 }

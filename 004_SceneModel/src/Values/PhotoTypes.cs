@@ -4,7 +4,9 @@ namespace Scene.Model.Values
     public enum PhotoType
     {
 
-        Source = 10
+        Source = 10,
+        ImportSource = Source,
+        FolderPhoto = Source
 
     }
 
@@ -21,7 +23,14 @@ namespace Scene.Model.Values
 
         WaitUpload  = 5,
         Uploading   = 7,
-        Uploaded    = 8
+        Uploaded    = 8,
+
+        // Names the sync logic uses: a photo before InUpload may still change; a new photo
+        // waits for its pixnail (UploadedWithPixnail) unless the pixnail is already on the
+        // server (UploadedComplete), when it waits for upload.
+        InUpload            = Uploading,
+        UploadedWithPixnail = Preparing,
+        UploadedComplete    = WaitUpload
 
     }
 
@@ -30,7 +39,12 @@ namespace Scene.Model.Values
 
         None        = 0,
 
-        CheckDelete = 1
+        CheckDelete = 1,
+
+        CancelChange = 2,
+
+        // A deleted photo's pixnail is checked for deletion.
+        Delete      = CheckDelete
 
     }
 
@@ -43,7 +57,15 @@ namespace Scene.Model.Values
 
         WaitUpload  = 5,
         Uploading   = 7,
-        Uploaded    = 8
+        Uploaded    = 8,
+
+        Failed      = 9,
+
+        // Names the sync logic uses: LocalOnly and above has its pixnail made locally;
+        // below Completed it may still change.
+        LocalOnly        = WaitUpload,
+        Completed        = Uploaded,
+        UploadedComplete = Uploaded
 
     }
 
@@ -55,7 +77,9 @@ namespace Scene.Model.Values
         ORIGINAL        = 1,
         PIXNAIL         = 2,
         THUMBNAIL       = 3,
-        SQUAREDTHUMB    = 4
+        SQUAREDTHUMB    = 4,
+
+        Available       = 5
 
     }
 }

@@ -32,7 +32,16 @@ namespace Scene.Model.Values
         Offline                 = 62,
         Deleted                 = 70,
 
-        Unsupported             = 80
+        Unsupported             = 80,
+
+        // Names the callers use for the statuses above.
+        FolderCreated           = Idle,
+        Connected               = Idle,
+        ScanDirectoryUntraceable = ModelServerUnavailable,
+        LocalClientPatchRequired = ClientObsolete,
+        LocalQuotaExceeded      = QuotaExceeded,
+        ScanDirectoryMissing    = Deleted,
+        DriveDeleted            = Deleted
 
     }
 }

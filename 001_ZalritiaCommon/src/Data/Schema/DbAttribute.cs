@@ -24,6 +24,12 @@ namespace Zalritia.Common.Data.Schema
 			RowVersion = false;
 		}
 
+		public DbColumnAttribute(string name, DataType dataType)
+			: this(name)
+		{
+			DataType = dataType;
+		}
+
 		/// <summary>
 		/// These DefaultValue attributes must match the values the constructor assigns, or tools
 		/// reading them will report the wrong defaults.

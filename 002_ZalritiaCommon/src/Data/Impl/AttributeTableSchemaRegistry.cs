@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Data;
-using Zalritia.Common.Collections;
 using Zalritia.Common.Data;
 using Zalritia.Common.Data.Schema;
 using Zalritia.Common.Logging;

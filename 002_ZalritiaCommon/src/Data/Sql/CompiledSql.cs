@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Text;
-using Zalritia.Common.Data.Constraint;
 using Zalritia.Common.Util;
 
 namespace Zalritia.Common.Data.Sql

@@ -1,5 +1,4 @@
 using System.Text;
-using Zalritia.Common.Data.Constraint;
 
 namespace Zalritia.Common.Data.Sql
 {

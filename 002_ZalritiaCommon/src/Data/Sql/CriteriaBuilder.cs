@@ -1,5 +1,4 @@
 using System;
-using Zalritia.Common.Data.Constraint;
 using Zalritia.Common.Util;
 
 namespace Zalritia.Common.Data.Sql
@@ -11,7 +10,7 @@ namespace Zalritia.Common.Data.Sql
         {
             Operator = Criteria.Op.Equal;
             DataType = DataType.String;
-            DatePrecision = DatePrecision.Milli;
+            DatePrecision = DatePrecision.Millisecond;
             SkipEmpty = true;
         }
 

@@ -121,7 +121,7 @@ namespace Zalritia.Common.Data.Sql
 
         // ISqlFragment
 
-        void ISqlFragment.AddSql(StringBuilder sql,
+        public void AddSql(StringBuilder sql,
             ISqlStatement statement, ISqlDialect dialect)
         {
             bool prefix = true;

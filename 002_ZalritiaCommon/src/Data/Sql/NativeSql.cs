@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Text;
-using Zalritia.Common.Data.Constraint;
 
 namespace Zalritia.Common.Data.Sql
 {

@@ -387,7 +387,7 @@ namespace Scene.Model.Core.Entities
 			get { return _quotaExceeded > 0; }
 		}
 
-		internal bool SetQuotaExceeded(bool exceeded, bool forceEvents, IProvidesQuotaExceededDetail detail)
+		internal bool SetQuotaExceeded(bool exceeded, bool forceEvents, IProvidesQuotaExceededDetail detail = null)
 		{
 			// Quota detail from the server replaces the local count and limit, and the local
 			// upload counter is moved to the server's count.
@@ -459,7 +459,7 @@ namespace Scene.Model.Core.Entities
 			return false;
 		}
 
-		string IServerContext.AccessToken
+		public string AccessToken
 		{
 			get { return _accessToken; }
 			set { System.Threading.Interlocked.Exchange(ref _accessToken, value); }

@@ -4,19 +4,16 @@ using System.Linq;
 using System.Threading;
 using Zalritia.Common;
 using Zalritia.Common.Async;
-using Zalritia.Common.Executor;
 using Zalritia.Common.Logging;
 using Zalritia.Common.Util;
 using Scene.Model.Core.Db.Entities;
 using Scene.Model.Core.Entities.Impl;
 using Scene.Model.Core.Logic;
 using Scene.Model.Core.Logic.Sync;
-using Scene.Model.Entities;
 using Scene.Model.Server;
 using Scene.Model.Site;
 using Scene.Model.Values;
 using Scene.Model.Values.Requests;
-using Scene.Model.Values.Results;
 using Scene.Model.Server.Values;
 
 namespace Scene.Model.Core.Entities
@@ -995,12 +992,12 @@ namespace Scene.Model.Core.Entities
                 var deletePx = _owner._pixnailDelete.GetCurrent();
                 RxTypeUtil.SafeCancelOrAbort(deletePx);
                 if (deletePx == null || deletePx.Status.IsCompleted())
-                    return source.DoSynchronize(e.IsFull ? CImportSource.ScanMode.Full : CImportSource.ScanMode.Diff, deleteOnly, e.Priority);
+                    return source.DoSynchronize(e.IsFull ? CImportSource.ScanMode.FullScan : CImportSource.ScanMode.DiffScan, deleteOnly, e.Priority);
 
                 var retOp = new DelegatingAsyncOperation<IPhotoSyncResult>();
                 retOp.AttachCompleted(deletePx, op =>
                 {
-                    retOp.Attach(source.DoSynchronize(e.IsFull ? CImportSource.ScanMode.Full : CImportSource.ScanMode.Diff, deleteOnly, e.Priority));
+                    retOp.Attach(source.DoSynchronize(e.IsFull ? CImportSource.ScanMode.FullScan : CImportSource.ScanMode.DiffScan, deleteOnly, e.Priority));
                 });
                 return retOp;
             }

@@ -7,12 +7,6 @@ using Scene.Model.Core.Entities.Impl;
 
 namespace Scene.Model.Core.Entities
 {
-	public interface ICoreModelEntity
-	{
-		event Action<IPropertyNames> PropertiesChanged;
-		event Action PropertiesReset;
-	}
-
 	public abstract class CoreModelEntity : IDisposable, ICoreModelEntity
 	{
 		internal class SetPropertyNames : IPropertyNames

@@ -3,6 +3,7 @@ using System.Threading;
 using Zalritia.Common;
 using Zalritia.Common.Async;
 using Zalritia.Common.Logging;
+using Zalritia.Common.Util;
 using Scene.Model.Util;
 
 namespace Scene.Model.Core.Logic

@@ -46,7 +46,7 @@ namespace Scene.Model.Core.Logic
 			return se.IsRetriable;
 		}
 
-		internal static bool IsServiceUnavailable(Exception error, bool includeServerError)
+		internal static bool IsServiceUnavailable(Exception error, bool includeServerError = false)
 		{
 			ServerException se = error as ServerException;
 			if (se == null)

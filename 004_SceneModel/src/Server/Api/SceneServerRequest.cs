@@ -180,7 +180,7 @@ namespace Scene.Model.Server.Api
                             // A cancel is reported as Timeout only when IsTimeout is set; other
                             // cancels fall through to the generic mapping below.
                             if (IsTimeout) {
-                                return new ServerApiException(error) { ErrorCode = ServerErrorType.Timeout.ToString() };
+                                return new ServerApiException(error) { ErrorCode = ServerErrorType.RequestTimeout.ToString() };
                             }
                             break;
                         case WebExceptionStatus.ReceiveFailure:
@@ -191,7 +191,7 @@ namespace Scene.Model.Server.Api
                     // These statuses are compared through FrameworkBridge rather than in the
                     // switch.
                     if (FrameworkBridge.WebErrorTimeout.Equals(we.Status)) {
-                        return new ServerApiException(error) { ErrorCode = ServerErrorType.Timeout.ToString() };
+                        return new ServerApiException(error) { ErrorCode = ServerErrorType.RequestTimeout.ToString() };
                     }
                     if (FrameworkBridge.WebErrorNameResolution.Equals(we.Status)) {
                         return new ServerApiException(error) { ErrorCode = ServerErrorType.Network.ToString() };

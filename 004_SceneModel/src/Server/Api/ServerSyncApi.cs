@@ -81,7 +81,7 @@ namespace Scene.Model.Server.Api
 		protected virtual IRxAsyncOperation<RnClient> AddThisClientCore(IServerContext context, string type, string name, string hardwareModel)
 		{
 			string clientsUrl = this.Host.EndPointUrl + "/clients";
-			var request = new SceneServerRequest<RnClient>(context, this.Host, new Uri(clientsUrl), auth: true);
+			var request = new SceneServerRequest<RnClient>(context, this.Host, new Uri(clientsUrl), requiresAuth: true);
 
 			var recordParameters = new Dictionary<string,string>(3);
 			recordParameters["type"] = type;
@@ -122,7 +122,7 @@ namespace Scene.Model.Server.Api
 		protected virtual IRxAsyncOperation<RnClient> UpdateClientCore(IServerContext context, string clientId, string name)
 		{
 			string url = this.Host.EndPointUrl + "/clients/" + clientId;
-			var request = new SceneServerRequest<RnClient>(context, this.Host, new Uri(url), auth: true);
+			var request = new SceneServerRequest<RnClient>(context, this.Host, new Uri(url), requiresAuth: true);
 			// Only "name" is sent in the PUT, so this call can change nothing but the client's
 			// name.
 			var recordParameters = new Dictionary<string,string>(3);
@@ -174,7 +174,7 @@ namespace Scene.Model.Server.Api
 		protected virtual IRxAsyncOperation<List<RnImportSource>> GetImportSourcesCore(IServerContext context, string clientId)
 		{
 			string url = this.Host.EndPointUrl + "/clients/" + clientId + "/import_sources";
-			var request = new SceneServerRequest<List<RnImportSource>>(context, this.Host, new Uri(url), auth: true);
+			var request = new SceneServerRequest<List<RnImportSource>>(context, this.Host, new Uri(url), requiresAuth: true);
 
 			return request.Begin(GetRequestHandler.Default, new JsonResponseHandler<List<RnImportSource>>());
 		}
@@ -204,7 +204,7 @@ namespace Scene.Model.Server.Api
 			// Any later cursor is percent-encoded as UTF-8 without a BOM before it is appended.
 			if(cursor != null) { urlSB.Append("?cursor="); this.AppendToUrl(urlSB, cursor, RxStringUtil.UTF8NoBOM); }
 
-			var request = new SceneServerRequest<RnImportSourceDelta>(context, this.Host, new Uri(urlSB.ToString()), auth: true);
+			var request = new SceneServerRequest<RnImportSourceDelta>(context, this.Host, new Uri(urlSB.ToString()), requiresAuth: true);
 			return request.Begin(GetRequestHandler.Default, new JsonResponseHandler<RnImportSourceDelta>());
 		}
 
@@ -335,7 +335,7 @@ namespace Scene.Model.Server.Api
 			// folder delta is requested.
 			if(cursor != null) { urlSB.Append("?cursor="); this.AppendToUrl(urlSB, cursor, RxStringUtil.UTF8NoBOM); }
 
-			var request = new SceneServerRequest<RnSourceFolderDelta>(context, this.Host, new Uri(urlSB.ToString()), auth: true);
+			var request = new SceneServerRequest<RnSourceFolderDelta>(context, this.Host, new Uri(urlSB.ToString()), requiresAuth: true);
 			// This raises the timeout to 180000 ms, which is three minutes. Folder deltas can be
 			// large, so they are allowed far longer than requests left at the default.
 			request.Timeout = 180000;

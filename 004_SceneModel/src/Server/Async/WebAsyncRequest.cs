@@ -38,7 +38,7 @@ namespace Scene.Model.Server.Async {
 		public Action<TWebRequest, Stream> RequestHandler { get; set; }
 
 		public virtual IRxAsyncOperation<TResult> Begin() {
-			if (State != RequestState.NotStarted) {
+			if (State != RequestState.Ready) {
 				throw new InvalidOperationException("Begun");
 			}
 

@@ -8,7 +8,9 @@ namespace Scene.Model.Values.Requests
 
         Unspecified = 0,
         Scan,
-        Excluded
+        Excluded,
+        ByDefault = Unspecified,
+        Enabled = Scan
 
     }
 

@@ -1,15 +1,11 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
-using Scene.Model.Core.Db.Records;
 using Scene.Model.Core.Entities;
-using Scene.Model.Err;
 using Scene.Model.Site;
-using Scene.Model.Sql;
 using Scene.Model.Util;
 using Zalritia.Common.Data;
 using Zalritia.Common.Data.Schema;
-using Zalritia.Common.Err;
 using Zalritia.Common.Util;
 using Newtonsoft.Json;
 

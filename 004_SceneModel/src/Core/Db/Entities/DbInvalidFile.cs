@@ -1,10 +1,6 @@
 using System;
-using Scene.Model.Core.Db.Records;
-using Scene.Model.Err;
-using Scene.Model.Sql;
 using Zalritia.Common.Data;
 using Zalritia.Common.Data.Schema;
-using Zalritia.Common.Err;
 using Zalritia.Common.Util;
 
 namespace Scene.Model.Core.Db.Entities {

@@ -1,12 +1,8 @@
 using System;
 using System.Text;
-using Scene.Model.Core.Db.Records;
-using Scene.Model.Err;
-using Scene.Model.Sql;
 using Scene.Model.Values;
 using Zalritia.Common.Data;
 using Zalritia.Common.Data.Schema;
-using Zalritia.Common.Err;
 using Zalritia.Common.Util;
 
 namespace Scene.Model.Core.Db.Entities {

@@ -18,7 +18,7 @@ namespace Scene.Model.Core.Db.Mappers {
         /// <summary>
         /// Only the named properties are written.
         /// </summary>
-        bool UpdateProfile(DbProfile entity, String[] properties, Object cacheKey);
+        bool UpdateProfile(DbProfile entity, String[] properties, Object cacheKey = null);
 
         bool DeleteProfile(int id);
 

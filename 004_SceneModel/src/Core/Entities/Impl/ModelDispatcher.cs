@@ -5,7 +5,6 @@ using System.Diagnostics;
 using Zalritia.Common;
 using Zalritia.Common.Logging;
 
-using Scene.Model.Core.Api;
 
 
 namespace Scene.Model.Core.Entities.Impl

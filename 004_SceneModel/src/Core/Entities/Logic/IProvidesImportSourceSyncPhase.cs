@@ -7,6 +7,7 @@ namespace Scene.Model.Core.Entities.Logic {
     /// Phases listed in the order a sync runs, ending with Completed.
     /// </summary>
     public enum ImportSourceSyncPhase {
+        None = -1,
         ApplySiteFolders,
         RefreshStatus,
         ApplyServerFolders,

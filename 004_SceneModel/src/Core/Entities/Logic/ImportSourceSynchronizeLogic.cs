@@ -129,7 +129,7 @@ namespace Scene.Model.Core.Entities.Logic
                 _folder = folder;
                 _partialBatchSize = partialBatchSize;
                 _quotaLimited = owner.Host.IsQuotaLimited;
-                _operation = new DelegatingAsyncOperation<object>(includeCanceling: true);
+                _operation = new DelegatingAsyncOperation<object>(initialReady: true);
                 _operation.Completed += OnCompleted;
             }
 
@@ -719,7 +719,7 @@ namespace Scene.Model.Core.Entities.Logic
                 {
                     _owner = owner;
                     _batchSize = batchSize;
-                    _operation = new DelegatingAsyncOperation<object>(includeCanceling: true);
+                    _operation = new DelegatingAsyncOperation<object>(initialReady: true);
                 }
 
                 public ImportSourceSyncPhase Phase

@@ -128,7 +128,7 @@ namespace Scene.Model.Core.Logic.Account
 
 				// Accountに反映.
 				account.ServerId = _serverAccount.Id;
-				account.Status = _serverAccount.IsVerified ? AccountStatus.EmailVerified : AccountStatus.EmailUnverified;
+				account.Status = _serverAccount.IsVerified ? AccountStatus.Verified : AccountStatus.NotVerified;
 				account.Lang = _serverAccount.Lang;
 				account.TimeZoneOffset = _serverAccount.TimeZoneOffset;
 				account.Email = _serverAccount.Email;

@@ -326,14 +326,14 @@ namespace Scene.Model.Core.Logic.Sync
 				{
 					if (!r.IsInServer)
 						return 1;
-					if (l.DelayedAction == PixnailClientAction.CancelChange)
+					if (l.DelayedAction == PixnailAction.CancelChange)
 					{
-						if (r.DelayedAction != PixnailClientAction.CancelChange)
+						if (r.DelayedAction != PixnailAction.CancelChange)
 							return 1;
 					}
 					else
 					{
-						if (r.DelayedAction == PixnailClientAction.CancelChange)
+						if (r.DelayedAction == PixnailAction.CancelChange)
 							return -1;
 					}
 				}

@@ -9,10 +9,10 @@ namespace Scene.Model.Core.Logic.Sync.Client
 	using Scene.Model;
 	using Scene.Model.Core;
 	using Scene.Model.Core.Db;
-	using Scene.Model.Core.Db.Factories;
 	using Scene.Model.Core.Db.Mappers;
 	using Scene.Model.Core.Db.Entities;
 	using Scene.Model.Core.Entities;
+	using Scene.Model.Values;
 
 
 	/// <summary>

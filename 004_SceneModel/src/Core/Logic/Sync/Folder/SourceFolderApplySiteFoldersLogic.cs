@@ -11,7 +11,6 @@ namespace Scene.Model.Core.Logic.Sync.Folder
 	using Scene.Model;
 	using Scene.Model.Core;
 	using Scene.Model.Core.Db;
-	using Scene.Model.Core.Db.Factories;
 	using Scene.Model.Core.Db.Mappers;
 	using Scene.Model.Core.Db.Entities;
 	using Scene.Model.Core.Entities;

@@ -18,6 +18,13 @@ namespace Scene.Model.Core.Logic.Sync.Photo {
             _processed = processed;
         }
 
+        /// <summary>
+        /// A pass that found nothing to do: no photo processed or deleted.
+        /// </summary>
+        public PhotoSyncLogicResult(IPhotoUploadStatistics statistics, PhotoUploadResultType type)
+            : this(statistics, 0) {
+        }
+
         public PhotoSyncLogicResult(IPhotoUploadStatistics statistics, int processed, int deleted) {
             _statistics = statistics;
             _processed = processed;

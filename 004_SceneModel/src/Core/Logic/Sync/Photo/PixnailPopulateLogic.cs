@@ -11,7 +11,6 @@ using Scene.Model.Core.Db.Mappers;
 using Scene.Model.Core.Entities;
 using Scene.Model.Core.Entities.Impl;
 using Scene.Model.Image;
-using Scene.Model.Logic;
 using Scene.Model.Site;
 using Scene.Model.Values;
 
@@ -416,7 +415,7 @@ namespace Scene.Model.Core.Logic.Sync.Photo {
         }
 
         private static bool isPropertiesReady(IPixnailView pixnail) {
-            return pixnail.InfoLevel >= SiteItemInfoLevel.Properties;
+            return pixnail.InfoLevel >= PhotoInfoLevel.Properties;
         }
 
         /// <summary>

@@ -13,6 +13,7 @@ using System.IO;
 using System.Threading;
 using Zalritia.Common.Async;
 using Zalritia.Common.Logging;
+using Zalritia.Common.Util;
 using Scene.Model.Core.Db.Mappers;
 
 namespace Scene.Model.Core.Logic.Sync.Photo {

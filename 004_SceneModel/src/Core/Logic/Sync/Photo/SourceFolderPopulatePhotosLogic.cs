@@ -148,9 +148,10 @@ namespace Scene.Model.Core.Logic.Sync.Photo
 
             using (var t = BeginTransaction())
             {
+                IList<IPhotoRef> photos;
                 do
                 {
-                    IList<IPhotoRef> photos = null;
+                    photos = null;
                     lock (_populatingOps)
                     {
                         if (_retryPopulate.Count > 0)

@@ -7,6 +7,7 @@ using Zalritia.Common.Util;
 using Scene.Model.Core.Db.Mappers;
 using Scene.Model.Core.Entities;
 using Scene.Model.Site;
+using Scene.Model.Values;
 
 namespace Scene.Model.Core.Logic.Sync.Photo
 {

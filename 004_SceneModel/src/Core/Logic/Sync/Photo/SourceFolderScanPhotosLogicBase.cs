@@ -393,7 +393,7 @@ namespace Scene.Model.Core.Logic.Sync.Photo
                 {
                     dbPixnail = SyncUtil.CreatePixnail(pixnailDb, CurrentAccount, _modelFolder, e.Site, siteProps, _now);
                 }
-                else if (dbPixnail.CanUpdate && (dbPixnail.InfoLevel < PixnailInfoLevel.Partial))
+                else if (dbPixnail.CanUpdate && (dbPixnail.InfoLevel < PhotoInfoLevel.Partial))
                 {
                     SyncUtil.UpdatePixnail(pixnailDb, dbPixnail, CurrentAccount, _modelFolder, e.Site, siteProps);
                 }

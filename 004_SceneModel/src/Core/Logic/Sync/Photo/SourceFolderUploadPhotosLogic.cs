@@ -7,7 +7,6 @@ using Zalritia.Common.Async;
 using Zalritia.Common.Util;
 using Scene.Model.Core.Db.Entities;
 using Scene.Model.Core.Db.Mappers;
-using Scene.Model.Core.Db.Schema;
 using Scene.Model.Core.Entities;
 using Scene.Model.Core.Logic.Sync;
 using Scene.Model.Server;

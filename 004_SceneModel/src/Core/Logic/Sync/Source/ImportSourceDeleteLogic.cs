@@ -10,9 +10,9 @@ namespace Scene.Model.Core.Logic.Sync.Source {
 	public class ImportSourceDeleteLogic : ModelLogicBase<bool, ISyncLogicHost> {
 		private readonly CImportSource _source;
 		private readonly Server.IModelServerSyncAccessor _server;
-		private readonly Site.ISiteManager _site;
+		private readonly Scene.Model.Site.ISiteManager _site;
 
-		public ImportSourceDeleteLogic( ISyncLogicHost host, Server.IModelServerSyncAccessor server, Site.ISiteManager site, CImportSource source, TaskPriority priority )
+		public ImportSourceDeleteLogic( ISyncLogicHost host, Server.IModelServerSyncAccessor server, Scene.Model.Site.ISiteManager site, CImportSource source, TaskPriority priority )
 				: base( host, priority ) {
 			_server = server;
 			_site = site;

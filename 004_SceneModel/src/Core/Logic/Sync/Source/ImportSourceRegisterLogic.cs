@@ -70,14 +70,14 @@ namespace Scene.Model.Core.Logic.Sync.Source {
 				dbSource = new DbImportSource();
 				dbSource.SiteType = _request.SiteType;
 				dbSource.ServerType = _request.ServerType;
-				dbSource.DeviceId = ImportSourceValidation.Model.DeviceId.Validate(_request.DeviceId);
-				dbSource.Path = ImportSourceValidation.Model.Path.Validate(_request.Path);
+				dbSource.DeviceId = (string)ImportSourceValidation.Model.DeviceId.Validate(_request.DeviceId);
+				dbSource.Path = (string)ImportSourceValidation.Model.Path.Validate(_request.Path);
 				// New sources always start with DefaultScan on, and the same value is saved into
 				// the client properties.
 				dbSource.DefaultScan = true;
 				dbSource.ClientId = clientId;
-				dbSource.Name = ImportSourceValidation.Model.Name.Validate(_request.Name);
-				dbSource.Caption = ImportSourceValidation.Model.Caption.Validate(_request.Caption);
+				dbSource.Name = (string)ImportSourceValidation.Model.Name.Validate(_request.Name);
+				dbSource.Caption = (string)ImportSourceValidation.Model.Caption.Validate(_request.Caption);
 				dbSource.SaveLocalProperties(_request.LocalProperties);
 				dbSource.SaveClientProperties(_request.ServerProperties, dbSource.DeviceId, dbSource.SiteType, dbSource.DefaultScan);
 				var sorts = mapper.GetImportSourceSortsByClientId(clientId);

@@ -65,16 +65,16 @@ namespace Scene.Model.Core.Logic.Sync.Source {
 				// Caption maps to the sync Name field, while Name is stored locally only and never
 				// enters syncUpdate.
 				if (_request.Caption != null) {
-					var caption = ImportSourceValidation.Model.Caption.Validate(_request.Caption);
+					var caption = (string)ImportSourceValidation.Model.Caption.Validate(_request.Caption);
 					syncUpdate.Name = caption;
 					_source.UpdateCaption(source, caption);
 				}
 				if (_request.Name != null) {
-					var name = ImportSourceValidation.Model.Name.Validate(_request.Name);
+					var name = (string)ImportSourceValidation.Model.Name.Validate(_request.Name);
 					_source.UpdateName(source, name);
 				}
 				if (_request.Path != null) {
-					var path = ImportSourceValidation.Model.Path.Validate(_request.Path);
+					var path = (string)ImportSourceValidation.Model.Path.Validate(_request.Path);
 					syncUpdate.Path = path;
 					_source.UpdatePath(source, path);
 				}

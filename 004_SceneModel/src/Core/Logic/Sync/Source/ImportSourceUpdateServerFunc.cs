@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using Zalritia.Common;
 using Zalritia.Common.Async;
 using Zalritia.Common.Logging;
+using Zalritia.Common.Util;
 using Scene.Model.Core.Db.Entities;
 using Scene.Model.Core.Entities;
 using Scene.Model.Server.Values;
