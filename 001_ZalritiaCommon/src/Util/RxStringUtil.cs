@@ -19,7 +19,7 @@ namespace Zalritia.Common.Util {
 		/// Formats like string.Format but never throws: on a bad format or bad arguments the
 		/// format text is returned with the arguments appended.
 		/// </summary>
-		public static string SafeFormat(string format, params object[] args) {
+		public static string SafeFormat(this string format, params object[] args) {
 			return SafeFormat(null, format, args);
 		}
 
@@ -46,7 +46,7 @@ namespace Zalritia.Common.Util {
 		/// <summary>
 		/// Trims the string; an empty result becomes null.
 		/// </summary>
-		public static string TrimToNull(string s) {
+		public static string TrimToNull(this string s) {
 			if (s == null) {
 				return null;
 			}

@@ -525,7 +525,7 @@ namespace Zalritia.Common.Util {
 		/// <summary>
 		/// Converts the object as specified type.
 		/// </summary>
-		public static T Convert<T>( object value ) {
+		public static T Convert<T>( this object value ) {
 			return ( T )Convert( value, typeof( T ) );
 		}
 

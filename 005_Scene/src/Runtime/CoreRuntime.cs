@@ -80,7 +80,7 @@ namespace Scene.Runtime {
 		}
 
 		public SiteManager SiteManager {
-			get { return _coreService.SiteManager; }
+			get { return (SiteManager)_coreService.SiteManager; }
 		}
 
 		internal static ILogger Log {

@@ -101,7 +101,7 @@ namespace Zalritia.Common.Data.Impl {
 						val = DBNull.Value;
 						break;
 				}
-			} else if (type == DataType.Date || type == DataType.DateTime || type == DataType.Time || type == DataType.DateTime2WithTZ) {
+			} else if (type == DataType.Date || type == DataType.DateTime || type == DataType.Time || type == DataType.DateTime2WithTZ || type == DataType.DateTime2) {
 				DateTime dt = RxTypeUtil.Convert<DateTime>(val);
 				// The truncated result is discarded, so the bound value keeps its full precision.
 				RxTypeUtil.Truncate(dt, criteria.DatePrecision);
@@ -152,9 +152,9 @@ namespace Zalritia.Common.Data.Impl {
 				return DbType.String;
 			if ((type == DataType.Date) || (type == DataType.DateTime) || (type == DataType.Time))
 				return DbType.String; // SQLite team recommends storing date/time as integer or string (but not SQLite date/time type)
-			// This type is stored as a number, while the other date types are stored as sortable
-			// text.
-			if (type == DataType.DateTime2WithTZ)
+			// These types are stored as a number (Java time), while the other date types are stored
+			// as sortable text.
+			if (type == DataType.DateTime2WithTZ || type == DataType.DateTime2)
 				return DbType.Int64;
 			return type.ToDbType();
 		}
@@ -191,7 +191,7 @@ namespace Zalritia.Common.Data.Impl {
 				if (type == DataType.SByte) return checked((SByte)i);
 				if (type == DataType.Double) return (Double)i;
 				if (type == DataType.Float) return (Single)i;
-				if (type == DataType.DateTime2WithTZ) return getDateTime2(i);
+				if (type == DataType.DateTime2WithTZ || type == DataType.DateTime2) return getDateTime2(i);
 			} else if (value is Byte[]) {
 				if (type == DataType.Bytes)
 					return (Byte[])value;
@@ -239,7 +239,7 @@ namespace Zalritia.Common.Data.Impl {
 				newVal = getDateTime(RxTypeUtil.Convert<String>(value));
 			else if (type == DataType.Time)
 				newVal = getTime(RxTypeUtil.Convert<String>(value));
-			else if (type == DataType.DateTime2WithTZ)
+			else if (type == DataType.DateTime2WithTZ || type == DataType.DateTime2)
 				newVal = getDateTime2(RxTypeUtil.Convert<Int64>(value));
 			return newVal;
 		}
@@ -308,7 +308,7 @@ namespace Zalritia.Common.Data.Impl {
 				newVal = RxTypeUtil.Convert<DateTime>(value).ToString("yyyyMMddHHmmss", CultureInfo.InvariantCulture);
 			else if (type == DataType.Time)
 				newVal = RxTypeUtil.Convert<DateTime>(value).ToString("HHmmss", CultureInfo.InvariantCulture);
-			else if (type == DataType.DateTime2WithTZ)
+			else if (type == DataType.DateTime2WithTZ || type == DataType.DateTime2)
 				newVal = RxTypeUtil.ToJavaTime(RxTypeUtil.Convert<DateTime>(value));
 			return newVal;
 		}

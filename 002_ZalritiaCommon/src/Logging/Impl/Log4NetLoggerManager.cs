@@ -70,14 +70,14 @@ namespace Zalritia.Common.Logging.Impl
 		}
 
 		/// <exception cref="System.ArgumentNullException"/>
-		public static void Initialize( string configPath, bool force )
+		public static void Initialize( string configPath, bool reconfigure )
 		{
 			if ( configPath == null )
 				throw new ArgumentNullException( "configPath" );
 
 			lock ( _instanceLock )
 			{
-				if ( ! force && _instance != null )
+				if ( ! reconfigure && _instance != null )
 					throw new InvalidOperationException( "Already initialized." );
 
 				try

@@ -48,7 +48,7 @@ namespace Scene.Model.Image
             Host = host;
             // One thread is kept out of the image thread count, never going below zero; with 4
             // image threads the queue gets 3.
-            _queue = new ReadWriteTaskQueue("image", Math.Max(host.MaxImageThreads - 1, 0));
+            _queue = new ReadWriteTaskQueue("image", Math.Max(host.MaxImageThreads - 1, 0), ThreadPriority.Normal, ThreadPriority.Normal);
             Directory.CreateDirectory(rootDir);
             _tempFiles = new TempFileDirectory(Path.Combine(rootDir, "temp"));
             ImagesRootDirectory = rootDir;
@@ -264,7 +264,7 @@ namespace Scene.Model.Image
                                       // succeeds, so the JPEG encode runs as a read task and only
                                       // the move into the pixnail folder takes the write side of
                                       // the queue.
-                                      retOp.AttachVoid(QueueWrite(() =>
+                                      retOp.AttachVoid(QueueWrite<object>(() =>
                                       {
                                           MoveOrCopyTempFileToPixnail(tempFile, outFile);
                                           return null;

@@ -3,7 +3,6 @@ using Zalritia.Common;
 using Scene.Model.Core.Entities;
 using Scene.Model.Core.Site;
 using Scene.Model.Values;
-using SitePath = Scene.Model.Site.ScanFolderPath;
 
 namespace Scene.Model.Site {
     /// <summary>

@@ -3,7 +3,6 @@ using Scene.Model.Core;
 using SiteType = Scene.Model.Site.SiteType;
 using Scene.Model.Core.Entities;
 using Scene.Model.Values;
-using SitePath = Scene.Model.Site.ScanFolderPath;
 using Scene.Model.Core.Site;
 
 namespace Scene.Model.Site {

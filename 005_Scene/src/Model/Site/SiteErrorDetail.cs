@@ -30,5 +30,11 @@ namespace Scene.Model.Site {
         /// local nas or local other folders = InboxDisabled)... Need to be implemented later on.
         /// </summary>
         RequiresConfirmation,
+
+        // Names the callers use for the details above.
+        None = Unknown,
+        Unavailable = DeviceNotReady,
+        NotFoundProperties = NoDeviceId,
+        DeviceIdMismatch = DeviceIdUnmatch,
     }
 }

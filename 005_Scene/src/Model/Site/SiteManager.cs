@@ -17,7 +17,6 @@ using Scene.Model.Site.Plugins;
 using Scene.Model.Site.Plugins.Local;
 using Scene.Model.Values;
 using Scene.Model.Values.Requests;
-using Scene.Model.Values.Results;
 
 using Scene.Resources;
 

@@ -26,6 +26,42 @@ namespace Scene.Model.UI {
         ChineseChina,
         [Zalritia.Common.Util.EnumName("zh-TW")]
         ChineseTaiwan,
+
+        /// <summary>
+        /// No language chosen yet (a selection before it is set); it has no tag and is never stored.
+        /// </summary>
+        Unknown = -1,
+        /// <summary>
+        /// Other names the UI uses for the values above.
+        /// </summary>
+        Auto = Default,
+        PreferedLanguage = Default,
+        Chinese_China = ChineseChina,
+        Chinese_Taiwan = ChineseTaiwan,
+    }
+
+    public static class UILanguageExtensions {
+        private static readonly System.Collections.Generic.Dictionary<UILanguage, string> Codes = loadCodes();
+
+        /// <summary>
+        /// Returns the language tag in the value's EnumName attribute ("en", "zh-CN"; "" for
+        /// Default/Auto), or null for a value with no tag (Unknown).
+        /// </summary>
+        public static string ToCode(this UILanguage lang) {
+            string code;
+            return Codes.TryGetValue(lang, out code) ? code : null;
+        }
+
+        private static System.Collections.Generic.Dictionary<UILanguage, string> loadCodes() {
+            var codes = new System.Collections.Generic.Dictionary<UILanguage, string>();
+            foreach (var field in typeof(UILanguage).GetFields(System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.Static)) {
+                // The aliases carry no attribute; the tag comes from the field that declares it.
+                var attr = (Zalritia.Common.Util.EnumNameAttribute)System.Attribute.GetCustomAttribute(field, typeof(Zalritia.Common.Util.EnumNameAttribute));
+                if (attr != null)
+                    codes[(UILanguage)field.GetValue(null)] = attr.Name;
+            }
+            return codes;
+        }
     }
 
     public interface IUILocalClient : IUIModelEntity, System.ComponentModel.INotifyPropertyChanged {

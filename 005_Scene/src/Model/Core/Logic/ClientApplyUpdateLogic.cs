@@ -18,8 +18,6 @@ using Zalritia.Common.Util;
 using Scene.Model.Core.Entities;
 using Scene.Model.Values;
 using Zalritia.Common.Async;
-using Scene.Model.Site.Core;
-using Scene.Model.Core.Db.Accessor;
 
 namespace Scene.Model.Core.Logic
 {

@@ -8,7 +8,6 @@ using System.Linq.Expressions;
 using Zalritia.Common;
 using Zalritia.Common.Async;
 using Zalritia.Common.Util;
-using Zalritia.Windows.Util;
 
 using Scene.Model.Core;
 using Scene.Model.Core.Entities;
@@ -268,7 +267,7 @@ namespace Scene.Model.UI.Impl {
 
         public IRxAsyncOperation<IPhotoSyncResult> Synchronize() {
             return new UIDelegatingOperation<IPhotoSyncResult>(this, true)
-                .AttachVoid(_entity.Synchronize(CImportSource.ScanMode.Full, false, TaskPriority.UILow));
+                .AttachVoid(_entity.Synchronize(CImportSource.ScanMode.FullScan, false, TaskPriority.UILow));
         }
 
         /// <summary>
@@ -292,6 +291,12 @@ namespace Scene.Model.UI.Impl {
             return "UILocalSource[id=" + _entity.Id +
                 ", caption=" + _entity.Caption +
                 ", type=" + _entity.SiteType + "]";
+        }
+
+        /// <summary>
+        /// Host of the sources; their folders get the same host.
+        /// </summary>
+        public interface ISourceHost : IHost {
         }
     }
 

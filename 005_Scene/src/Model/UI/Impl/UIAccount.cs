@@ -1,12 +1,7 @@
 using System;
 using System.Collections.Generic;
 using EntityType = Scene.Model.Core.Entities.CAccount;
-using EntityUpdateEvent = Scene.Model.Core.Entities.AccountUpdateEvent;
-using EntityProps = Scene.Model.Core.Entities.AccountProperties;
-using EntityCreateRequest = Scene.Model.Values.Requests.AccountCreateRequest;
-using EntitySummary = Scene.Model.Values.AccountSummary;
 using VStatus = Scene.Model.Values.AccountStatus;
-using VStatuses = Scene.Model.Values.AccountStatuses;
 
 using Zalritia.Common;
 using Scene.Model.Values;

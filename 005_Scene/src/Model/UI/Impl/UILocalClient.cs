@@ -1,11 +1,6 @@
 using System;
 using System.Collections.Generic;
 using EntityType = Scene.Model.Core.Entities.CClient;
-using EntityUpdateEvent = Scene.Model.Core.Entities.ClientUpdateEvent;
-using EntityProps = Scene.Model.Core.Entities.ClientProperties;
-using EntityCreateRequest = Scene.Model.Values.Requests.ClientCreateRequest;
-using EntitySummary = Scene.Model.Values.ClientSummary;
-using VTypes = Scene.Model.Values.ClientTypes;
 using Zalritia.Common;
 using Zalritia.Common.Util;
 using Scene.Model.Values;

@@ -55,7 +55,7 @@ namespace Scene.Model.Core.Db.Mappers
 				AccountId = account.SysId,
 				UserServerId = account.ServerId,
 				LocalId = ModelUtil.NewId(),
-				SortKey = RxSortKeyUtil.GetSortKey(null, null, true)
+				SortKey = RxSortKeyUtil.GetSortKey(null, null)
 			};
 			Create(profile);
 			

@@ -1,10 +1,8 @@
 using System.Collections.Generic;
 using System.Threading;
-using Scene.Common;
 using Scene.Model.Core.Db.Entities;
 using Scene.Model.Core.Entities;
 using Zalritia.Common;
-using Zalritia.Common.Collections;
 using Zalritia.Common.Data.Schema;
 using Zalritia.Common.Data.Sql;
 using Zalritia.Common.Logging;

@@ -1,11 +1,8 @@
 using System;
 using System.Collections.Generic;
 using System.Threading;
-using Scene.Common;
-using Scene.Common.Extensions;
 using Scene.Model.Core.Db.Entities;
 using Zalritia.Common;
-using Zalritia.Common.Collections;
 using Zalritia.Common.Data.Schema;
 using Zalritia.Common.Data.Sql;
 using Zalritia.Common.Logging;

@@ -9,7 +9,6 @@ using Zalritia.Common.Data.Impl;
 using Zalritia.Common.Data.Schema;
 using Zalritia.Common.Data.Sql;
 using Zalritia.Common.Logging;
-using Zalritia.Common.Reflection;
 using Zalritia.Common.Util;
 
 namespace Scene.Model.Core.Db.Mappers
@@ -657,6 +656,11 @@ namespace Scene.Model.Core.Db.Mappers
                 return selectSqlImpl(table, new[] { ensureUniqueKey(table).Name }, null);
             }
 
+            protected CompiledSql SelectSql<T>(string[] whereEquals)
+            {
+                return SelectSql<T>(whereEquals, null);
+            }
+
             protected CompiledSql SelectSql<T>(string[] whereEquals, OrderBySql orderBy)
             {
                 var table = EnsureSchema(typeof(T));
@@ -667,6 +671,11 @@ namespace Scene.Model.Core.Db.Mappers
             /// Reads FROM the TTable table but selects the columns of the TView schema, so the rows
             /// can load into a narrower or different entity type.
             /// </summary>
+            protected CompiledSql SelectSql<TTable, TView>(string[] whereEquals)
+            {
+                return SelectSql<TTable, TView>(whereEquals, null);
+            }
+
             protected CompiledSql SelectSql<TTable, TView>(string[] whereEquals, OrderBySql orderBy)
             {
                 var table = EnsureSchema(typeof(TTable));
@@ -674,10 +683,15 @@ namespace Scene.Model.Core.Db.Mappers
                 return selectSqlImpl(table, new SelectColumns(tableView), whereEquals, orderBy);
             }
 
-            protected CompiledSql SelectSql<T>(string selectSql, string[] whereEquals, OrderBySql orderBy)
+            protected CompiledSql SelectSql<T>(string selectSql, string[] whereEquals, OrderBySql orderBy = null)
             {
                 var table = EnsureSchema(typeof(T));
                 return selectSqlImpl(table, new TextFragment(selectSql), whereEquals, orderBy);
+            }
+
+            protected CompiledSql SelectSql<T>(IWhereSql where)
+            {
+                return SelectSql<T>(where, (OrderBySql)null);
             }
 
             protected CompiledSql SelectSql<T>(IWhereSql where, OrderBySql orderBy)
@@ -690,6 +704,11 @@ namespace Scene.Model.Core.Db.Mappers
             {
                 var table = EnsureSchema(typeof(T));
                 return selectSqlImpl(table, new SelectColumns(table), where, orderBy, limit);
+            }
+
+            protected CompiledSql SelectSql<TTable, TView>(IWhereSql where)
+            {
+                return SelectSql<TTable, TView>(where, (OrderBySql)null);
             }
 
             protected CompiledSql SelectSql<TTable, TView>(IWhereSql where, OrderBySql orderBy)
@@ -952,6 +971,11 @@ namespace Scene.Model.Core.Db.Mappers
             protected OrderBySql OrderBy(string column, bool asc)
             {
                 return new OrderBySql(this).Add(column, asc);
+            }
+
+            protected OrderBySql OrderBy(string column)
+            {
+                return OrderBy(column, true);
             }
 
             protected OrderBySql OrderBy()

@@ -10,7 +10,6 @@ namespace Scene.Model.Site.Plugins.Local
     using Zalritia.Common.Async;
     using Zalritia.Common.Logging;
     using Zalritia.Common.Util;
-    using Scene.Model.Core.Photo;
     using Scene.Model.Core.Site;
     using Scene.Model.Site.Plugins.Util;
     using Scene.Model.Util;

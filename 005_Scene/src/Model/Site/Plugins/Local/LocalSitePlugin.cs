@@ -71,7 +71,7 @@ namespace Scene.Model.Site.Plugins.Local {
 		private static void addDirectory(ICollection<string> list, Environment.SpecialFolder folder) {
 			try {
 				var path = Environment.GetFolderPath(folder);
-				if (path != null) {
+				if (!string.IsNullOrEmpty(path)) {
 					list.Add(path);
 				}
 			} catch (Exception ex) {

@@ -698,7 +698,7 @@ namespace Scene.Model.Site.Plugins.Util {
             }
         }
 
-        internal static bool IsDeviceNotReady(Exception e) {
+        internal static bool IsDeviceNotReady(this Exception e) {
             if (e is DriveNotFoundException) return true;
 
             var hr = Win32Util.GetHResult(e);
@@ -714,7 +714,7 @@ namespace Scene.Model.Site.Plugins.Util {
             return false;
         }
 
-        internal static bool IsNotFound(Exception e) {
+        internal static bool IsNotFound(this Exception e) {
             if (e is FileNotFoundException || e is DirectoryNotFoundException) {
                 return true;
             }

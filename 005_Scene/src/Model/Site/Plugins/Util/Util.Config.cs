@@ -1,5 +1,3 @@
-using Bootstrap;
-using Scene.Model.Files;
 using System.Xml.Schema;
 using System.Xml.Serialization;
 

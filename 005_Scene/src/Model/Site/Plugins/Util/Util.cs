@@ -2,13 +2,8 @@ using System.Collections;
 using System.Collections.Generic;
 using System.IO;
 using Newtonsoft.Json;
-using Scene.Common.Winservice;
-using Scene.Model.Files;
-using Scene.Model.Outbound;
-using Scene.Model.Site.Plugins.Interfaces;
 using Scene.Model.Values;
 using Scene.Model.Values.Requests;
-using Scene.Utils;
 
 namespace Scene.Model.Site.Plugins.Util
 {
