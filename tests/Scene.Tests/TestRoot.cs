@@ -22,7 +22,7 @@ namespace Scene.Tests
         private static readonly Lazy<bool> _init = new Lazy<bool>(() =>
         {
             FrameworkBridge.Initialize(new Net40Bridge());
-            var root = new Container();
+            var root = Root;
             root.RegisterInstance(typeof(IResourceBundleFactory), new ResourceBundleFactory());
             root.RegisterInstance(typeof(IValidatorFactory), new AttributeValidatorFactory());
             root.RegisterInstance(typeof(ITableSchemaRegistry), new AttributeTableSchemaRegistry());
@@ -32,6 +32,11 @@ namespace Scene.Tests
             ResourceRegistry.RegisterAssembly(typeof(ModelResources).Assembly);
             return true;
         });
+
+        /// <summary>
+        /// The process-wide root container (Containers takes one root per process).
+        /// </summary>
+        public static readonly IRxConfigurableContainer Root = new Container();
 
         public static void Ensure()
         {

@@ -7,7 +7,7 @@ using Zalritia.Common.Util;
 namespace Zalritia.Common.Async
 {
     public class DelegatingAsyncOperation<T>
-        : IRxAsyncOperation<T>
+        : IRxAsyncOperation<T>, ISupportAbort
     {
         private interface IListener
             : IDisposable

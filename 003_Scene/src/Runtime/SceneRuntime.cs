@@ -342,7 +342,7 @@ namespace Scene.Runtime
 
 		protected virtual string DetermineModelServerUrl()
 		{
-			return SceneConstants.DefaultApiUrl;
+			return Config.ModelServerUrl ?? SceneConstants.DefaultApiUrl;
 		}
 
 		/// <summary>構成データを取得します。</summary>

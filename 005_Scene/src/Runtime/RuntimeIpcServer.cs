@@ -204,7 +204,9 @@ namespace Scene.Runtime
                 // second call while a wait is pending does nothing.
                 if (_serverPipe == null) return;
                 if (_async != null) return;
-                _async = _serverPipe.BeginWaitForConnection(OnConnected, null);
+                // OnConnected runs on the thread pool: a client already waiting completes the wait
+                // inline, before _async is set, and OnConnected would then find no wait to end.
+                _async = _serverPipe.BeginWaitForConnection(ar => ThreadPool.QueueUserWorkItem(OnConnected), null);
             }
         }
 

@@ -78,9 +78,9 @@ CREATE TABLE SourceFolder (
     localProperty TEXT,
     clientProperty TEXT,
     serverPhotoCount INTEGER NOT NULL,
-    lastScanDate TEXT NOT NULL,
-    lastSyncDate TEXT NOT NULL,
-    lastFetch TEXT NOT NULL
+    lastScanDate INTEGER NOT NULL,
+    lastSyncDate INTEGER NOT NULL,
+    lastFetch INTEGER NOT NULL
 );
 
 CREATE TABLE Photo (
@@ -158,8 +158,8 @@ CREATE TABLE SyncData (
     status INTEGER NOT NULL,
     dataId INTEGER NOT NULL,
     numExec INTEGER NOT NULL,
-    firstExec TEXT NOT NULL,
-    lastExec TEXT NOT NULL,
+    firstExec INTEGER NOT NULL,
+    lastExec INTEGER NOT NULL,
     data TEXT
 );
 

@@ -175,7 +175,7 @@ namespace Scene.Model.Core.Db.Entities
         }
         private int _serverPhotoCount;
 
-        [DbColumn("lastScanDate", DataType = DataType.Time, Nullable = false)]
+        [DbColumn("lastScanDate", DataType = DataType.DateTime2, Nullable = false)]
         public DateTime LastScanDate
         {
             get { return _lastScanDate; }
@@ -188,7 +188,7 @@ namespace Scene.Model.Core.Db.Entities
         private DateTime _lastScanDate = RxTypeUtil.FromJavaTime(-1);
 
         // 同期完了日時
-        [DbColumn("lastSyncDate", DataType = DataType.Time, Nullable = false)]
+        [DbColumn("lastSyncDate", DataType = DataType.DateTime2, Nullable = false)]
         public DateTime LastSyncDate
         {
             get { return _lastSyncDate; }
@@ -196,7 +196,7 @@ namespace Scene.Model.Core.Db.Entities
         }
         private DateTime _lastSyncDate = RxTypeUtil.FromJavaTime(-1);
 
-        [DbColumn("lastFetch", DataType = DataType.Time, Nullable = false)]
+        [DbColumn("lastFetch", DataType = DataType.DateTime2, Nullable = false)]
         public DateTime LastFetch
         {
             get { return _lastFetch; }

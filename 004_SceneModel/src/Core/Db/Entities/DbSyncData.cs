@@ -96,7 +96,7 @@ namespace Scene.Model.Core.Db.Entities
         }
         private int _numExec;
 
-        [DbColumn("firstExec", DataType = DataType.Time, Nullable = false)]
+        [DbColumn("firstExec", DataType = DataType.DateTime2, Nullable = false)]
         public DateTime FirstExec {
             get { return _firstExec; }
             set { _firstExec = value; }
@@ -107,7 +107,7 @@ namespace Scene.Model.Core.Db.Entities
         /// </summary>
         private DateTime _firstExec = RxTypeUtil.FromJavaTime(-1);
 
-        [DbColumn("lastExec", DataType = DataType.Time, Nullable = false)]
+        [DbColumn("lastExec", DataType = DataType.DateTime2, Nullable = false)]
         public DateTime LastExec {
             get { return _lastExec; }
             set { _lastExec = value; }

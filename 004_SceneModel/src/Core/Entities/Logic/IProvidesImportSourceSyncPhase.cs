@@ -7,7 +7,6 @@ namespace Scene.Model.Core.Entities.Logic {
     /// Phases listed in the order a sync runs, ending with Completed.
     /// </summary>
     public enum ImportSourceSyncPhase {
-        None = -1,
         ApplySiteFolders,
         RefreshStatus,
         ApplyServerFolders,
@@ -16,6 +15,11 @@ namespace Scene.Model.Core.Entities.Logic {
         PopulatePhotos,
         PrepareFolderUpload,
         UploadPhotos,
-        Completed
+        Completed,
+
+        /// <summary>
+        /// No step has run yet: a sync begins at the first phase.
+        /// </summary>
+        None = ApplySiteFolders
     }
 }

@@ -80,7 +80,7 @@ namespace Scene.Model.Core.Logic
             _statusMessage.StatusMessage = ModelNet40Texts.Model_Client_ApplyUpdate_Status_CheckUpdate;
             SetCurrentOperation( op );
             op.Completed += () => {
-                    if ( op.Status == AsyncOperationStatus.Ready ) {
+                    if ( op.Status == AsyncOperationStatus.Succeeded ) {
                         Interlocked.Exchange( ref _result, op.Result );
                         BeginApplyUpdate();
                     }
@@ -150,7 +150,7 @@ namespace Scene.Model.Core.Logic
                     }, Priority );
             SetCurrentOperation( op );
             op.Completed += () => {
-                if ( op.Status == AsyncOperationStatus.Ready ) {
+                if ( op.Status == AsyncOperationStatus.Succeeded ) {
                     _statusMessage.StatusMessage =  RxStringUtil.SafeFormat(
                                     ModelNet40Texts.Model_Client_ApplyUpdate_Status_DonloadingP, 1.0 );
                     BeginExtractPackage();
