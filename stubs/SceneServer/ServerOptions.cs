@@ -27,9 +27,7 @@ public sealed class ApiError : Exception
 
 /// <summary>
 /// Options: --urls URL[;URL] (loopback only, default http://127.0.0.1:5080), --account e-mail:password (repeatable;
-/// default user@example.com:password when none is given), --photo-limit N (default -1 = no quota),
-/// --page-size N (photo delta page, default 100), --bulk-limit N (photos per add, default 100),
-/// --access-token-seconds N (default 3600), --device-token-seconds N (default 600).
+/// default user@example.com:password when none is given), --photo-limit N (default -1 = no quota).
 /// Each option also takes the --name=value form.
 /// </summary>
 public sealed class ServerOptions
@@ -37,10 +35,10 @@ public sealed class ServerOptions
     public List<string> Urls { get; } = new();
     public List<KeyValuePair<string, string>> Accounts { get; } = new();
     public int PhotoLimit { get; set; } = -1;
-    public int DeltaPageSize { get; set; } = 100;
-    public int BulkLimit { get; set; } = 100;
-    public TimeSpan AccessTokenLifetime { get; set; } = TimeSpan.FromHours(1);
-    public TimeSpan DeviceTokenLifetime { get; set; } = TimeSpan.FromMinutes(10);
+    public int DeltaPageSize { get; } = 100;
+    public int BulkLimit { get; } = 100;
+    public TimeSpan AccessTokenLifetime { get; } = TimeSpan.FromHours(1);
+    public TimeSpan DeviceTokenLifetime { get; } = TimeSpan.FromMinutes(10);
 
     public static ServerOptions Parse(string[] args)
     {
@@ -75,10 +73,6 @@ public sealed class ServerOptions
                     o.Accounts.Add(new(value[..colon], value[(colon + 1)..]));
                     break;
                 case "--photo-limit": o.PhotoLimit = Int(name, value, -1); break;
-                case "--page-size": o.DeltaPageSize = Int(name, value, 1); break;
-                case "--bulk-limit": o.BulkLimit = Int(name, value, 1); break;
-                case "--access-token-seconds": o.AccessTokenLifetime = TimeSpan.FromSeconds(Int(name, value, 1)); break;
-                case "--device-token-seconds": o.DeviceTokenLifetime = TimeSpan.FromSeconds(Int(name, value, 1)); break;
                 default: throw new ArgumentException("unknown option " + name);
             }
         }

@@ -126,10 +126,7 @@ public sealed class ServerState
         }
     }
 
-    /// <summary>The clock; tests may replace it to reach token expiry without waiting.</summary>
-    public Func<DateTime> UtcNow { get; set; } = () => DateTime.UtcNow;
-
-    public ServerOptions Options => _opt;
+    private static DateTime UtcNow() => DateTime.UtcNow;
 
     public static string Format(DateTime utc) => utc.ToString(DateFormat, CultureInfo.InvariantCulture);
 
@@ -751,11 +748,5 @@ public sealed class ServerState
         {
             return ids.Select(id => _pixnails.GetValueOrDefault(id)).Where(p => p != null && p.OwnerId == a.Id).Select(PixnailJson).ToList();
         }
-    }
-
-    /// <summary>The stored JPEG bytes of a pixnail, or null (for tests in the same process).</summary>
-    public byte[] GetPixnailBytes(string pixnailId)
-    {
-        lock (_lock) return _pixnails.TryGetValue(pixnailId, out Pixnail p) ? p.Jpeg : null;
     }
 }

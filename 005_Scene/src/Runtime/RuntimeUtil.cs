@@ -38,22 +38,11 @@ namespace Scene.Runtime {
 		}
 
 		/// <summary>
-		/// The UI language whose tag matches the code, ignoring case; a code with a region such as
-		/// "ja-JP" that matches no tag falls back to its language part. Anything else gives
-		/// defaultValue.
+		/// The UI language whose tag (or name) matches the code, ignoring case; an empty or unknown
+		/// code gives defaultValue.
 		/// </summary>
 		public static UILanguage NormalizeLanguage(string code, UILanguage defaultValue) {
-			code = code.TrimToNull();
-			if (code == null) {
-				return defaultValue;
-			}
-			foreach (UILanguage lang in Enum.GetValues(typeof(UILanguage))) {
-				if (string.Equals(lang.ToCode(), code, StringComparison.OrdinalIgnoreCase)) {
-					return lang;
-				}
-			}
-			int dash = code.IndexOf('-');
-			return dash > 0 ? NormalizeLanguage(code.Substring(0, dash), defaultValue) : defaultValue;
+			return code.TrimToNull().ToEnum(true, defaultValue);
 		}
 	}
 }

@@ -28,7 +28,7 @@ namespace Scene.Model.UI {
         ChineseTaiwan,
 
         /// <summary>
-        /// No language chosen yet (a selection before it is set); it has no tag and is never stored.
+        /// No language chosen yet (a selection before it is set); it is never stored.
         /// </summary>
         Unknown = -1,
         /// <summary>
@@ -41,26 +41,12 @@ namespace Scene.Model.UI {
     }
 
     public static class UILanguageExtensions {
-        private static readonly System.Collections.Generic.Dictionary<UILanguage, string> Codes = loadCodes();
-
         /// <summary>
         /// Returns the language tag in the value's EnumName attribute ("en", "zh-CN"; "" for
-        /// Default/Auto), or null for a value with no tag (Unknown).
+        /// Default/Auto).
         /// </summary>
         public static string ToCode(this UILanguage lang) {
-            string code;
-            return Codes.TryGetValue(lang, out code) ? code : null;
-        }
-
-        private static System.Collections.Generic.Dictionary<UILanguage, string> loadCodes() {
-            var codes = new System.Collections.Generic.Dictionary<UILanguage, string>();
-            foreach (var field in typeof(UILanguage).GetFields(System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.Static)) {
-                // The aliases carry no attribute; the tag comes from the field that declares it.
-                var attr = (Zalritia.Common.Util.EnumNameAttribute)System.Attribute.GetCustomAttribute(field, typeof(Zalritia.Common.Util.EnumNameAttribute));
-                if (attr != null)
-                    codes[(UILanguage)field.GetValue(null)] = attr.Name;
-            }
-            return codes;
+            return Zalritia.Common.Util.RxTypeUtil.GetEnumName(lang);
         }
     }
 
