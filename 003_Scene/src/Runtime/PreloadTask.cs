@@ -1,7 +1,5 @@
 using System.Windows;
 using System.Windows.Threading;
-using Zalritia.Common.Ds;
-using Zalritia.Common.Event;
 using Zalritia.Common.Util;
 
 namespace Scene.Runtime

@@ -9,9 +9,7 @@ using System.Windows;
 using System.Windows.Threading;
 using System.Windows.Interop;
 using Scene.Boot;
-using Scene.Model.Account;
 using Scene.Model.Core;
-using Scene.Model.Portability;
 using Scene.Model.UI;
 using Scene.Model.UI.Impl;
 using Scene.Model.Util;
@@ -20,7 +18,6 @@ using Scene.Mvvm.Flow;
 using Scene.Mvvm.View;
 using Scene.Resources;
 using Scene.Util;
-using Scene.View;
 using Zalritia.Common;
 using Zalritia.Common.Configuration;
 using Zalritia.Common.Globalization;
@@ -28,7 +25,6 @@ using Zalritia.Common.Logging;
 using Zalritia.Common.Util;
 using Scene.Runtime.Impl;
 using System.Runtime.CompilerServices;
-using Scene.Model.SyncSvc;
 
 
 namespace Scene.Runtime
@@ -222,7 +218,7 @@ namespace Scene.Runtime
 		}
 
 
-		protected override void OnLoggedIn()
+		protected internal override void OnLoggedIn()
 		{
 			base.OnLoggedIn();
 
@@ -246,7 +242,7 @@ namespace Scene.Runtime
 		}
 
 
-		protected override bool IsExitApplicationRequest
+		protected internal override bool IsExitApplicationRequest
 		{
 			get
 			{
@@ -364,7 +360,7 @@ namespace Scene.Runtime
 			}
 		}
 
-		protected override UILanguage UILanguage
+		protected internal override UILanguage UILanguage
 		{
 			get { return Config.UILanguage; }
 		}

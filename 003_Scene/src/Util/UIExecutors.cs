@@ -2,7 +2,6 @@ using System;
 using System.Windows.Threading;
 using Zalritia.Common;
 using Zalritia.Common.Logging;
-using Zalritia.Common.Threading;
 using Zalritia.Common.Util;
 using System.Threading;
 

@@ -140,7 +140,7 @@ namespace Scene.Util {
         /// </summary>
         private static readonly DependencyProperty LastErrorProperty = DependencyProperty.RegisterAttached("LastError", typeof(ValidationError), typeof(UIUtil));
 
-        public static void ResetError(DependencyObject obj, bool shouldRaiseEvent) {
+        public static void ResetError(this DependencyObject obj, bool shouldRaiseEvent = true) {
             var lastError = obj.GetValue(LastErrorProperty) as ValidationError;
             removeError(obj, lastError, shouldRaiseEvent);
         }
@@ -155,7 +155,7 @@ namespace Scene.Util {
         /// The new error is added before the previous one is removed, so the element is never
         /// briefly error-free.
         /// </summary>
-        public static void SetError(DependencyObject obj, string errorMessage, bool shouldRaiseEvent) {
+        public static void SetError(this DependencyObject obj, string errorMessage, bool shouldRaiseEvent = true) {
             var lastError = obj.GetValue(LastErrorProperty) as ValidationError;
 
             // A rule that always passes and an empty binding group are enough to carry a plain

@@ -1,7 +1,6 @@
 using System;
 using System.Windows;
 using Zalritia.Common.Util;
-using Zalritia.Net;
 using Scene.Model;
 using Scene.Mvvm;
 using Scene.Mvvm.Flow;
@@ -50,7 +49,7 @@ namespace Scene.ViewModels {
                 // 認証済なのでMainFlowを開始
                 var viewVM = new MainFlow(this);
                 var view = viewVM.Start();
-                Host.ViewContainer.Replace(view, ViewTransition.None);
+                Host.ViewContainer.Replace(view, ViewTransition.None, null);
                 Current = viewVM;
             }
             else {

@@ -32,6 +32,20 @@ namespace Scene.Views {
 		}
 		
 		/// <summary>
+		/// The view's form of BindError, for a command of its view model.
+		/// </summary>
+		public static void BindError(this UIElement view, IAsyncCommand cmd, IViewService service) {
+			cmd.BindError(service);
+		}
+
+		/// <summary>
+		/// The view's form of BindProgress, for a command of its view model.
+		/// </summary>
+		public static void BindProgress(this UIElement view, IAsyncCommand cmd, IViewService service) {
+			cmd.BindProgress(service);
+		}
+
+		/// <summary>
 		/// 実行中はプログレスが表示されるように束縛します。
 		/// </summary>
 		public static void BindProgress(this IAsyncCommand cmd, IViewService service) {

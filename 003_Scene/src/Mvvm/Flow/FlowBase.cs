@@ -38,7 +38,7 @@ namespace Scene.Mvvm.Flow
     ///     }
     /// }
     /// </summary>
-    public abstract class FlowBase<T> : IFlow,  ISupportBlockInput, IViewControllerHost
+    public abstract class FlowBase<T> : IFlow,  ISupportBlockInput, IViewControllerHost, IFlowHost
         where T : IFlowHost
     {
         #region constructors&destructor

@@ -38,6 +38,11 @@ namespace Scene.Mvvm.Flow
             ViewContainer.Pop(transition, completed);
         }
 
+        public void PopView()
+        {
+            PopView(ViewTransition.None, null);
+        }
+
         /// <summary>
         /// Popups open from this host's own container, so nested popups stack on it.
         /// </summary>

@@ -8,7 +8,6 @@ using System.Windows.Interactivity;
 using Zalritia.Common;
 using Zalritia.Common.Logging;
 using Zalritia.Common.Util;
-using Zalritia.Common.Util.Collections;
 
 namespace Scene.Util.Behaviors
 {

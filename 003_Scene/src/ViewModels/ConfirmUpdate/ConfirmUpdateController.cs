@@ -1,4 +1,3 @@
-using Zalritia.Net;
 using Zalritia.Common;
 using Scene.Model.UI;
 using Scene.Mvvm.Flow;

@@ -1,6 +1,5 @@
 using System.IO;
 using System.Windows;
-using Zalritia.Net;
 using Zalritia.Common;
 using Scene.Mvvm.Flow;
 

@@ -1,20 +1,13 @@
 using System;
 using System.Windows;
 using System.Windows.Shell;
-using Zalritia.Common.File;
 using Zalritia.Common.Util;
-using Zalritia.Mvvm;
-using Scene.Feature.UI;
-using Scene.Feature.UI.Windows;
-using Scene.Model.AppEvent.UI;
 using Scene.Model.Site;
 using Scene.Model.UI;
 using Scene.Model.Values;
 using Scene.Mvvm.Commands;
 using Scene.Mvvm.ViewModel;
-using Scene.MvvmView.DialogView;
 using Scene.Resources;
-using ScenePractice.Views;
 
 namespace Scene.ViewModels.Main
 {

@@ -24,8 +24,8 @@ namespace Scene.ViewModels.Main
 {
     public class MainViewModel : ViewModelBase
     {
-        private static readonly ViewModelBinder<IUIAccount, MainViewModel>.Factory AccountBinder = new ViewModelBinder<IUIAccount, MainViewModel>.Factory(isReferenceBinder: true);
-        private static readonly ViewModelBinder<IUILocalClient, MainViewModel>.Factory ClientBinder = new ViewModelBinder<IUILocalClient, MainViewModel>.Factory(isReferenceBinder: true);
+        private static readonly ViewModelBinder<IUIAccount, MainViewModel>.Factory AccountBinder = new ViewModelBinder<IUIAccount, MainViewModel>.Factory(ignoreCase: true);
+        private static readonly ViewModelBinder<IUILocalClient, MainViewModel>.Factory ClientBinder = new ViewModelBinder<IUILocalClient, MainViewModel>.Factory(ignoreCase: true);
 
         private readonly IHost _host;
         private readonly IUIAccount _account;
@@ -459,7 +459,7 @@ namespace Scene.ViewModels.Main
                         {
                             // The quota error type is checked first and takes precedence over the
                             // exception-class checks below.
-                            case ErrorType.Sync_OutOfOcBackup:
+                            case ServerErrorType.QuotaExceeded:
                                 alert = () => _host.AlertQuotaExceeded();
                                 break;
                         }

@@ -6,7 +6,6 @@ using Scene.Resources;
 using Scene.Model.Validations;
 using System;
 using Scene.Model.UI;
-using Scene.Log;
 using Zalritia.Common;
 using Scene.Model;
 

@@ -6,6 +6,7 @@ namespace Scene.ViewModels.Settings
      public enum SettingsType
      {
           Account,
-          Misc
+          Misc,
+          Unknown
      }
 }

@@ -1,3 +1,4 @@
+using Scene.Mvvm.View;
 using System;
 using System.Windows.Controls;
 using Scene.Mvvm;
@@ -9,6 +10,10 @@ namespace Scene.Views.About {
     /// AboutView.xaml の相互作用ロジック
     /// </summary>
     public partial class AboutView : UserControl, IFlowView {
+        public interface IHost : IViewHost
+        {
+        }
+
 
         private IHost _host;
 

@@ -10,6 +10,10 @@ namespace Scene.Views.ConfirmUpdate {
     /// ConfirmUpdateControl.xaml の相互作用ロジック
     /// </summary>
     public partial class ConfirmUpdateControl : UserControl, IFlowView {
+        public interface IHost : IViewHost
+        {
+        }
+
 
         private IViewHost _host;
 

@@ -1,3 +1,4 @@
+using Scene.Mvvm.View;
 using System;
 using System.IO;
 using System.Threading;
@@ -11,6 +12,10 @@ namespace Scene.Views.Main
 {
     public partial class MainView : UserControl, IFlowView
     {
+        public interface IHost : IViewHost
+        {
+        }
+
         //============================================================
         //	Host
         //============================================================

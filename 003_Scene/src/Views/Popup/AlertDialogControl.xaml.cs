@@ -2,12 +2,10 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media.Animation;
 using Scene.Mvvm;
-using Scene.Mvvm.Controls;
 using Scene.Mvvm.View;
 using Scene.Util;
 
 using ViewModel=Scene.ViewModels.Popup.AlertDialogViewModel;
-using DialogViewModelBase=Scene.ViewModels.Popup.DialogViewModelBase;
 
 namespace Scene.Views.Popup {
 	public partial class AlertDialogControl:UserControl {

@@ -3,7 +3,6 @@ using System.Windows;
 using System.Windows.Controls;
 using Scene.Mvvm;
 using Scene.Mvvm.Commands;
-using Scene.Mvvm.Controls;
 using Scene.Mvvm.View;
 using Scene.ViewModels.Popup;
 
@@ -12,6 +11,10 @@ namespace Scene.Views.Popup {
 	/// TaskDialogPopup.xaml 的相互作用逻辑
 	/// </summary>
 	public partial class TaskDialogPopup:UserControl, IFlowView {
+		public interface IHost : IViewHost
+		{
+		}
+
 		private IHost _host;
 
 		/// <summary>

@@ -9,6 +9,10 @@ using Scene.ViewModels.Reauth;
 
 namespace Scene.Views.Reauth {
 	public partial class ReauthControl:UserControl, IFlowView, ReauthViewModel.IView {
+		public interface IHost : IViewHost
+		{
+		}
+
 		private IHost _host;
 
 		public ReauthControl() {

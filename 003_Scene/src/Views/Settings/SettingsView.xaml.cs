@@ -4,7 +4,6 @@ using System.Windows.Controls;
 using System.Windows.Automation;
 using Scene.Mvvm;
 using Scene.Mvvm.View;
-using Scene.Mvvm.Controls;
 using Scene.ViewModels.Settings;
 
 namespace Scene.Views.Settings {

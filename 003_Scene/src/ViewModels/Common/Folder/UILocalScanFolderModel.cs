@@ -51,7 +51,7 @@ namespace Scene.ViewModels.Common.Folder
         public object Icon
         {
             // The folder must also implement IProvidesFolderIcon, or this cast throws.
-            get { return ((IProvidesFolderIcon)_folder).GetIcon(IsExpanded ? FolderIconType.Open : FolderIconType.Closed); }
+            get { return ((IProvidesFolderIcon)_folder).GetIcon(IsExpanded ? FolderIconType.Open : FolderIconType.Closed, FolderIconSize.Small); }
         }
     }
 }

@@ -7,7 +7,6 @@ using Scene.Mvvm.View;
 using Scene.Mvvm.ViewModel;
 using Scene.Runtime;
 using Scene.ViewModels.Initial.Login;
-using Scene.Views.Common;
 using Scene.Views.Initial.ActivationCode;
 
 

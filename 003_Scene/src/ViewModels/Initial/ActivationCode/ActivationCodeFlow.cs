@@ -3,8 +3,6 @@ using System.Windows;
 using Zalritia.Common.Util;
 using Scene.Mvvm.Flow;
 using Scene.ViewModels.Initial.Login.AboutNewAccount;
-using Scene.ViewModels.Initial.Login.ConfirmUpdate.PlayerDownload;
-using Scene.ViewModels.Initial.Login.ConfirmUpdate.SoftwareDownload;
 
 namespace Scene.ViewModels.Initial.ActivationCode
 {

@@ -5,7 +5,6 @@ using Scene.Model.UI;
 using Scene.Mvvm.Flow;
 using Scene.Mvvm.View;
 using Scene.Mvvm.ViewModel;
-using Scene.ViewModels.Initial.Common;
 using Scene.ViewModels.Initial.Login.AboutNewAccount;
 using Scene.Views.Initial.Login;
 

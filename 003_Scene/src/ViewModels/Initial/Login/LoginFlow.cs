@@ -4,11 +4,8 @@ using System.Windows;
 using Zalritia.Common;
 using Zalritia.Common.Util;
 using Scene.Mvvm.Flow;
-using Scene.Mvvm.Services;
 using Scene.Mvvm.View;
 using Scene.ViewModels.Initial.Login.AboutNewAccount;
-using Scene.ViewModels.Initial.Login.ConfirmUpdate;
-using Scene.ViewModels.Initial.SelectSettingMethod;
 
 namespace Scene.ViewModels.Initial.Login
 {

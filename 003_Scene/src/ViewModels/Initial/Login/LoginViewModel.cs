@@ -5,9 +5,7 @@ using Zalritia.Common.Util;
 using Scene.Model.UI;
 using Scene.Model.Validations;
 using Scene.Mvvm.Commands;
-using Scene.Mvvm.Services;
 using Scene.Mvvm.ViewModel;
-using Scene.Views.Common;
 using Scene.Resources;
 
 namespace Scene.ViewModels.Initial.Login

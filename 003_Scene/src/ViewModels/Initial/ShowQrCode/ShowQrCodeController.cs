@@ -1,7 +1,5 @@
 using Zalritia.Common;
 using Zalritia.Common.Logging;
-using Scene.Model.Errors;
-using Scene.Model.Legacy;
 using Scene.Model.UI;
 using Scene.Model.Values;
 using Scene.Mvvm.Flow;

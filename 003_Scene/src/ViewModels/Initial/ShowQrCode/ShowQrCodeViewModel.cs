@@ -7,7 +7,6 @@ using Zalritia.Common.Util;
 using Scene.Model.UI;
 using Scene.Model.Values;
 using Scene.Mvvm.Commands;
-using Scene.Mvvm.Services;
 using Scene.Mvvm.ViewModel;
 using Scene.Resources;
 

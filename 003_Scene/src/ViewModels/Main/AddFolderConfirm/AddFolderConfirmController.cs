@@ -48,7 +48,7 @@ namespace Scene.ViewModels.Main.AddFolderConfirm
             {
                 // Reads whether the confirmation should keep being shown for future folder
                 // additions.
-                return UserSettings.IsWarnFolderAdd(UserSettings);
+                return Scene.Runtime.UserSettings.IsWarnFolderAdd(UserSettings);
             }
             set
             {
@@ -56,7 +56,7 @@ namespace Scene.ViewModels.Main.AddFolderConfirm
                 // being registered.
                 try
                 {
-                    UserSettings.SetWarnFolderAdd(UserSettings, value);
+                    Scene.Runtime.UserSettings.SetWarnFolderAdd(UserSettings, value);
                 }
                 catch (Exception e)
                 {

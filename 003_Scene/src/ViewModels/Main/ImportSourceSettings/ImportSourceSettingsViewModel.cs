@@ -3,7 +3,6 @@ using Zalritia.Common;
 using Zalritia.Common.Async;
 using Zalritia.Common.Logging;
 using Zalritia.Common.Util;
-using Scene.Model.Domains;
 using Scene.Model.UI;
 using Scene.Model.Validations;
 using Scene.Model.Values;

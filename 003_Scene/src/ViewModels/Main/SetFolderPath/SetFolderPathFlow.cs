@@ -48,7 +48,7 @@ namespace Scene.ViewModels.Main.SetFolderPath
         public override void Dump(TextWriter w, string indent)
         {
             DumpFlow(w, Name, indent);
-            base.DumpScene(w, _controller, sceneIsActive: true, indent: indent + "\t");
+            base.DumpScene(w, _controller, active: true, indent: indent + "\t");
         }
 
         public new interface IHost : IFlowHost

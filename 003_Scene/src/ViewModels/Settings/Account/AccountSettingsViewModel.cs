@@ -1,3 +1,4 @@
+using Zalritia.Common;
 using Zalritia.Common.Util;
 using Scene.Model.UI;
 using Scene.Mvvm.Commands;

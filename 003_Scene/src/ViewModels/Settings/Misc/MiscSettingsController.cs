@@ -8,7 +8,6 @@ using Scene.Mvvm.Commands;
 using Zalritia.Common.Util;
 using Scene.Resources;
 using Scene.Model.Values;
-using Scene.Log;
 
 namespace Scene.ViewModels.Settings.Misc
 {

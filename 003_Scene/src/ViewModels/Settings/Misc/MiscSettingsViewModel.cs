@@ -5,11 +5,9 @@ using Scene.Resources;
 using Scene.Model.Validations;
 using System;
 using System.Collections.Generic;
-using Scene.Services.Clients;
 using Zalritia.Common;
 using Scene.Model.UI;
 using Scene.Model.Values;
-using Scene.Log;
 using Scene.Model;
 
 namespace Scene.ViewModels.Settings.Misc

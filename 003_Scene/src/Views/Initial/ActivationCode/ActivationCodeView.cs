@@ -1,3 +1,4 @@
+using Scene.Mvvm.View;
 using System;
 using System.Windows;
 using System.Windows.Controls;
@@ -11,6 +12,10 @@ namespace Scene.Views.Initial.ActivationCode
     /// </summary>
     public partial class ActivationCodeView : UserControl, IFlowView
     {
+        public interface IHost : IViewHost
+        {
+        }
+
         //============================================================
         //	Host
         //============================================================

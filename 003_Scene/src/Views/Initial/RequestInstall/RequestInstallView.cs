@@ -1,3 +1,4 @@
+using Scene.Mvvm.View;
 using System;
 using System.Windows.Controls;
 using Scene.Mvvm;
@@ -10,6 +11,10 @@ namespace Scene.Views.Initial.RequestInstall
     /// </summary>
     public partial class RequestInstallView : UserControl, IFlowView
     {
+        public interface IHost : IViewHost
+        {
+        }
+
         //============================================================
         //	Host
         //============================================================

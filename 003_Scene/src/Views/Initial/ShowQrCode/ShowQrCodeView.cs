@@ -1,3 +1,4 @@
+using Scene.Mvvm.View;
 using System;
 using System.ComponentModel;
 using System.Windows;
@@ -18,6 +19,10 @@ namespace Scene.Views.Initial.ShowQrCode
     /// </summary>
     public partial class ShowQrCodeView : UserControl, IFlowView
     {
+        public interface IHost : IViewHost
+        {
+        }
+
         //============================================================
         //	Host
         //============================================================
@@ -106,10 +111,9 @@ namespace Scene.Views.Initial.ShowQrCode
                 Height = (int)imgQrCode.Height,
                 Margin = 4
             };
-            // Level L and a maximum version of 5 keep the modules few and large. A URL too long
-            // for version 5 at level L cannot be encoded.
+            // Level L keeps the modules few and large; the encoder picks the smallest version that
+            // holds the URL.
             option.Hints[EncodeHintType.ERROR_CORRECTION] = ErrorCorrectionLevel.L;
-            option.Hints[EncodeHintType.MAX_QR_VERSION] = 5;
 
             writer.Options = option;
             return writer.Write(url);

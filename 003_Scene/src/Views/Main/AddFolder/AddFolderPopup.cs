@@ -1,3 +1,4 @@
+using Scene.Mvvm.View;
 using System;
 using System.Windows.Controls;
 using Scene.Mvvm;
@@ -8,6 +9,10 @@ namespace Scene.Views.Main.AddFolder
 {
     public partial class AddFolderPopup : UserControl, IFlowView
     {
+        public interface IHost : IViewHost
+        {
+        }
+
         //============================================================
         //	Host
         //============================================================

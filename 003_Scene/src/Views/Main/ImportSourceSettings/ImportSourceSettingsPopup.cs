@@ -1,3 +1,4 @@
+using Scene.Mvvm.View;
 using System;
 using System.Windows.Controls;
 using Scene.Mvvm;
@@ -10,6 +11,10 @@ namespace Scene.Views.Main.ImportSourceSettings
     /// </summary>
     public partial class ImportSourceSettingsPopup : UserControl, IFlowView
     {
+        public interface IHost : IViewHost
+        {
+        }
+
         //============================================================
         //	Host
         //============================================================

@@ -1,3 +1,4 @@
+using Scene.Mvvm.View;
 using System;
 using System.Windows.Controls;
 using Scene.Mvvm;
@@ -7,6 +8,10 @@ namespace Scene.Views.Main.SetFolderPath
 {
     public partial class SetFolderPathControl : UserControl, IFlowView
     {
+        public interface IHost : IViewHost
+        {
+        }
+
         //============================================================
         //	Field
         //============================================================

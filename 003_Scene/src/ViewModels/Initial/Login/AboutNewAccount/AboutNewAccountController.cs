@@ -4,9 +4,7 @@ using Scene.Model.UI;
 using Scene.Mvvm.Flow;
 using Scene.Mvvm.View;
 using Scene.Mvvm.ViewModel;
-using Scene.ViewModels.Initial.Login.ConfirmUpdate;
 using Scene.Views.Initial.Login.AboutNewAccount;
-using Scene.Views.Initial.Login.ConfirmUpdate;
 
 namespace Scene.ViewModels.Initial.Login.AboutNewAccount
 {

@@ -2,8 +2,6 @@ using System.IO;
 using System.Windows;
 using Zalritia.Common.Util;
 using Scene.Mvvm.Flow;
-using Scene.ViewModels.Initial.Login.ConfirmUpdate.PlayerDownload;
-using Scene.ViewModels.Initial.Login.ConfirmUpdate.SoftwareDownload;
 
 namespace Scene.ViewModels.Initial.Login.AboutNewAccount
 {

@@ -1,3 +1,4 @@
+using Scene.Mvvm.View;
 using System;
 using System.Windows.Controls;
 using Scene.Mvvm;
@@ -11,6 +12,10 @@ namespace Scene.Views.Initial.Login.AboutNewAccount
     /// </summary>
     public partial class AboutNewAccountPopup : UserControl, IFlowView
     {
+        public interface IHost : IViewHost
+        {
+        }
+
         //============================================================
         //	Host
         //============================================================
