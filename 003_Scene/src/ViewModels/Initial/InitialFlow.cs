@@ -54,7 +54,19 @@ namespace Scene.ViewModels.Initial
             if (_current != null)
                 throw new InvalidOperationException("started");
 
-            _current = new RequestInstallFlow(this, DeviceToken != null);
+            // The first screen follows SceneConstants.InitialFlow.
+            switch (SceneConstants.InitialFlow)
+            {
+                case InitialFlowType.ActivationCode_QrCode:
+                    _current = new ActivationCodeFlow(this);
+                    break;
+                case InitialFlowType.Login:
+                    _current = new LoginFlow(this);
+                    break;
+                default:
+                    _current = new RequestInstallFlow(this, DeviceToken != null);
+                    break;
+            }
             return _current.Start();
         }
 

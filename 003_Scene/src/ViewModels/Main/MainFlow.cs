@@ -684,6 +684,11 @@ namespace Scene.ViewModels.Main
                 PopView();
             }
 
+            IViewContainer SettingsFlow.IHost.ViewContainer
+            {
+                get { return ViewContainer; }
+            }
+
             public void ConfirmUpdate()
             {
                 _owner.ShowConfirmUpdate();

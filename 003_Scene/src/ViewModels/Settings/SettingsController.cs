@@ -22,6 +22,12 @@ namespace Scene.ViewModels.Settings
             /// Back navigation is left to the host.
             /// </summary>
             void Back();
+
+            /// <summary>
+            /// The container that the settings view is shown in; the sub-pages share its view
+            /// service and popups.
+            /// </summary>
+            IViewContainer ViewContainer { get; }
         }
 
         #endregion
@@ -52,8 +58,8 @@ namespace Scene.ViewModels.Settings
             var viewModel = new SettingsViewModel(this);
 
             // The container sub-views use is the view's content area, so it must exist before
-            // Initialize wires the view and view model.
-            _viewContainer = new Scene.Views.GridSubViewContainer(ViewContainer, view.ContentArea);
+            // Initialize wires the view and view model. Its parent is the host's container.
+            _viewContainer = new Scene.Views.GridSubViewContainer(Host.ViewContainer, view.ContentArea);
             Initialize(view, viewModel);
         }
 

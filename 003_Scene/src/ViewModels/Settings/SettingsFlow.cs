@@ -19,6 +19,11 @@ namespace Scene.ViewModels.Settings
     {
         public interface IHost : IFlowHost
         {
+            /// <summary>
+            /// The container that the settings view is shown in.
+            /// </summary>
+            IViewContainer ViewContainer { get; }
+
             void Back();
 
             void ConfirmUpdate();
@@ -98,6 +103,11 @@ namespace Scene.ViewModels.Settings
         void SettingsController.IHost.Back()
         {
             Host.Back();
+        }
+
+        IViewContainer SettingsController.IHost.ViewContainer
+        {
+            get { return Host.ViewContainer; }
         }
 
         void MiscSettingsFlow.IHost.ConfirmUpdate()
