@@ -473,12 +473,12 @@ namespace Scene.ViewModels.Main
             }
 
             /// <summary>
-            /// The add-folder popup is popped before forwarding. This way the read-only warning or
-            /// the confirm popup that follows does not open on top of it.
+            /// The view model calls OnFinished, which pops the add-folder popup, before it forwards
+            /// the request. This way the read-only warning or the confirm popup that follows does
+            /// not open on top of it.
             /// </summary>
             void AddFolderFlow.IHost.AddImportSource(IImportSourceCreateRequest request)
             {
-                PopView();
                 _owner.AddImportSource(request);
             }
 

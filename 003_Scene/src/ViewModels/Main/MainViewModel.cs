@@ -101,6 +101,7 @@ namespace Scene.ViewModels.Main
             if (_host != null)
             {
                 _accountBinder.Detach();
+                _clientBinder.Detach();
                 _client.Sources.CollectionChanged -= OnImportSourcesChanged;
             }
 
@@ -255,7 +256,7 @@ namespace Scene.ViewModels.Main
             get { return _account.TotalUploadedPhotoCount; }
         }
 
-        [PropertyMapping(nameof(TotalUploadedPhotoCount), nameof(SyncPhotoLimit), Model = typeof(IUILocalClient))]
+        [PropertyMapping(nameof(TotalUploadedPhotoCount), nameof(SyncPhotoLimit), Model = typeof(IUIAccount))]
         public int Percentage
         {
             // Integer percent of the limit, truncated: 250 uploaded of 1000 gives 25.
@@ -377,8 +378,9 @@ namespace Scene.ViewModels.Main
             var retOp = new DelegatingAsyncOperation<object>();
             retOp.AttachSucceeded(getScanFolders(), (IScanFolderCollection folders) =>
             {
-                _host.StartSetFolderPath((IUIImportSource)o, folders);
-                retOp.Succeeded(null);
+                // Completes with the set-path popup's operation: when the path has been set, or
+                // when the popup is canceled.
+                retOp.AttachVoid(_host.StartSetFolderPath((IUIImportSource)o, folders));
             });
             return retOp;
         }
