@@ -77,8 +77,15 @@ namespace Scene
 			var window = new MainWindow();
 			MainWindow = window;
 			// Closing the window ends the program the same way as Exit, so the runtime and the IPC
-			// servers stop cleanly.
-			window.Closed += (s, a) => _runtime.ShutdownApplication();
+			// servers stop cleanly. When the runtime is not running (still booting, or this close
+			// comes from its own exit), the program just ends.
+			window.Closed += (s, a) =>
+			{
+				if (_runtime.IsStarted)
+					_runtime.ShutdownApplication();
+				else
+					Shutdown(0);
+			};
 			window.Show();
 		}
 

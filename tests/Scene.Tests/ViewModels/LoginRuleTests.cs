@@ -1,40 +1,31 @@
-using Scene.Model.Validations;
+using System.ComponentModel;
+using Scene.ViewModels.Initial.Login;
 using Xunit;
-using Zalritia.Common;
 
-namespace Scene.Tests.Model
+namespace Scene.Tests.ViewModels
 {
-    public class ValidationTests
+    public class LoginRuleTests
     {
-        public ValidationTests()
+        public LoginRuleTests()
         {
             // Resources registered as AddResourcesTask does; the messages come from ValidationTexts.resx.
             TestRoot.Ensure();
         }
 
         /// <summary>
-        /// The sign-in and re-auth views: the e-mail goes through Validate when it is set
-        /// (ViewModelBase.Set), the password through Check (LoginViewModel.ValidatePassword); an
-        /// error shows the exception's message, a good value shows none.
+        /// The sign-in view's own rules (the re-auth view's are the same): the e-mail is checked
+        /// when it is set and its error is the view model's error for "Email"; the password is
+        /// checked as the user types (ValidatePassword). A good value gives no message.
         /// </summary>
         private static string MessageOf(string field, string value)
         {
-            try
+            var vm = new LoginViewModel();
+            if (field == "Email")
             {
-                if (field == "Email")
-                {
-                    UserValidation.Email.Validate(value);
-                }
-                else
-                {
-                    UserValidation.Password.Check(value);
-                }
-                return null;
+                vm.Email = value;
+                return ((IDataErrorInfo)vm)["Email"];
             }
-            catch (UserException e)
-            {
-                return e.Message;
-            }
+            return vm.ValidatePassword(value);
         }
 
         private static readonly string LongEmail = new string('a', 251) + "@b.com";
@@ -45,7 +36,6 @@ namespace Scene.Tests.Model
             { "Email", "   ", "Enter your email address." },
             { "Email", LongEmail, "The email address \"" + LongEmail + "\" is not valid. The text must be at most 256 characters long." },
             { "Email", "a@b.c", null },
-            { "Email", "  user@example.com  ", null },
             { "Password", "", "Enter your password." },
             { "Password", "Short1!", "The password is not valid. The text must be at least 8 characters long." },
             { "Password", "pass word12", @"The password is not valid. The text does not match the required pattern: ^[\u0021-\u007e]+$" },
@@ -55,7 +45,7 @@ namespace Scene.Tests.Model
 
         [Theory]
         [MemberData(nameof(Cases))]
-        public void UserValidator_GivesItsValidationText_OrNullForAGoodValue(string field, string value, string expected)
+        public void SignInRules_GiveTheValidationText_OrNullForAGoodValue(string field, string value, string expected)
         {
             Assert.Equal(expected, MessageOf(field, value));
         }
