@@ -264,10 +264,20 @@ namespace Scene.Runtime {
 		}
 
 		/// <summary>
-		/// The server did not know this client on an authorised call.
+		/// The server did not know this client on an authorised call. As SyncUtil.TryCheckClientDeleted
+		/// does, the current account is reloaded unless its client is already marked deleted; the
+		/// reload marks the client deleted when the server no longer has it.
 		/// </summary>
 		public void CheckClientDeleted() {
 			Log.Warn("This client is not registered on the server.");
+			CoreService svc = _runtime.CoreService;
+			if (svc == null || !svc.IsStarted) {
+				return;
+			}
+			var account = svc.Account;
+			if (!account.Client.IsClientDeleted) {
+				account.Reload(TaskPriority.Request);
+			}
 		}
 
 		#endregion

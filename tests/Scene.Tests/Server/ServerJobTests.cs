@@ -7,6 +7,7 @@ using System.Net.Http.Headers;
 using System.Text.Json;
 using System.Threading;
 using Scene.Model;
+using Scene.Model.Core;
 using Scene.Model.Core.Db.Entities;
 using Scene.Model.Core.Entities;
 using Scene.Model.Server;
@@ -206,6 +207,41 @@ namespace Scene.Tests.Server
                 Assert.False(rt.IsStarted);
                 using (rt.Mappers.BeginRead())
                     Assert.Null(rt.Mappers.CreateBuilder().GetAccountById(accountId));
+            }
+            finally
+            {
+                Shutdown(rt);
+            }
+        }
+
+        /// <summary>
+        /// A client deleted on the server: an authorised call that the server refuses as "client not
+        /// registered" has the host check, and the model state shows the client deleted.
+        /// </summary>
+        [Fact]
+        public void ClientDeletedOnTheServer_IsFoundByTheNextRefusedCall()
+        {
+            var rt = Boot(TestRoot.NewTempDir());
+            try
+            {
+                // Signed in by QR code, which starts no synchronisation; the start tasks reload the
+                // account one second after the start, so the client is deleted after that.
+                var core = rt.CoreService;
+                DeviceAuthToken token = Wait(core.ThisClient.GetDeviceAuthToken(TaskPriority.High));
+                _server.Send(HttpMethod.Get, token.DeviceAuthTokenUrl, auth: false);
+                Wait(core.Account.RegisterByDeviceTokenSecret(token.DeviceAuthTokenSecret, TaskPriority.High));
+                Thread.Sleep(3000);
+                var deleted = new ManualResetEventSlim();
+                core.ModelState.StateChanged += type =>
+                {
+                    if (type == CoreModelStateChangeType.ClientDeleted && core.ModelState.IsClientDeleted)
+                        deleted.Set();
+                };
+                Assert.Equal(200, _server.Send(HttpMethod.Delete, "/clients/" + core.ThisClient.ServerId).Status);
+
+                WaitDone(core.ModelServerAccessor.Sync.GetImportSources(core.Account, core.ThisClient.ServerId, TaskPriority.High));
+                Assert.True(deleted.Wait(Timeout), "the client was not marked deleted");
+                Assert.True(core.ThisClient.IsClientDeleted);
             }
             finally
             {
