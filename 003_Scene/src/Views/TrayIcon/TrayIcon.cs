@@ -73,11 +73,11 @@ namespace Scene.Views.TrayIcon
           }
 
           /// <summary>
-          /// The tooltip; NotifyIcon takes at most 127 characters.
+          /// The tooltip.
           /// </summary>
           public string Text
           {
-               set { _icon.Text = value != null && value.Length > 127 ? value.Substring(0, 127) : value; }
+               set { _icon.Text = value; }
           }
 
           public void ShowBalloon(string text, AlertDialogIcon icon, string title, Action clicked)
