@@ -290,6 +290,9 @@ namespace Scene.Tests.Server
         {
             var rt = Boot(dir, installId);
             Wait(rt.CoreService.Account.Login(SceneServerFixture.Email, SceneServerFixture.Password, TaskPriority.High));
+            // The login applies the server's sources; a source registered before that apply has read
+            // the server's list would be taken as deleted there, so the test waits for it as a user would.
+            Wait(rt.CoreService.ThisClient.ApplyServerSources(TaskPriority.High));
             return rt;
         }
 
