@@ -182,9 +182,8 @@ namespace Scene.Views
       var ret = UIUtil.CreateAsyncOperation<object>();
       try
       {
-        // With the .NET Framework defaults this hands the URL to the shell, which opens the
-        // default browser; launch errors come back as a failed operation.
-        Process.Start(url);
+        // The shell opens the URL in the default browser; launch errors come back as a failed operation.
+        Process.Start(new ProcessStartInfo(url) { UseShellExecute = true, });
         ret.Succeeded(null);
       }
       catch (Exception ex)

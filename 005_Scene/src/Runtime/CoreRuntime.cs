@@ -124,7 +124,8 @@ namespace Scene.Runtime {
 			_applicationDirectory = applicationDirectory;
 			_usersRootDirectory = System.IO.Path.Combine(applicationDirectory, "users");
 			_localTempDirectory = System.IO.Path.Combine(applicationDirectory, "temp");
-			_applicationModulePath = appAssembly.Location;
+			// The executable that was started (Scene.exe), not the assembly beside it (Scene.dll).
+			_applicationModulePath = Environment.ProcessPath;
 
 			_rootContainer = rootContainer;
 			_rootContainer.RegisterInstance(typeof(IResourceBundleFactory), new ResourceBundleFactory());

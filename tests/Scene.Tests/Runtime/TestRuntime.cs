@@ -32,6 +32,8 @@ namespace Scene.Tests.Runtime
 
         public readonly List<string> Errors = new List<string>();
         public int Activations;
+        public int LoggedIn;
+        public IUIModelAccessor UIModel;
 
         public TestRuntime(string installId, string serverUrl = "http://127.0.0.1:9/rest/1")
         {
@@ -87,7 +89,12 @@ namespace Scene.Tests.Runtime
 
         protected override IUIModelAccessor CreateUIModelAccessor(CoreService service)
         {
-            return new UIModelAccessor(new UIHost(), this);
+            return UIModel = new UIModelAccessor(new UIHost(), this);
+        }
+
+        protected override void OnLoggedIn()
+        {
+            Interlocked.Increment(ref LoggedIn);
         }
 
         protected override void ExitApplicationCore() { }

@@ -35,7 +35,7 @@ namespace Scene.Tests.Server
         }
 
         [Fact]
-        public void SignInByQrCode_RegistersAccountAndClient_AndNextBeforeApprovalIsRefused()
+        public void SignInByQrCode_RegistersAccountAndClient_TellsTheHostOfTheLogin_AndNextBeforeApprovalIsRefused()
         {
             var rt = Boot(TestRoot.NewTempDir());
             try
@@ -44,13 +44,16 @@ namespace Scene.Tests.Server
                 DeviceAuthToken token = Wait(core.ThisClient.GetDeviceAuthToken(TaskPriority.High));
                 Assert.StartsWith(_server.Url, token.DeviceAuthTokenUrl);
 
-                var early = WaitDone(core.Account.RegisterByDeviceTokenSecret(token.DeviceAuthTokenSecret, TaskPriority.High));
+                // Through the UI model's account, as the QR code page calls it.
+                var early = WaitDone(rt.UIModel.Account.RegisterByDeviceTokenSecret(token.DeviceAuthTokenSecret));
                 Assert.Equal(AsyncOperationStatus.Failed, early.Status);
                 Assert.Equal(ServerErrorType.DeviceUnauthorized, ServerException.GetErrorType(early.Error));
                 Assert.False(core.Account.AccountStatus.IsRegistered());
+                Assert.Equal(0, rt.LoggedIn);
 
                 _server.Send(HttpMethod.Get, token.DeviceAuthTokenUrl, auth: false);
-                Wait(core.Account.RegisterByDeviceTokenSecret(token.DeviceAuthTokenSecret, TaskPriority.High));
+                Wait(rt.UIModel.Account.RegisterByDeviceTokenSecret(token.DeviceAuthTokenSecret));
+                Assert.Equal(1, rt.LoggedIn);
 
                 Assert.True(core.Account.AccountStatus.IsRegistered());
                 Assert.Equal(SceneServerFixture.Email, core.Account.Email);

@@ -378,9 +378,9 @@ namespace Scene.ViewModels.Main
             var retOp = new DelegatingAsyncOperation<object>();
             retOp.AttachSucceeded(getScanFolders(), (IScanFolderCollection folders) =>
             {
-                // Completes with the set-path popup's operation: when the path has been set, or
-                // when the popup is canceled.
-                retOp.AttachVoid(_host.StartSetFolderPath((IUIImportSource)o, folders));
+                // Completes once the popup is open, so the progress covers only the loading of the
+                // folders; the result is the popup's operation, which ends when the path is set.
+                retOp.Succeeded(_host.StartSetFolderPath((IUIImportSource)o, folders));
             });
             return retOp;
         }

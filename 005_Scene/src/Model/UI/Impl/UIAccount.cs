@@ -135,7 +135,14 @@ namespace Scene.Model.UI.Impl {
         }
 
         public IRxAsyncOperation RegisterByDeviceTokenSecret(string deviceTokenSecret) {
-            return new UIDelegatingOperation<object>(this, true).AttachVoid(_entity.RegisterByDeviceTokenSecret(deviceTokenSecret, TaskPriority.High));
+            var op = new UIDelegatingOperation<object>(this, true).AttachVoid(_entity.RegisterByDeviceTokenSecret(deviceTokenSecret, TaskPriority.High));
+            // The QR sign-in is a login too: the host is told of it on success, as in Login.
+            op.Completed += () => {
+                if (op.Status == AsyncOperationStatus.Completed) {
+                    ((IAccountHost)_host).OnLoggedIn();
+                }
+            };
+            return op;
         }
 
         public override string ToString()

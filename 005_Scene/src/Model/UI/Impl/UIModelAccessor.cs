@@ -67,7 +67,7 @@ namespace Scene.Model.UI.Impl
 							// The installer must be started before shutdown, since the application
 							// exits right after; if the launch throws, the app keeps running and
 							// the operation fails instead.
-							System.Diagnostics.Process.Start(path, "/AutoUpdate");
+							System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(path, "/AutoUpdate") { UseShellExecute = true, });
 							// The operation is completed before shutdown begins, so that callers
 							// observe success while the runtime is still alive.
 							retOp.Succeeded(null);
