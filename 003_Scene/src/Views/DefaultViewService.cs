@@ -182,7 +182,8 @@ namespace Scene.Views
       var ret = UIUtil.CreateAsyncOperation<object>();
       try
       {
-        // The shell opens the URL in the default browser; launch errors come back as a failed operation.
+        // This hands the URL to the shell, which opens the
+        // default browser; launch errors come back as a failed operation.
         Process.Start(new ProcessStartInfo(url) { UseShellExecute = true, });
         ret.Succeeded(null);
       }

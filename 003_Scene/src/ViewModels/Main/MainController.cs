@@ -123,13 +123,14 @@ namespace Scene.ViewModels.Main {
                     if (result != MessageBoxResult.OK) {
                         return;
                     }
-                    // Sync runs only once the popup's operation (the command's result) has set the
-                    // folder path; cancel or failure of either stops here.
+                    // Sync runs only once the folder path change has finished with success; cancel
+                    // or failure stops here.
                     var op = ViewModel.SetFolderPath.ExecuteAsync(source);
                     op.Completed += () => {
                         if (op.Status != AsyncOperationStatus.Success) {
                             return;
                         }
+                        // The command's result is the set-path popup's operation.
                         var setOp = (IRxAsyncOperation)op.Result;
                         setOp.Completed += () => {
                             if (setOp.Status == AsyncOperationStatus.Success) {
