@@ -370,7 +370,17 @@ namespace Zalritia.Common.Async
 					_owner.OnCompleted(this);
 					return;
 				}
-				var op = _func();
+				IRxAsyncOperation<T> op;
+				try
+				{
+					op = _func();
+				}
+				catch (Exception e)
+				{
+					Operation.Failed(e);
+					_owner.OnCompleted(this);
+					return;
+				}
 				// Priority and cancel hooks are removed before attaching, since the entry is no
 				// longer in the waiting queue.
 				Operation.PriorityChanged -= onPriorityChanged;
