@@ -261,7 +261,7 @@ namespace Zalritia.Common.Async
 
             // Status is checked again under the lock so only one caller moves Ready to Executing.
             // From NotReady it returns false; the Attach methods ignore the result.
-            lock (this)
+            lock (this._lock)
             {
                 var st = this.Status;
                 if (st != AsyncOperationStatus.Ready)
