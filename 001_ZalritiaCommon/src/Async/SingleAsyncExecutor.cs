@@ -253,7 +253,16 @@ namespace Zalritia.Common.Async
             }
             // The entry becomes the run's state; AttachEvents and OnCompleted match on it.
             state = entry;
-            return this.DoBegin(entry.Count, priority);
+            try
+            {
+                return this.DoBegin(entry.Count, priority);
+            }
+            catch (Exception e)
+            {
+                // A throwing start ends this entry as a failed run: AttachEvents completes it
+                // outside the lock and OnCompleted clears _current.
+                return CompletedOperation<T>.Failed(e);
+            }
         }
         internal override void AttachEvents(UncancelableDelegatingAsyncOperation<T> retOp, Object state)
         {
