@@ -30,8 +30,8 @@ namespace Zalritia.Common.Util
         private int _intervalInMillis = -1;
         private readonly object _timerLock = new object();
         /// <summary>
-        /// int.MinValue means no due time has been applied yet, so the first updateTimer always
-        /// calls Change.
+        /// int.MinValue means no due time is applied (not yet, or Reschedule forced a fresh one),
+        /// so the next updateTimer calls Change.
         /// </summary>
         private int _lastTimeout = int.MinValue;
         private Timer _timer;
@@ -176,6 +176,7 @@ namespace Zalritia.Common.Util
             // While suspended only the interval is stored; Resume applies it.
             if (_supendCount > 0) { return; }
 
+            if (force) { Interlocked.Exchange(ref _lastTimeout, int.MinValue); }
             updateTimer(interval);
         }
 
