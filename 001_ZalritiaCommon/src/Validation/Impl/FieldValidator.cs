@@ -112,9 +112,9 @@ namespace Zalritia.Common.Validation.Impl
                 }
                 Max = max;
             }
-            // Both bounds have the same SimpleType here, so they can be compared directly. A NOW
-            // bound compared with a fixed date is compared against the current time.
-            if (Min != null && Max != null && Min.CompareTo(Max) > 0)
+            // Both bounds have the same SimpleType here. A NOW Max is asked to compare itself, so a
+            // fixed date bound is compared against the current time.
+            if (Min != null && Max != null && (Max is IDateNowMarker ? Max.CompareTo(Min) < 0 : Min.CompareTo(Max) > 0))
             {
                 throw new ArgumentException("Min(" + config.Min + ") > Max(" + config.Max + ")");
             }
