@@ -178,6 +178,9 @@ namespace Zalritia.Common.Data.Impl {
                 // The field is cleared before Commit so that a failed commit still leaves the
                 // context with no transaction.
                 _tx = null;
+                if (tx == null) {
+                    throw new InvalidOperationException("Transaction was rolled back.");
+                }
                 try {
                     tx.Commit();
                 } catch (Exception e) {
@@ -198,8 +201,12 @@ namespace Zalritia.Common.Data.Impl {
             }
             // Any rollback, at any nesting depth, discards the whole transaction at once; outer
             // levels cannot commit their work afterwards.
+            _txNestLevel--;
             IDbTransaction tx = (IDbTransaction)_tx;
             _tx = null;
+            if (tx == null) {
+                return;
+            }
             try {
                 tx.Rollback();
             }
