@@ -103,8 +103,8 @@ namespace Zalritia.Common.Data.Impl {
 				}
 			} else if (type == DataType.Date || type == DataType.DateTime || type == DataType.Time || type == DataType.DateTime2WithTZ || type == DataType.DateTime2) {
 				DateTime dt = RxTypeUtil.Convert<DateTime>(val);
-				// The truncated result is discarded, so the bound value keeps its full precision.
-				RxTypeUtil.Truncate(dt, criteria.DatePrecision);
+				// The value is truncated to the criteria's date precision before binding.
+				val = RxTypeUtil.Truncate(dt, criteria.DatePrecision);
 			}
 			switch (criteria.Operator) {
 				case Criteria.Op.Equal:
