@@ -226,6 +226,7 @@ namespace Zalritia.Common.Util
                 {
                     runTask(task, false);
                     Thread.Yield();
+                    task = null;
                 }
             }
         }
@@ -586,14 +587,17 @@ namespace Zalritia.Common.Util
             ManualResetEventSlim waiter;
             lock (_queues)
             {
-                // Every concurrent WaitEnd shares one event, which the next time the in-flight
-                // count reaches zero releases all of them together.
-                if (_waitExecuted == null)
-                    _waitExecuted = new ManualResetEventSlim(false);
                 // Paused kinds are resumed, since otherwise the queue could never drain and the
                 // wait would only end by timing out.
                 _suspendRead = false;
                 _suspendWrite = false;
+                // Nothing running and nothing queued: no task end would ever set the event.
+                if (Interlocked.CompareExchange(ref _executing, 0, 0) == 0 && _queues.IsEmpty())
+                    return true;
+                // Every concurrent WaitEnd shares one event, which the next time the in-flight
+                // count reaches zero releases all of them together.
+                if (_waitExecuted == null)
+                    _waitExecuted = new ManualResetEventSlim(false);
                 unsafeWakeup();
 
                 waiter = _waitExecuted;
@@ -630,8 +634,8 @@ namespace Zalritia.Common.Util
         }
 
         /// <summary>
-        /// Callers hold the task's SyncRoot, and task.Queue is read under that lock, so the queue
-        /// kind cannot change between the check and the removal.
+        /// task.Queue is read under lock(_queues), the only lock under which pollSchedule changes
+        /// it, so the queue kind cannot change between the check and the removal.
         /// </summary>
         private bool RemoveFromQueue(ITask task, TaskPriority priority)
         {
@@ -1078,21 +1082,18 @@ namespace Zalritia.Common.Util
 
                 foreach (ScheduleEntry entry in _tempScheduleList)
                 {
-                    // The queue kind is changed under the task's lock, so a concurrent Cancel or
-                    // ChangeSchedule sees either Schedule or the new kind, never a half-updated
-                    // state.
-                    lock (entry.task.SyncRoot)
+                    // The queue kind is changed under the queue lock, which Cancel and
+                    // ChangeSchedule also take before removing, so they see either Schedule or
+                    // the new kind, never a half-updated state.
+                    if (entry.write)
                     {
-                        if (entry.write)
-                        {
-                            _writeQueue.AddLast(entry.task, (int)entry.task.Priority);
-                            entry.task.UnsafeSetQueue(QueueType.Write);
-                        }
-                        else
-                        {
-                            _readQueue.AddLast(entry.task, (int)entry.task.Priority);
-                            entry.task.UnsafeSetQueue(QueueType.Read);
-                        }
+                        _writeQueue.AddLast(entry.task, (int)entry.task.Priority);
+                        entry.task.UnsafeSetQueue(QueueType.Write);
+                    }
+                    else
+                    {
+                        _readQueue.AddLast(entry.task, (int)entry.task.Priority);
+                        entry.task.UnsafeSetQueue(QueueType.Read);
                     }
                 }
                 // The reusable buffer is shrunk after a large burst, keeping at most 100 slots, so
@@ -1231,10 +1232,15 @@ namespace Zalritia.Common.Util
                     // the task within its level.
                     if (_priority == level && !moveToFirst)
                         return false;
-                    if (_owner.ChangePriority(this, priority, (TaskPriority)_priority, moveToFirst))
+                    // _queues is held until _priority is stored, so pollSchedule, which reads
+                    // Priority under _queues only, never promotes the task at the old level.
+                    lock (_owner._queues)
                     {
-                        _priority = (int)level;
-                        return true;
+                        if (_owner.ChangePriority(this, priority, (TaskPriority)_priority, moveToFirst))
+                        {
+                            _priority = (int)level;
+                            return true;
+                        }
                     }
                 }
                 return false;
