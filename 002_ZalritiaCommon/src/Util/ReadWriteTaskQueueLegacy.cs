@@ -681,6 +681,21 @@ namespace Zalritia.Common.Util
 				Monitor.Pulse(_writeQueue);
 			}
 
+			var scheduled = new List<ScheduleEntry>();
+			lock (_scheduleQueue)
+			{
+				while (unsafeRemoveFirstSchedules(scheduled) > 0)
+				{
+				}
+
+				unsafeUpdateSchedule();
+			}
+
+			foreach (var entry in scheduled)
+			{
+				entry.task.Canceled();
+			}
+
 			foreach (var task in readTasks)
 			{
 				task.Canceled();
@@ -891,19 +906,16 @@ namespace Zalritia.Common.Util
 						if (e != null)
 						{
 							removed = true;
-							if (e.schedule != newSchedule)
 							{
-								// A wake-up is needed only when the moved entry was the earliest.
-								// Its new time may be later, so the earliest due time is
-								// recomputed, and threads are skipped if it is unchanged.
-								if (_nextSchedule == e.schedule) wake = true;
+								// The entry is added back at its new time and the earliest due
+								// time is recomputed. Threads are woken only if it changed.
 								e.schedule = newSchedule;
 								unsafeAddSchedule(e);
-								if (wake)
+								var first = unsafeGetFirstSchedule();
+								if (_nextSchedule != first.schedule)
 								{
-									var first = unsafeGetFirstSchedule();
-									if (_nextSchedule != first.schedule) setNextSchedule(first.schedule);
-									else wake = false;
+									setNextSchedule(first.schedule);
+									wake = true;
 								}
 							}
 						}
@@ -1029,7 +1041,7 @@ namespace Zalritia.Common.Util
 
 			public override bool Cancel()
 			{
-				var removed = true;
+				var removed = false;
 
 				lock (SyncRoot)
 				{
@@ -1037,6 +1049,7 @@ namespace Zalritia.Common.Util
 					if (_owner.RemoveFromQueue(this, _priority))
 					{
 						_task = null;
+						removed = true;
 					}
 				}
 
