@@ -63,13 +63,20 @@ namespace Scene.Controls
           {
                // Each load restarts the default-size phase. A start older than 20 clock units is
                // cleared so a fresh timer begins, while a quick reload keeps the window already
-               // running.
+               // running while its re-measure is pending; if the unload cancelled it, the phase
+               // restarts.
                Loaded += (_, __) =>
                {
                     _initialized = false;
                     if (_defaultStart > 0 && RxTypeUtil.JavaTimeNow - _defaultStart > 20)
                     {
                          _defaultStart = 0;
+                    }
+                    else if (_defaultStart > 0 && _timeoutOp == null)
+                    {
+                         // The unload cancelled the re-measure, so the next measure starts a new one.
+                         _defaultStart = 0;
+                         InvalidateMeasure();
                     }
                };
                // Cancels the pending re-measure so it never invalidates a detached element.
