@@ -20,8 +20,7 @@ namespace Scene.Mvvm.Flow
         /// <typeparam name="TClass">生成したいインスタンスのクラス</typeparam>
         /// <returns></returns>
         public FlowContext Factory<TInterface, TClass>()
-            where TClass : new()
-            where TInterface : TClass
+            where TClass : TInterface, new()
         {
             // Every resolution runs the factory again, so each call returns a new TClass.
             Func<IFlowContext, object> func = c => new TClass();
