@@ -99,7 +99,7 @@ namespace Scene.Util.Behaviors
         {
             // The path is applied only once per behaviour; later changes to SelectedItems are
             // ignored.
-            if (_initialized) {
+            if (_initialized || _target == null) {
                 return false;
             }
             var llSource = SelectedItems;
