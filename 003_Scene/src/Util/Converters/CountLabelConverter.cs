@@ -19,8 +19,8 @@ namespace Scene.Util.Converters {
 
             count = 0;
             // A value that does not parse leaves count at 0, so any non-numeric input is shown as
-            // "0"; a null value throws on ToString.
-            decimal.TryParse(value.ToString(), out count);
+            // "0"; a null value is shown as "0" too.
+            decimal.TryParse(value != null ? value.ToString() : null, out count);
 
             // A ConverterParameter replaces the default format string, for example "0.00" turns 5
             // into "5.00".
@@ -37,7 +37,7 @@ namespace Scene.Util.Converters {
 
         public object ConvertBack(object value, Type targetType, object parameter, System.Globalization.CultureInfo culture) {
             decimal count;
-            if (decimal.TryParse(value.ToString(), out count))
+            if (decimal.TryParse(value != null ? value.ToString() : null, out count))
             {
                 return count;
             }
