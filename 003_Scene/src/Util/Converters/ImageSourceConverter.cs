@@ -119,9 +119,8 @@ namespace Scene.Util.Converters {
                     "Failed to load resource from HBITMAP=" + "{0}, cause={1}", o, ex.Message);
             }
 
-            // Any other type reaches this cast and throws InvalidCastException, which the binding
-            // engine reports.
-            return (BitmapSource) o;
+            // Any other type yields null, which leaves the image empty.
+            return o as BitmapSource;
         }
 
 
@@ -156,9 +155,9 @@ namespace Scene.Util.Converters {
             // Note: Tried CreateBitmapSourceFromMemorySection, Imaging.CreateBitmapSourceFromHBitmap, its transparent 
             // was still not supported.
             using (var ms = new MemoryStream()) {
-                // The image is saved in its own RawFormat and decoded by WPF so the palette
+                // The image is saved in its own RawFormat (PNG for in-memory bitmaps) and decoded by WPF so the palette
                 // transparency of 8-bit images is kept.
-                bm.Save(ms, bm.RawFormat);
+                bm.Save(ms, bm.RawFormat.Guid == ImageFormat.MemoryBmp.Guid ? ImageFormat.Png : bm.RawFormat);
                 ms.Seek(0, SeekOrigin.Begin);
                 return ConvertToBitmap(ms.ToArray());
             }
