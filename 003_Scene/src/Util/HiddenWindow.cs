@@ -99,7 +99,7 @@ namespace Scene.Util {
             _hooks.Clear();
             _source = null;
 
-            _window.Hide();
+            _window.Close();
             _window = null;
         }
 
