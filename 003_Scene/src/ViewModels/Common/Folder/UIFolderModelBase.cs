@@ -156,9 +156,9 @@ namespace Scene.ViewModels.Common.Folder
 
         internal bool SetChecked(bool check, bool updateOp)
         {
-            // The root can never be unchecked; a request to uncheck it returns false and changes
-            // nothing.
-            if (Parent == null && ! check)
+            // The root can never be unchecked by a propagating request; such a request returns
+            // false and changes nothing.
+            if (Parent == null && ! check && updateOp)
                 return false;
 
             bool r = Set(() => IsChecked, ref _checked, check);
