@@ -86,11 +86,15 @@ namespace Scene.ViewModels.Settings
                 ViewTransition.FadeIn,
                 () =>
                 {
-                    _current.UnblockInput(false);
+                    if (_current == null)
+                        return;
+                    flow.UnblockInput(false);
                     if (old != null)
                     {
                         old.UnblockInput(false);
-                        old.Detach();
+                        // A quick switch back can make the old flow current again; it stays attached.
+                        if (!object.ReferenceEquals(old, _current))
+                            old.Detach();
                     }
                 });
         }
