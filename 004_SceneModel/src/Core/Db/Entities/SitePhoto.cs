@@ -33,11 +33,10 @@ namespace Scene.Model.Core.Db.Entities
             {
                 if (_client == null)
                 {
-                    // Deserialize returns null for a string no longer than the prefix. _client
-                    // then stays null and is parsed again on each access, and the getters below
-                    // would hit a null reference.
+                    // Deserialize returns null for a string no longer than the prefix. An empty
+                    // instance is used then, so the getters below always have an object.
                     _client = _clientProperties != null ?
-                        SourcePhotoClientProperties.Deserialize(_clientProperties) : new SourcePhotoClientProperties();
+                        SourcePhotoClientProperties.Deserialize(_clientProperties) ?? new SourcePhotoClientProperties() : new SourcePhotoClientProperties();
                 }
                 return _client;
             }
@@ -49,7 +48,7 @@ namespace Scene.Model.Core.Db.Entities
                 if (_local == null)
                 {
                     _local = _localProperties != null ?
-                        SourcePhotoLocalProperties.Deserialize(_localProperties) : new SourcePhotoLocalProperties();
+                        SourcePhotoLocalProperties.Deserialize(_localProperties) ?? new SourcePhotoLocalProperties() : new SourcePhotoLocalProperties();
                 }
                 return _local;
             }
