@@ -820,7 +820,7 @@ namespace Scene.Model.Core.Entities
 
                 // UploadQueueに残った画像を処理する
                 var retry = false;
-                foreach (var s in _owner.Sources)
+                foreach (var s in _owner.CopySources())
                 {
                     var stat = s.PhotoStatistics;
                     if (s.SiteStatus == SiteStatus.Ready &&
@@ -1030,7 +1030,7 @@ namespace Scene.Model.Core.Entities
                             // to the pending one. Otherwise the first error is kept for the final
                             // result, and a quota error switches the rest of the round to
                             // delete-only.
-                            if (!_owner.CanContinueSynchronize(error))
+                            if (!LogicUtil.IsQuotaExceeded(error) && !_owner.CanContinueSynchronize(error))
                             {
                                 retry = _all;
                                 _all = _pendingAll;
