@@ -386,6 +386,7 @@ namespace Scene.Model.Core.Entities
                     scan.FolderIds.Remove(folderId);
                     if (scan.FolderIds.Count > 0)
                         return;
+                    _waiting.Remove(scan);
                 }
 
                 // Cancellation runs outside the lock so that completion callbacks cannot re-enter
@@ -1910,7 +1911,8 @@ namespace Scene.Model.Core.Entities
 
             // After a failed apply, status is refreshed only for site errors raised while the site
             // still reports Ready.
-            if (_site.Status != SiteStatus.Ready)
+            var site = _site;
+            if (site == null || site.Status != SiteStatus.Ready)
                 return;
 
             if (!(error is SiteException))
