@@ -615,11 +615,11 @@ namespace Scene.Model.Core.Entities {
 					_childIdMap[child.Id] = child;
 					_childNameMap[child.RelativeName] = child;
 					unsafeSortChildren();
-					UpdateExcludedInChildren();
 				} finally {
 					EndWrite();
 				}
 
+				UpdateExcludedInChildren();
 				_owner.OnFolderAdded(child);
 				_folderUpdate.NotifyChanged("Children");
 			}
@@ -640,12 +640,11 @@ namespace Scene.Model.Core.Entities {
 				_childIdMap.Remove(folderId);
 				_childNameMap.Remove(removedChild.RelativeName);
 				_childList.Remove(removedChild);
-
-				UpdateExcludedInChildren();
 			} finally {
 				EndWrite();
 			}
 
+			UpdateExcludedInChildren();
 			_owner.OnFolderRemoved(removedChild);
 			_folderUpdate.NotifyChanged("Children");
 
@@ -669,11 +668,11 @@ namespace Scene.Model.Core.Entities {
 				}
 
 				oldChilds = unsafeClearChildren();
-				UpdateExcludedInChildren();
 			} finally {
 				EndWrite();
 			}
 
+			UpdateExcludedInChildren();
 			foreach (var childFolder in oldChilds) {
 				childFolder.SafeDispose();
 
