@@ -258,7 +258,7 @@ namespace Scene.Model.Core.Entities
 				// Only the caller that created the operation dispatches it. Later callers just
 				// merge into it.
 				if (newOp != null)
-					_owner._dispatcher.Dispatch(_current, false);
+					_owner._dispatcher.Dispatch(newOp, false);
 			}
 
 			public void NotifyChanged(string name)
