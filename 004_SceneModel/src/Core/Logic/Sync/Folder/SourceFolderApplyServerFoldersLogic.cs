@@ -597,9 +597,9 @@ namespace Scene.Model.Core.Logic.Sync.Folder
 			{
 				if (op.Status == AsyncOperationStatus.Succeeded)
 				{
-					// If the server still reports the same root id, the fetch is tried once more.
+					// If the server still reports this import source, the fetch is tried once more.
 					// Otherwise the source is taken to be deleted.
-					if (op.Result != null && op.Result.Id == _source.Root.ServerId)
+					if (op.Result != null && op.Result.Id == _source.ServerId)
 					{
 						// なぜかルートフォルダIDが異なるので、もう一度トライしてみる。
 						_retry = true;
