@@ -120,11 +120,12 @@ namespace Scene.Model.Core.Logic.Sync.Folder
 				ISyncDataMapper mapper = Host.SyncData;
 				var target = mapper.GetSyncDataById(_syncData.SysId);
 				// The row may have been removed while the request was in flight; nothing is left
-				// to retry, so the transaction is left uncommitted and Failed is never reached
-				// here.
+				// to retry, so the transaction is left uncommitted and the error is reported
+				// directly.
 				if (target == null)
 				{
 					// Retrying is canceled by other SyncData entries copied.
+					Failed(error);
 					return;
 				}
 				// A retryable error only marks the row as failed while its retry budget lasts;
@@ -914,7 +915,7 @@ namespace Scene.Model.Core.Logic.Sync.Folder
 					// Success is reported whatever the update func's outcome; the local change is
 					// already committed and the queued entry keeps its own retry state.
 					retOp.Succeeded();
-					Succeeded(op.Result);
+					Succeeded(op.Status == AsyncOperationStatus.Succeeded ? op.Result : _folder);
 				});
 		}
 
