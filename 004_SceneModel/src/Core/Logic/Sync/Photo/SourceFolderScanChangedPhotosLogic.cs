@@ -146,6 +146,7 @@ namespace Scene.Model.Core.Logic.Sync.Photo
                     if (photo != null)
                     {
                         SyncUtil.DeleteSourcePhotoInTx(photoMapper, syncDataMapper, photo);
+                        _deletedCount++;
                     }
                 }
 
