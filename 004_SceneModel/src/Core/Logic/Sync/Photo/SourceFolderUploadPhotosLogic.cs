@@ -49,6 +49,12 @@ namespace Scene.Model.Core.Logic.Sync.Photo
                 PixnailId = photo.PixnailId;
                 Photos.Add(photo);
             }
+
+            public PixnailUploadState(IPhotoRef photo, int pixnailId)
+            {
+                PixnailId = pixnailId;
+                Photos.Add(photo);
+            }
         }
 
         /// <summary>
@@ -370,9 +376,18 @@ namespace Scene.Model.Core.Logic.Sync.Photo
                             _targetPhotos.Remove(state.Id); // UIでリセットなどされた
                             continue;
                         }
-                        IPixnailView pixnail = pixnailDb.GetPixnailViewById(state.PixnailId);
+                        lock (_lock)
+                        {
+                            PhotoUploadState target;
+                            if (_targetPhotos.TryGetValue(state.Id, out target))
+                            {
+                                target.PixnailId = p.PixnailId;
+                            }
+                        }
+                        IPixnailView pixnail = pixnailDb.GetPixnailViewById(p.PixnailId);
                         // Photos whose pixnail reached the server in the meantime are not added
-                        // here. They keep their existing state in _targetPhotos.
+                        // here. Their target state now points at the photo's current pixnail,
+                        // which the batch reads.
                         if (!pixnail.IsInServer())
                         {
                             lock (_lock)
@@ -385,7 +400,7 @@ namespace Scene.Model.Core.Logic.Sync.Photo
                                 }
                                 else
                                 {
-                                    _pixnailUploading[pixnail.Id] = new PixnailUploadState(state);
+                                    _pixnailUploading[pixnail.Id] = new PixnailUploadState(state, pixnail.Id);
                                 }
                             }
                         }
