@@ -184,11 +184,9 @@ namespace Scene.Model.Core.Logic.Sync.Photo
                 {
                     // _targetsをDBから再取得（同期が回されているので変更されているかもしれない）
                     var syncData = syncDataMapper.GetSyncDataById(i.SysId);
-                    // A record already gone ends the loop and returns without committing, so
-                    // updates made to earlier targets in this batch are not kept and the logic
-                    // neither fails nor continues.
+                    // A record already gone was removed by another pass and is skipped.
                     if (syncData == null)
-                        return;
+                        continue;
 
                     // DBを更新
                     if (LogicUtil.CanRetryServer(error) && syncData.CanRetry)
