@@ -48,9 +48,8 @@ namespace Scene.Model {
 		}
 
 		public static string ToServerValue(this Gender gender) {
-			// The Gender value is compared against ClientType.Unknown, so this branch is decided
-			// by Equals across the two enum types.
-			if (ClientType.Unknown.Equals(gender)) {
+			// An unknown gender is sent to the server as Gender.None.
+			if (Gender.Unknown.Equals(gender)) {
 				return Gender.None.ToString();
 			}
 			return gender.ToString();
