@@ -95,6 +95,7 @@ namespace Scene.Boot
 						// マイグレーション
 						if(OnVersionMismatch(db, dcf, schemaVersion)) {
 							// アップグレードが成功したら終了
+							dc = dcf.Create();
 							initAccount(dc);
 							_context.Database = db;
 							return;
