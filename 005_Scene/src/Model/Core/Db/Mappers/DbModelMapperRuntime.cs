@@ -57,7 +57,7 @@ namespace Scene.Model.Core.Db.Mappers {
         dc.AddRef();
         return dc;
       }
-      dc = new DataContext(this, _host.CreateContext(), true);
+      dc = new DataContext(this, _host.CreateContext(), false);
       dc.Context.BeginReadOnlyTransaction();
       _current = dc;
       return dc;
@@ -268,8 +268,11 @@ namespace Scene.Model.Core.Db.Mappers {
 
         // The transaction stays set while handlers run, so they can still read transaction
         // context; if a global Committed handler throws, this line is skipped and the transaction
-        // stays attached.
+        // stays attached. This transaction's handlers are dropped with it.
         _transaction = null;
+        Committing = null;
+        Committed = null;
+        Rollbacked = null;
       }
       public void Rollback(Transaction tx) {
         // Rollback after a completed Commit, or a second Dispose, arrives here with no transaction
@@ -297,6 +300,9 @@ namespace Scene.Model.Core.Db.Mappers {
         }
 
         _transaction = null;
+        Committing = null;
+        Committed = null;
+        Rollbacked = null;
       }
       private void validateTx(Transaction tx) {
         if (Context == null)
