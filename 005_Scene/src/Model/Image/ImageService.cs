@@ -2,6 +2,7 @@ using System;
 using System.Diagnostics.Contracts;
 using System.Drawing.Imaging;
 using System.IO;
+using System.Runtime.InteropServices;
 using System.Text;
 using System.Threading;
 using System.Windows.Media;
@@ -683,11 +684,21 @@ namespace Scene.Model.Image
                     ImageUtil.Log.Debug(e, "Failed to load bitmap");
                     // The fallback rereads from the start, so the stream must be seekable.
                     stm.Seek(0, SeekOrigin.Begin);
-                    var dbm = new System.Drawing.Bitmap(stm);
-                    var dts = System.Windows.Interop.Imaging.CreateBitmapSourceFromHBitmap(
-                        dbm.GetHbitmap(), IntPtr.Zero, System.Windows.Int32Rect.Empty, BitmapSizeOptions.FromEmptyOptions());
-                    dts.Freeze();
-                    return dts;
+                    using (var dbm = new System.Drawing.Bitmap(stm))
+                    {
+                        var hbm = dbm.GetHbitmap();
+                        try
+                        {
+                            var dts = System.Windows.Interop.Imaging.CreateBitmapSourceFromHBitmap(
+                                hbm, IntPtr.Zero, System.Windows.Int32Rect.Empty, BitmapSizeOptions.FromEmptyOptions());
+                            dts.Freeze();
+                            return dts;
+                        }
+                        finally
+                        {
+                            DeleteObject(hbm);
+                        }
+                    }
                 }
                 catch
                 {
@@ -916,6 +927,10 @@ namespace Scene.Model.Image
             m.Scale(-1, 1);
             m.Translate(width, 0);
         }
+
+        [DllImport("gdi32.dll")]
+        [return: MarshalAs(UnmanagedType.Bool)]
+        private static extern bool DeleteObject(IntPtr hObject);
         #region log
 
         internal static ILogger Log
