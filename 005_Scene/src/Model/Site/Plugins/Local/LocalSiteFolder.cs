@@ -118,7 +118,7 @@ namespace Scene.Model.Site.Plugins.Local {
 				} catch (Exception e) {
 					var ne = HandleFileError(path, e, "GetNextFiles");
 					if (ne is SiteUnavailableException || ne is SiteFolderDeletedException)
-						throw;
+						throw ne;
 				}
 			}
 			return list;
