@@ -126,8 +126,8 @@ namespace Scene.Model.Site.Plugins.Util {
                     // Set properties of FileInfo.
                     var fileInfo = new FileInfo(path);
                     length = fileInfo.Length;
-                    // An empty file is reported as unavailable rather than retried, and IsNotFound
-                    // classifies the wrapped FileNotFoundException as final.
+                    // An empty file is reported as unavailable rather than retried, and the
+                    // exception is rethrown without waiting.
                     if (length <= 0) throw new ImageUnavailableException(new FileNotFoundException("0 byte file."), false);
                     last_write = fileInfo.LastWriteTimeUtc;
                     props.FileDate = last_write;
@@ -239,6 +239,8 @@ namespace Scene.Model.Site.Plugins.Util {
 
                         return props;
                     }
+                } catch (ImageUnavailableException) {
+                    throw;
                 } catch (IOException e) {
                     // A missing file or a device that is not ready is rethrown immediately instead
                     // of waiting through the retries.
