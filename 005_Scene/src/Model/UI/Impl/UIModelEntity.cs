@@ -522,7 +522,7 @@ namespace Scene.Model.UI.Impl
 				}
 				if (op != null)
 				{
-					ui._dispatcher.Dispatch(_current, UIOperationDispatch.ModelLock);
+					ui._dispatcher.Dispatch(op, UIOperationDispatch.ModelLock);
 				}
 			}
 
