@@ -228,6 +228,7 @@ namespace Scene.Model.Core.Logic.Sync.Photo
                 foreach (var photoRef in photoDb.GetUnscannedPhotosByFolderId(_folderId, scanStart))
                 {
                     SyncUtil.DeleteSourcePhotoInTx(photoDb, syncDb, photoRef);
+                    _deletedCount++;
                 }
                 folderDb.UpdateSourceFolderLastScanDate(_modelFolder.Id, scanStart);
                 stat = photoDb.GetUploadStatisticsByRefId(PhotoType.Source, _folderId);
