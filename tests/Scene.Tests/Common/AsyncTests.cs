@@ -55,6 +55,53 @@ namespace Scene.Tests.Common
             Assert.Equal(1, completed);
         }
 
+        /// <summary>
+        /// ServerService queues each request through a factory that can throw, e.g. on a malformed
+        /// server address: that request fails and its slot goes to the next one.
+        /// </summary>
+        [Fact]
+        public void AsyncOperationQueue_FailsARequestWhoseStartThrows_AndRunsTheNext()
+        {
+            var queue = new AsyncOperationQueue(1);
+            var error = new UriFormatException("bad server address");
+            var failed = queue.Queue<int>(() => { throw error; }, TaskPriority.Normal);
+            Assert.Equal(AsyncOperationStatus.Failed, failed.Status);
+            Assert.Same(error, failed.Error);
+            var next = queue.Queue<int>(() => CompletedOperation<int>.Succeeded(5), TaskPriority.Normal);
+            Assert.Equal(5, next.Result);
+        }
+
+        private class CountExecutor : SingleCountAsyncExecutor<int>
+        {
+            public Func<int, IRxAsyncOperation<int>> Start;
+
+            public CountExecutor() : base(true)
+            {
+            }
+
+            protected override IRxAsyncOperation<int> DoBegin(int count, TaskPriority priority)
+            {
+                return Start(count);
+            }
+        }
+
+        /// <summary>
+        /// A folder's upload and populate executors start the model's work, which throws once the
+        /// core service has stopped: that request fails, and a later one starts afresh.
+        /// </summary>
+        [Fact]
+        public void SingleCountExecutor_FailsARequestWhoseStartThrows_AndStartsTheNext()
+        {
+            var executor = new CountExecutor();
+            var error = new InvalidOperationException("Not started");
+            executor.Start = c => { throw error; };
+            var first = executor.Begin(TaskPriority.Normal);
+            Assert.Equal(AsyncOperationStatus.Failed, first.Status);
+            Assert.Same(error, first.Error);
+            executor.Start = c => CompletedOperation<int>.Succeeded(c);
+            Assert.Equal(5, executor.Begin(5, TaskPriority.Normal).Result);
+        }
+
         private static void WaitAll(IEnumerable<IRxAsyncOperation> ops)
         {
             foreach (var op in ops)

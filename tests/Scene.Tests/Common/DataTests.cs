@@ -252,6 +252,15 @@ namespace Scene.Tests.Common
 
                 var rows = dc.Select<DbTestItem>(new NativeSql("SELECT $COLUMNS$ FROM Item"), null, null);
                 Assert.Equal(new[] { kept.SysId }, rows.Select(r => r.SysId));
+
+                // An inner rollback discards the whole transaction, and the outer level cannot commit.
+                dc.BeginTransaction();
+                dc.BeginTransaction();
+                dc.Insert(new DbTestItem { Name = "inner", Count = 5 });
+                dc.RollbackTransaction();
+                Assert.Throws<InvalidOperationException>(() => dc.CommitTransaction());
+                rows = dc.Select<DbTestItem>(new NativeSql("SELECT $COLUMNS$ FROM Item"), null, null);
+                Assert.Equal(new[] { kept.SysId }, rows.Select(r => r.SysId));
             }
         }
 

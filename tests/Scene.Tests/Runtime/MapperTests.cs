@@ -103,7 +103,25 @@ namespace Scene.Tests.Runtime
                     Assert.Equal(uploaded.SysId, mgr.Photo.GetSitePhotoByFileName(trips.SysId, "c.jpg").SysId);
                     var stats = mgr.Photo.GetUploadStatisticsByContainerId(PhotoType.ImportSource, source.SysId);
                     Assert.Equal((2, 1), (stats.WaitUpload, stats.Uploaded));
+                    // A read context takes no write.
+                    Assert.Throws<InvalidOperationException>(() => mappers.BeginWrite());
                 }
+
+                // Two transactions in one write scope: each commit raises its own events once.
+                var created = new List<string>();
+                mgr.Photo.PhotoCreated += p => created.Add(p.FileName);
+                using (mappers.BeginWrite())
+                {
+                    foreach (var name in new[] { "d.jpg", "e.jpg" })
+                    {
+                        using (var tx = mappers.BeginTransaction())
+                        {
+                            AddPhoto(mgr, family, name, "20210101120000", PhotoUploadStatus.WaitUpload);
+                            tx.Commit();
+                        }
+                    }
+                }
+                Assert.Equal(new[] { "d.jpg", "e.jpg" }, created);
             }
         }
     }
