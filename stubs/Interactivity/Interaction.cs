@@ -1,5 +1,5 @@
 // Stand-in for System.Windows.Interactivity, which is not served here: only what the behaviours in
-// 003_Scene/src/Util/Behaviors and the views' XAML use. A behaviour is attached to an element through
+// Scene/src/Util/Behaviors and the views' XAML use. A behaviour is attached to an element through
 // the attached Interaction.Behaviors collection; the collection is a Freezable, so the behaviours'
 // bindings see the element's DataContext.
 using System.Collections.Specialized;

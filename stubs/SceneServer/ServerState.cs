@@ -1,5 +1,5 @@
 // Stand-in for the program's server (stubs/SceneServer): the in-memory state and the work behind every endpoint.
-// It is not the real service. JSON names follow the client's [JsonProperty] names (004_SceneModel/src/Server/Values/Values.cs);
+// It is not the real service. JSON names follow the client's [JsonProperty] names (Scene.Model/src/Server/Values/Values.cs);
 // results are anonymous objects whose member names are those JSON names.
 using System.Globalization;
 using System.Security.Cryptography;
