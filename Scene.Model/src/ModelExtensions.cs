@@ -24,16 +24,16 @@ namespace Scene.Model {
 		/// <summary>
 		/// Returns the combined mask; the enum value itself is not changed.
 		/// </summary>
-		public static int Add(this PhotoImageLevel level, int toAdd) {
-			return ((int) level) | toAdd;
+		public static int Add(this PhotoImageLevel level, int avail) {
+			return ((int) level) | avail;
 		}
 
 		/// <summary>
-		/// Keeps only those bits of toRemove that are not in level, for example level 2 with
-		/// toRemove 7 gives 5.
+		/// Keeps only those bits of avail that are not in level, for example level 2 with
+		/// avail 7 gives 5.
 		/// </summary>
-		public static int Remove(this PhotoImageLevel level, int toRemove) {
-			return (~(int) level) & toRemove;
+		public static int Remove(this PhotoImageLevel level, int avail) {
+			return (~(int) level) & avail;
 		}
 
 		/// <summary>

@@ -62,19 +62,19 @@ namespace Zalritia.Common.Util
 
             public bool IsModified(T1 lh, T1 rh)
             {
-                var rvalue = _t1.GetValue(lh, null);
-                var lvalue = _t1.GetValue(rh, null);
+                var first = _t1.GetValue(lh, null);
+                var second = _t1.GetValue(rh, null);
 
-                if (!RxTypeUtil.Equals(rvalue, lvalue)) { return true; }
+                if (!RxTypeUtil.Equals(first, second)) { return true; }
                 return false;
             }
 
             public bool IsModified(T2 lh, T2 rh)
             {
-                var rvalue = _t2.GetValue(lh, null);
-                var lvalue = _t2.GetValue(rh, null);
+                var first = _t2.GetValue(lh, null);
+                var second = _t2.GetValue(rh, null);
 
-                if (!RxTypeUtil.Equals(rvalue, lvalue)) { return true; }
+                if (!RxTypeUtil.Equals(first, second)) { return true; }
                 return false;
             }
         }

@@ -721,7 +721,7 @@ namespace Zalritia.Common.Util {
 		/// </summary>
 		public static int GetScale( decimal d ) {
 			decimal tmp = d;
-			int d2 = 0;
+			int digits = 0;
 			for( ;; ) {
 				// Counts decimal places needed to reach a whole number, so 1.250m gives 2 because
 				// trailing zeros are ignored; zero and integers give 0.
@@ -729,17 +729,17 @@ namespace Zalritia.Common.Util {
 					break;
 				}
 				tmp *= 10;
-				d2++;
+				digits++;
 			}
-			return d2;
+			return digits;
 		}
 
 		/// <summary>
 		/// Gets the digits of the integer part of the decimal value.
 		/// </summary>
-		public static int GetDecimalPartDigits( decimal d ) {
+		public static int GetIntegerPartDigits( decimal d ) {
 			decimal tmp = d;
-			int d2 = 0;
+			int digits = 0;
 			for( ;; ) {
 				// Counts digits left of the point by dividing until the integer part is zero, so
 				// 123.4m gives 3 and 0.5m gives 0.
@@ -747,9 +747,9 @@ namespace Zalritia.Common.Util {
 					break;
 				}
 				tmp /= 10;
-				d2++;
+				digits++;
 			}
-			return d2;
+			return digits;
 		}
 
 		/// <summary>

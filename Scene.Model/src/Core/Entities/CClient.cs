@@ -1527,13 +1527,13 @@ namespace Scene.Model.Core.Entities
                 }
                 else
                 {
-                    var foundSame = false;
+                    var added = false;
                     BeginWrite();
                     try
                     {
                         if (!_deviceIdToSource.ContainsKey(source.DeviceId))
                         {
-                            foundSame = true;
+                            added = true;
                             unsafeAddSource(source);
                         }
                     }
@@ -1542,7 +1542,7 @@ namespace Scene.Model.Core.Entities
                         EndWrite();
                     }
 
-                    if (!foundSame)
+                    if (!added)
                         source.SafeDispose();
                     else
                         _clientUpdate.NotifyChanged("Sources");

@@ -85,7 +85,7 @@ namespace Scene.Mvvm.ViewModel
         {
             PropertyInfo prop = UIModelUtil.EnsureProperty(propGet);
 
-            bool validate = false;
+            bool corrected = false;
             T converted = newValue;
             // Validation is skipped while a deferred corrected value is being written back, so
             // that write cannot re-validate and loop.
@@ -98,7 +98,7 @@ namespace Scene.Mvvm.ViewModel
                     // write of the corrected value.
                     if (!Equals(converted, newValue))
                     {
-                        validate = true;
+                        corrected = true;
                     }
 
                     SetError(prop.Name, null);
@@ -113,7 +113,7 @@ namespace Scene.Mvvm.ViewModel
 
             // The raw input is stored first so the binding sees the value the user typed.
             bool changed = Set(prop.Name, ref field, newValue);
-            if (validate)
+            if (corrected)
             {
                 Dispatch(
                     delegate

@@ -200,9 +200,9 @@ namespace Scene.Views.Popup {
 					minWidth=Math.Max(child.MinWidth+margin.Left+margin.Right, minWidth);
 					minHeight=Math.Max(child.MinHeight+margin.Top+margin.Bottom, minHeight);
 					if(maxDepth>0) {
-						var children=child as Grid;
-						if(children!=null) {
-							getMaxMinWH(children.Children, ref minWidth, ref minHeight, maxDepth-1);
+						var grid=child as Grid;
+						if(grid!=null) {
+							getMaxMinWH(grid.Children, ref minWidth, ref minHeight, maxDepth-1);
 						}
 					}
 				}

@@ -404,13 +404,13 @@ namespace Zalritia.Common.Validation.Impl
                     if (precision != 0)
                     {
                         precision -= scale;
-                        if (RxTypeUtil.GetDecimalPartDigits(d) > precision)
+                        if (RxTypeUtil.GetIntegerPartDigits(d) > precision)
                         {
                             throw new InvalidValueException(getMessage(n, RxStringUtil.SafeFormat(RxTexts.Validation_Field_NumberDecimalPrecisionError, precision)));
                         }
                     }
                 }
-                else if (precision > 0 && (RxTypeUtil.GetDecimalPartDigits(d) + RxTypeUtil.GetScale(d)) > precision)
+                else if (precision > 0 && (RxTypeUtil.GetIntegerPartDigits(d) + RxTypeUtil.GetScale(d)) > precision)
                 {
                     throw new InvalidValueException(getMessage(n, RxStringUtil.SafeFormat(RxTexts.Validation_Field_NumberPrecisionError, precision)));
                 }

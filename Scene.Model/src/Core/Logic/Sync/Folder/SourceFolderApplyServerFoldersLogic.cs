@@ -189,7 +189,7 @@ namespace Scene.Model.Core.Logic.Sync.Folder
 			{
 				Log.Warn("Server has invalid data?. source={0}, orphaned children={1}",
 					_source.DebugName,
-					RxStringUtil.Join(orphaned.Select(name => name.Id + ":" + name.FileName), ","));
+					RxStringUtil.Join(orphaned.Select(folder => folder.Id + ":" + folder.FileName), ","));
 			}
 
 			return root2;

@@ -52,7 +52,7 @@ namespace Scene.Model.Core.Logic.Sync.Source {
 		protected virtual void UpdateModel() {
 			using (var tx = BeginTransaction()) {
 				var source = Host.ImportSource;
-				var sourceFolder = Host.SyncData;
+				var syncDb = Host.SyncData;
 
 				_source = source.GetImportSourceById(_sourceId);
 				if (_source == null) {
@@ -95,7 +95,7 @@ namespace Scene.Model.Core.Logic.Sync.Source {
 				}
 				// A null result means nothing needs sending to the server, and the logic succeeds
 				// right away.
-				_syncData = SyncUtil.UpdateSyncData(source, sourceFolder, _source, syncUpdate, true);
+				_syncData = SyncUtil.UpdateSyncData(source, syncDb, _source, syncUpdate, true);
 
 				tx.Commit();
 			}

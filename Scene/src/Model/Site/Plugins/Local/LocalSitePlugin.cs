@@ -128,11 +128,11 @@ namespace Scene.Model.Site.Plugins.Local {
 			} else {
 				var id = ModelUtil.NewId();
 				driveId = SiteConstants.LocalFolder.DeviceId.NewFileId(id);
-				var existsProperytyFile = false;
+				var newPropertyFile = false;
 				// When the property file did not exist, it is written only as a write test and
 				// removed again.
 				if (propFile == null) {
-					existsProperytyFile = true;
+					newPropertyFile = true;
 					propFile = new PropertyFile();
 				}
 				// Writing the new id is the check that the drive is writable.
@@ -141,7 +141,7 @@ namespace Scene.Model.Site.Plugins.Local {
 					// if success save file then this drive site is persistant. 
 					var saved = LocalSiteAccessor.SavePropertyFile(path, propFile);
 					// delete if the file is not exists.
-					if (existsProperytyFile) {
+					if (newPropertyFile) {
 						RxIOUtil.ForceDeleteFile(saved);
 					}
 				} catch (Exception ex) {
