@@ -59,7 +59,7 @@ namespace Scene.Model.Server
             {
                 return true;
             }
-            if (includeServerError && (int)(this.StatusCode / 100) == (int)(500 / 100))
+            if (includeServerError && this.StatusCode / 100 == 500 / 100)
             {
                 return true;
             }            

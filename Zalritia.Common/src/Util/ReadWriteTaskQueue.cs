@@ -1238,7 +1238,7 @@ namespace Zalritia.Common.Util
                     {
                         if (_owner.ChangePriority(this, priority, (TaskPriority)_priority, moveToFirst))
                         {
-                            _priority = (int)level;
+                            _priority = level;
                             return true;
                         }
                     }

@@ -262,7 +262,7 @@ namespace Scene.Model.Server.Api
 			if(request.Caption != null) { recordParameters["name"] = request.Caption; }
 			if(request.ClientProperty != null) { recordParameters["client_property"] = request.ClientProperty; }
 
-			var r = new SceneServerRequest<RnSourceFolder>(context, this.Host, new Uri(url.ToString()), true);
+			var r = new SceneServerRequest<RnSourceFolder>(context, this.Host, new Uri(url), true);
 			return r.Begin(new PostRequestHandler(recordParameters), new JsonResponseHandler<RnSourceFolder>());
 		}
 

@@ -205,7 +205,7 @@ namespace Zalritia.Common.Data.Impl {
 				if (type == DataType.Int32) return checked((Int32)d);
 				if (type == DataType.Int64) return checked((Int64)d);
 				if (type == DataType.SByte) return checked((SByte)d);
-				if (type == DataType.Double) return (Double)d;
+				if (type == DataType.Double) return d;
 				if (type == DataType.Float) return (Single)d;
 			}
 			// A DBNull value always comes back as null.

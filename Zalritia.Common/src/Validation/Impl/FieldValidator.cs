@@ -265,9 +265,9 @@ namespace Zalritia.Common.Validation.Impl
         protected bool EmptyAsNull { get; set; }
         [DefaultValue(DatePrecision.All)]
         protected DatePrecision DatePrecision { get; set; }
-        [DefaultValue((int)int.MaxValue)]
+        [DefaultValue(int.MaxValue)]
         protected int DecimalPrecision { get; set; }
-        [DefaultValue((int)int.MaxValue)]
+        [DefaultValue(int.MaxValue)]
         protected int DecimalScale { get; set; }
 
         protected IMessageReference Message { get; set; }

@@ -408,8 +408,7 @@ namespace Scene.Model.Image.Util
                 return;
             }
 
-            int x0 = x;
-            int px0 = ( x0 * Format.BitsPerPixel + 7 ) / 8;
+            int px0 = ( x * Format.BitsPerPixel + 7 ) / 8;
             if ( _stride < strideImage + px0 ) throw new ArgumentException( "stride < " + ( strideImage + px0 ) );
 
 			//  バッファーの取得。

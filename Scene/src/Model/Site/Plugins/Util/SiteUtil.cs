@@ -197,8 +197,7 @@ namespace Scene.Model.Site.Plugins.Util {
                                 var fl = getInt32(meta, "System.Photo.Flash", path);
                                 if (fl != null) {
                                     // Only the low 8 bits of the flash tag are kept.
-                                    var f = (byte)(fl.Value & 0xff);
-                                    full_props.Flash = f;
+                                    full_props.Flash = (byte)(fl.Value & 0xff);
                                 }
                                 var awb = getInt32(meta, "System.Photo.WhiteBalance", path);
                                 if (awb != null) {
@@ -522,8 +521,7 @@ namespace Scene.Model.Site.Plugins.Util {
                 var s = toRational(arr.GetValue(2));
                 // Degrees, minutes and seconds are combined into micro-degrees: 35°30'36" gives
                 // 35.51 degrees, stored as 35510000.
-                var v = (int)((RxTypeUtil.Convert<double>(d) + (RxTypeUtil.Convert<double>(m) / 60) + (RxTypeUtil.Convert<double>(s) / 3600)) * 1 * 1000 * 1000);
-                return v;
+                return (int)((d + (m / 60) + (s / 3600)) * 1 * 1000 * 1000);
             } catch (Exception e) {
                 if (e is NotSupportedException) {
                     Log.Debug(e, "Failed to get geotag value. name={0}, path={1}", query, debugHint);
