@@ -59,7 +59,7 @@ namespace Scene.Model.Values
         public static byte Normalize(int orientation)
         {
             // Zero and any value outside 1 to 8 map to Normal.
-            return orientation >= 1 && orientation <= 8 ? (byte) orientation : (byte) 1;
+            return orientation >= Normal && orientation <= Rotate270 ? (byte) orientation : Normal;
         }
 
         public static byte AddAdjust(int orientation, int adjust)
@@ -75,7 +75,7 @@ namespace Scene.Model.Values
         /// </summary>
         public static byte GetAdjust(byte oldOrientation, byte newOrientation)
         {
-            if (newOrientation == 0)
+            if (newOrientation == Unspecified)
             {
                 newOrientation = PhotoOrientation.Normal;
             }

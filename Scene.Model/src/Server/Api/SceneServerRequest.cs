@@ -32,7 +32,7 @@ namespace Scene.Model.Server.Api
             User = context;
             Env = env;
             // Timeout is 90000 ms, i.e. 90 seconds.
-            Timeout = 90000;
+            Timeout = ServerUtil.DefaultRequestTimeout;
             requiresAuth_ = requiresAuth;
         }
 

@@ -135,7 +135,7 @@ namespace Scene.Model.Server.Api {
 			var req = new SceneServerRequest<Object>(context, Host, new Uri(url),
 					requiresAuth: context != null) {
 				// NOTE: Should be big enough
-				Timeout = 180000
+				Timeout = ServerUtil.DefaultRequestTimeoutLong
 			};
 			// Ensure each file stream closed after request
 			var stream = file.Open();

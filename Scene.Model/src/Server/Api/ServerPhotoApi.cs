@@ -121,7 +121,7 @@ namespace Scene.Model.Server.Api
 
             var request = new SceneServerRequest<List<Photo>>(context, Host, new Uri(url), requiresAuth: true)
             {
-                Timeout = 180000 // 3 min
+                Timeout = ServerUtil.DefaultRequestTimeoutLong // 3 min
             };
 
             return request.Begin(new PostRequestHandler(param), new JsonResponseHandler<List<Photo>>());
@@ -171,7 +171,7 @@ namespace Scene.Model.Server.Api
             var req =
                     new SceneServerRequest<Photo>(context, Host, new Uri(url), requiresAuth: true)
                     {
-                        Timeout = 180000 // 3 min
+                        Timeout = ServerUtil.DefaultRequestTimeoutLong // 3 min
                     };
 
             // The stream is opened before the request starts and is owned by this method until the

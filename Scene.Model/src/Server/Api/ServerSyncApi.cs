@@ -338,7 +338,7 @@ namespace Scene.Model.Server.Api
 			var request = new SceneServerRequest<RnSourceFolderDelta>(context, this.Host, new Uri(urlSB.ToString()), requiresAuth: true);
 			// This raises the timeout to 180000 ms, which is three minutes. Folder deltas can be
 			// large, so they are allowed far longer than requests left at the default.
-			request.Timeout = 180000;
+			request.Timeout = ServerUtil.DefaultRequestTimeoutLong;
 			return request.Begin(GetRequestHandler.Default, new JsonResponseHandler<RnSourceFolderDelta>());
 		}
 
@@ -426,7 +426,7 @@ namespace Scene.Model.Server.Api
 			var request = new SceneServerRequest<object>(context, this.Host, new Uri(url), true);
 			// Deletes get the same 180000 ms timeout as folder deltas. Removing a client, source
 			// or folder may cascade on the server and take a while.
-			request.Timeout = 180000;
+			request.Timeout = ServerUtil.DefaultRequestTimeoutLong;
 
 			retOp.AttachCompleted(request.Begin(DeleteRequestHandler.Default, VoidResponseHandler.Default), op =>
 			{

@@ -41,7 +41,7 @@ namespace Scene.Model.Core.Db.Entities
         /// <summary>
         /// -1 marks a row not yet given an auto-increment id.
         /// </summary>
-        private int _sysId = -1;
+        private int _sysId = ModelConstants.NullSysId;
         private string _localId;
         private string _serverId;
         private int _profileId;
@@ -58,7 +58,7 @@ namespace Scene.Model.Core.Db.Entities
         /// <summary>
         /// Java time -1 stands for never fetched, since the column is not nullable.
         /// </summary>
-        private DateTime _lastFetch = RxTypeUtil.FromJavaTime(-1);
+        private DateTime _lastFetch = ModelConstants.NullDate;
         private int _syncPhotoCount;
         /// <summary>
         /// A limit of zero or below means no quota; the default is -1.

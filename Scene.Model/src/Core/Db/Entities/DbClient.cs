@@ -31,7 +31,7 @@ namespace Scene.Model.Core.Db.Entities
         /// <summary>
         /// -1 marks a row not yet inserted.
         /// </summary>
-        private int _sysId = -1;
+        private int _sysId = ModelConstants.NullSysId;
         private int _accountId;
         private string _serverId;
         private string _type;

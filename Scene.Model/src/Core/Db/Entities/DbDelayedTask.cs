@@ -33,13 +33,13 @@ namespace Scene.Model.Core.Db.Entities
         /// </summary>
         private readonly string[] RetryProps = new[] { Properties.Retry, Properties.Schedule };
 
-        private long _sysId = -1L;
+        private long _sysId = ModelConstants.NullSysId;
         private int _accountId = -1;
         private DelayedTaskType _type;
         /// <summary>
         /// Java time -1 means no schedule has been set yet.
         /// </summary>
-        private DateTime _schedule = RxTypeUtil.FromJavaTime(-1L);
+        private DateTime _schedule = ModelConstants.NullDate;
         private string _searchKey;
         private string _data1;
         private string _data2;

@@ -19,9 +19,9 @@ public class DbImportSource : Core.Entities.IImportSourceRef {
     // fields
     //
 
-    private int             _sysId = -1;
+    private int             _sysId = ModelConstants.NullSysId;
     private int             _accountId;
-    private int             _serverId = -1;
+    private int             _serverId = ModelConstants.NullServerId;
     private SiteType        _siteType;
     /// <summary>
     /// Column is non-null, but no default is set here, so a value must be given before insert.
@@ -39,11 +39,11 @@ public class DbImportSource : Core.Entities.IImportSourceRef {
     /// Matches the ClientProperties constructor default, so a new source scans by default.
     /// </summary>
     private Boolean         _defaultScan = true;
-    private DateTime        _lastScanDate = RxTypeUtil.FromJavaTime(-1);
+    private DateTime        _lastScanDate = ModelConstants.NullDate;
     /// <summary>
-    /// FromJavaTime(-1) marks "never fetched" in this non-null column.
+    /// NullDate marks "never fetched" in this non-null column.
     /// </summary>
-    private DateTime        _lastFetch = RxTypeUtil.FromJavaTime(-1);
+    private DateTime        _lastFetch = ModelConstants.NullDate;
 
     //=========================================================================
     // constructors

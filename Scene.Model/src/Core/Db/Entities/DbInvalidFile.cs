@@ -37,10 +37,10 @@ public class DbInvalidFile {
     private int         _sourceId;
     private String      _uri;       // Nonnull
     /// <summary>
-    /// FromJavaTime(-1) marks a file date that has not been set; the column is non-null, so an
+    /// NullDate marks a file date that has not been set; the column is non-null, so an
     /// unset date is kept as this marker value.
     /// </summary>
-    private DateTime    _fileDate   = RxTypeUtil.FromJavaTime(-1);
+    private DateTime    _fileDate   = ModelConstants.NullDate;
     /// <summary>
     /// The column is non-null with no default, so a new record starts at zero retries.
     /// </summary>

@@ -66,7 +66,7 @@ public class DbPhoto : Core.Entities.IPhotoView, Core.Entities.IPhotoRef {
     // fields
     //
 
-    private int         _sysId = -1;
+    private int         _sysId = ModelConstants.NullSysId;
     private int         _accountId;
     private PhotoType   _type;
     private int         _containerId;
@@ -86,10 +86,10 @@ public class DbPhoto : Core.Entities.IPhotoView, Core.Entities.IPhotoRef {
     private int         _pixnailId;
     private PhotoUploadStatus   _uploadStatus;
     /// <summary>
-    /// FromJavaTime(-1) marks "not uploaded yet"; the column is non-null, so a missing upload date
+    /// NullDate marks "not uploaded yet"; the column is non-null, so a missing upload date
     /// is stored as this marker value.
     /// </summary>
-    private DateTime    _uploadDate = RxTypeUtil.FromJavaTime(-1);
+    private DateTime    _uploadDate = ModelConstants.NullDate;
     /// <summary>
     /// -1 stands for no server revision yet.
     /// </summary>

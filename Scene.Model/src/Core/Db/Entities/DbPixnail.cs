@@ -36,7 +36,7 @@ namespace Scene.Model.Core.Db.Entities
 			get { return _sysId; }
 			set { _sysId = value; }
 		}
-		private int _sysId = -1;
+		private int _sysId = ModelConstants.NullSysId;
         
 		[DbColumn("accountId", DataType.Int32, Nullable = false)]
 		public int AccountId
@@ -286,10 +286,10 @@ namespace Scene.Model.Core.Db.Entities
 			set { _serverImportedAt = value; }
 		}
         /// <summary>
-        /// Starts at the time returned by RxTypeUtil.FromJavaTime(-1) because the column is not
+        /// Starts at ModelConstants.NullDate because the column is not
         /// nullable; it is the placeholder for a photo the server has not imported.
         /// </summary>
-        private DateTime _serverImportedAt = RxTypeUtil.FromJavaTime(-1);
+        private DateTime _serverImportedAt = ModelConstants.NullDate;
 
         [DbColumn("importClientType", DataType.String, Nullable = true)]
         public string ImportClientType

@@ -35,7 +35,7 @@ namespace Scene.Model.Core.Db.Entities
 			get { return _sysId; }
 			set { _sysId = value; }
 		}
-		private int _sysId = -1;
+		private int _sysId = ModelConstants.NullSysId;
         
 		[DbColumn("accountId", DataType.Int32, Nullable = false)]
 		public int AccountId
@@ -130,11 +130,11 @@ namespace Scene.Model.Core.Db.Entities
             set { _lastFetch = value; }
         }
         /// <summary>
-        /// Starts at the time returned by RxTypeUtil.FromJavaTime(-1) because the column is not
+        /// Starts at ModelConstants.NullDate because the column is not
         /// nullable; that value means the profile has never been fetched, so an age check against
         /// it always finds the profile stale.
         /// </summary>
-        private DateTime _lastFetch = RxTypeUtil.FromJavaTime(-1);
+        private DateTime _lastFetch = ModelConstants.NullDate;
 
         public virtual object Clone()
         {

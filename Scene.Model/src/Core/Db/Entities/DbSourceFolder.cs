@@ -57,7 +57,7 @@ namespace Scene.Model.Core.Db.Entities
             get { return _sysId; }
             set { _sysId = value; }
         }
-        private int _sysId = -1;
+        private int _sysId = ModelConstants.NullSysId;
 
         [DbColumn("accountId", DataType = DataType.Int32, Nullable = false)]
         public int AccountId
@@ -109,7 +109,7 @@ namespace Scene.Model.Core.Db.Entities
         /// -1 means the folder has no server counterpart. IsInServer decides this through
         /// ModelConstants.IsValidServerId.
         /// </summary>
-        private int _serverId = -1;
+        private int _serverId = ModelConstants.NullServerId;
 
         [DbColumn("relativePath", DataType = DataType.String, Nullable = false)]
         public string RelativePath
@@ -185,7 +185,7 @@ namespace Scene.Model.Core.Db.Entities
         /// Defaults to the DateTime for Java time -1, used as the "never scanned" value because the
         /// column is not nullable.
         /// </summary>
-        private DateTime _lastScanDate = RxTypeUtil.FromJavaTime(-1);
+        private DateTime _lastScanDate = ModelConstants.NullDate;
 
         // 同期完了日時
         [DbColumn("lastSyncDate", DataType = DataType.DateTime2, Nullable = false)]
@@ -194,7 +194,7 @@ namespace Scene.Model.Core.Db.Entities
             get { return _lastSyncDate; }
             set { _lastSyncDate = value; }
         }
-        private DateTime _lastSyncDate = RxTypeUtil.FromJavaTime(-1);
+        private DateTime _lastSyncDate = ModelConstants.NullDate;
 
         [DbColumn("lastFetch", DataType = DataType.DateTime2, Nullable = false)]
         public DateTime LastFetch
@@ -202,7 +202,7 @@ namespace Scene.Model.Core.Db.Entities
             get { return _lastFetch; }
             set { _lastFetch = value; }
         }
-        private DateTime _lastFetch = RxTypeUtil.FromJavaTime(-1);
+        private DateTime _lastFetch = ModelConstants.NullDate;
 
         /// <summary>
         /// Shallow copy. The Children list and any reference members stay shared with the original.

@@ -45,7 +45,7 @@ namespace Scene.Model.Core.Db.Entities
         /// <summary>
         /// -1 until the database assigns the key on insert.
         /// </summary>
-        private long _sysId = -1;
+        private long _sysId = ModelConstants.NullSysId;
 
         [DbColumn("accountId", DataType = DataType.Int32, Nullable = false)]
         public int AccountId {
@@ -105,14 +105,14 @@ namespace Scene.Model.Core.Db.Entities
         /// Java time -1 marks "never executed"; SendFailed sets the real value on the first
         /// failure.
         /// </summary>
-        private DateTime _firstExec = RxTypeUtil.FromJavaTime(-1);
+        private DateTime _firstExec = ModelConstants.NullDate;
 
         [DbColumn("lastExec", DataType = DataType.DateTime2, Nullable = false)]
         public DateTime LastExec {
             get { return _lastExec; }
             set { _lastExec = value; }
         }
-        private DateTime _lastExec = RxTypeUtil.FromJavaTime(-1);
+        private DateTime _lastExec = ModelConstants.NullDate;
 
         [DbColumn("data", DataType = DataType.String, Nullable = true)]
         public string Data {

@@ -276,7 +276,7 @@ namespace Scene.Model.Core.Logic.Sync
 					folder.ScanType = FolderScanType.Excluded;
 					folder.LastScanDate = ModelConstants.NullDate;
 				}
-				folder.ServerId = -1;
+				folder.ServerId = ModelConstants.NullServerId;
 				folder.ServerPhotoCount = 0;
 				folder.LastSyncDate = DateTime.UtcNow;
 				folder.LastFetch = ModelConstants.NullDate;

@@ -151,7 +151,7 @@ namespace Scene.Model.Site.Plugins.Util {
                         if (meta == null) {
                             // Without metadata the orientation defaults to 1 and the digest is
                             // always taken over the whole file, never the 16 KB prefix.
-                            props.Orientation = 1;
+                            props.Orientation = PhotoOrientation.Normal;
                             if (full_props != null) setMD5FullDigest(full_props, file, true);
                             return props;
                         }
@@ -596,14 +596,14 @@ namespace Scene.Model.Site.Plugins.Util {
             } catch (NotSupportedException) {
                 // An orientation of 0 here means unknown, unlike the default of 1 used in
                 // createPropertiesImpl.
-                return 0;
+                return PhotoOrientation.Unspecified;
             }
             try {
                 var value = getInt32(meta, OrientationQuery, "GetOrientation");
-                return value != null ? PhotoOrientation.Normalize(value.Value) : (byte)0;
+                return value != null ? PhotoOrientation.Normalize(value.Value) : PhotoOrientation.Unspecified;
             } catch (Exception e) {
                 Log.Debug(e, "Failed to get orientation.");
-                return 0;
+                return PhotoOrientation.Unspecified;
             }
         }
 
