@@ -581,7 +581,6 @@ namespace Zalritia.Common.Data.Impl {
             }
             ISqlDialect sqlBuilder = Database;
             StringBuilder sql = new StringBuilder();
-            IColumnCollection schemaCols = schema.Columns;
             sql.Append("DELETE FROM ").Append(sqlBuilder.FormatTable(schema.Name)).Append(" WHERE ");
             using (ISqlStatement cmd = CreateStatement()) {
                 CriteriaCollection criteria = new CriteriaCollection() { Operator = CriteriaCollection.Op.And };

@@ -62,8 +62,6 @@ namespace Scene.Model.UI.Impl {
             // afterwards instead of a notice per add or remove.
             _sources.EnableEvents(false);
             try {
-                // This local is never read; the loop reads _entity.Sources again.
-                var entitySources = _entity.Sources;
                 Dictionary<int, UILocalSource> uiSources = new Dictionary<int, UILocalSource>();
                 var list = _sources.InnerList;
                 // Existing wrappers are indexed by Id so entries still present keep their
