@@ -238,15 +238,15 @@ namespace Scene.Model.Server
                 return ex;
             }
 
-            var raex = error as ServerApiException;
-            if (raex == null) {
+            var apiError = error as ServerApiException;
+            if (apiError == null) {
                 LogUtil.Warn(Log, error, "Server unknown error at {0}", pos);
                 return new ServerException(error);
             }
 
             // The error type comes from the numeric ErrorCode, falling back to status code times
             // 100, as described in ServerUtil.GetErrorType.
-            var type = ServerUtil.GetErrorType(raex);
+            var type = ServerUtil.GetErrorType(apiError);
 
             ServerException se = null;
             var loggable = true;
@@ -285,7 +285,7 @@ namespace Scene.Model.Server
                 }
                 break;
             case ServerErrorType.UserDeleted:
-                se = ServerException.CreateAccountDeleted(raex, raex.StatusCode);
+                se = ServerException.CreateAccountDeleted(apiError, apiError.StatusCode);
                 var now2 = RxTypeUtil.JavaTimeNow;
                 if (requiresAuth && now2 - _lastAccountDeletedLogged > LogInterval)
                 {
@@ -326,7 +326,7 @@ namespace Scene.Model.Server
                 }
                 break;
             case ServerErrorType.QuotaExceeded:
-                se = ServerException.CreateQuotaExceeded(raex, raex.StatusCode);
+                se = ServerException.CreateQuotaExceeded(apiError, apiError.StatusCode);
                 var now5 = RxTypeUtil.JavaTimeNow;
                 if (now5 - _lastQuotaExceededLogged > LogInterval) {
                     Interlocked.Exchange(ref _lastQuotaExceededLogged, now5);
@@ -341,14 +341,14 @@ namespace Scene.Model.Server
                 se = new ServerException(error);
             }
             se.ErrorType = type;
-            se.StatusCode = raex.StatusCode;
+            se.StatusCode = apiError.StatusCode;
 
             if (loggable)
             {
-                LogUtil.Warn(Log, error, "API error at {0}, type={1}, code={2}, status={3}, message={4}", pos, type, raex.ErrorCode, raex.StatusCode, raex.Message);
+                LogUtil.Warn(Log, error, "API error at {0}, type={1}, code={2}, status={3}, message={4}", pos, type, apiError.ErrorCode, apiError.StatusCode, apiError.Message);
             }
             else {
-                Log.Info("API error at {0}, type={1}, code={2}, status={3}, message={4}", pos, type, raex.ErrorCode, raex.StatusCode, raex.Message);
+                Log.Info("API error at {0}, type={1}, code={2}, status={3}, message={4}", pos, type, apiError.ErrorCode, apiError.StatusCode, apiError.Message);
             }
             return se;
         }

@@ -23,34 +23,34 @@ namespace Scene.Model.Server
             if (errorOrNull == null)
                 return ServerErrorType.Unknown;
 
-            var raerror = errorOrNull as ServerException;
-            if (raerror != null)
-                return raerror.ErrorType;
+            var serverError = errorOrNull as ServerException;
+            if (serverError != null)
+                return serverError.ErrorType;
 
-            var aerror = errorOrNull as ServerApiException;
-            if (aerror == null)
+            var apiError = errorOrNull as ServerApiException;
+            if (apiError == null)
                 return ServerErrorType.Unknown;
 
-            var raetype = ServerErrorType.Unknown;
+            var errorType = ServerErrorType.Unknown;
             int num;
-            if (aerror.ErrorCode != null && int.TryParse(aerror.ErrorCode, out num)) {
-                raetype = (ServerErrorType)num;
-                if (!Enum.IsDefined(typeof(ServerErrorType), raetype))
-                    raetype = ServerErrorType.Unknown;
+            if (apiError.ErrorCode != null && int.TryParse(apiError.ErrorCode, out num)) {
+                errorType = (ServerErrorType)num;
+                if (!Enum.IsDefined(typeof(ServerErrorType), errorType))
+                    errorType = ServerErrorType.Unknown;
             }
             // Relies on Unknown being zero. An undefined or missing ErrorCode falls through to the
             // status mapping.
-            if (raetype == 0) {
-                int num2 = aerror.StatusCode * 100;
+            if (errorType == 0) {
+                int statusType = apiError.StatusCode * 100;
                 // Zero or negative status codes are skipped, leaving Unknown.
-                if (num2 > 0) {
-                    raetype = (ServerErrorType)num2;
-                    if (!Enum.IsDefined(typeof(ServerErrorType), raetype))
-                        raetype = ServerErrorType.Unknown;
+                if (statusType > 0) {
+                    errorType = (ServerErrorType)statusType;
+                    if (!Enum.IsDefined(typeof(ServerErrorType), errorType))
+                        errorType = ServerErrorType.Unknown;
                 }
             }
 
-            return raetype;
+            return errorType;
         }
     }
 }

@@ -105,13 +105,13 @@ namespace Scene.Model.Server.Api
 
             var code = (int) r.StatusCode;
             // For example, 404 / 100 = 4 and 503 / 100 = 5; only 2 counts as success.
-            var oo = code / 100;
-            if (oo != 2) {
+            var statusClass = code / 100;
+            if (statusClass != 2) {
                 // Handles API routing failure (4--) or internal server error (5--)
                 RnErrorResult res = null;
                 // Only 4xx and 5xx bodies are read as JSON error results; other non-2xx codes fall
                 // through to the status description.
-                if (oo == 4 || oo == 5) {
+                if (statusClass == 4 || statusClass == 5) {
                     string body = null;
                     // A failure while reading or parsing the body is only logged, so the HTTP
                     // status is still reported through the fallback exception.

@@ -163,16 +163,16 @@ namespace Scene.Model.Core.Logic.Sync.Folder
 
 		RnSourceFolder createFolderTree(RnImportSourceDelta delta)
 		{
-			var srcSrc = delta.ImportSource;
+			var importSource = delta.ImportSource;
 			var deltaCol = delta.DeltaEntries;
 
 			var folders = new Dictionary<int, RnSourceFolder>();
 			// フォルダIDの対応表を作成。
-			if (srcSrc.RootFolder != null)
+			if (importSource.RootFolder != null)
 			{
 				// Delta entries are applied after the root, so an entry with the same id replaces
 				// the root from the import source.
-				folders[srcSrc.RootFolder.Id] = srcSrc.RootFolder;
+				folders[importSource.RootFolder.Id] = importSource.RootFolder;
 			}
 			foreach (var de in deltaCol)
 			{
@@ -183,7 +183,7 @@ namespace Scene.Model.Core.Logic.Sync.Folder
 			}
 
 			IList<RnSourceFolder> orphaned;
-			var root2 = SyncUtil.CreateFolderTree(folders, out orphaned);
+			var root = SyncUtil.CreateFolderTree(folders, out orphaned);
 			// Orphaned server folders are only logged, and they never get merged.
 			if (orphaned.Count > 0)
 			{
@@ -192,7 +192,7 @@ namespace Scene.Model.Core.Logic.Sync.Folder
 					RxStringUtil.Join(orphaned.Select(folder => folder.Id + ":" + folder.FileName), ","));
 			}
 
-			return root2;
+			return root;
 		}
 		#endregion
 

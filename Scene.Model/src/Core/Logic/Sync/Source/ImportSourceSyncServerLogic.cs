@@ -83,9 +83,9 @@ namespace Scene.Model.Core.Logic.Sync.Source {
 					serverIdToSource[src.Id] = src;
 				}
 
-				var dbsrcs = source.GetImportSourcesByClientId(_client.Id);
+				var dbSources = source.GetImportSourcesByClientId(_client.Id);
 				var existDevices = new Dictionary<string, DbImportSource>();
-				foreach (var dbsrc in dbsrcs) {
+				foreach (var dbsrc in dbSources) {
 					existDevices[dbsrc.DeviceId] = dbsrc;
 					// Local sources never sent to the server are kept, and they can't be matched
 					// to a server id.
@@ -99,58 +99,58 @@ namespace Scene.Model.Core.Logic.Sync.Source {
 					} else {
 						// Only sources already loaded at runtime are queued for deletion; a row
 						// with no runtime object is left as is.
-						var rtsrc = _client.GetSourceById(dbsrc.SysId);
-						if (rtsrc != null) {
-							_localDelete.Add(rtsrc);
+						var runtimeSource = _client.GetSourceById(dbsrc.SysId);
+						if (runtimeSource != null) {
+							_localDelete.Add(runtimeSource);
 						}
 					}
 				}
 				// Added in ascending SortKey order so the client list is built in server order.
-				foreach (var sds in serverIdToSource.Values.OrderBy(s => s.SortKey)) {
+				foreach (var serverSource in serverIdToSource.Values.OrderBy(s => s.SortKey)) {
 					DbImportSource.ClientProperties clientProps = null;
 					try {
-						clientProps = DbImportSource.LoadClientProperties(sds.ClientProperty);
+						clientProps = DbImportSource.LoadClientProperties(serverSource.ClientProperty);
 					} catch {
 					}
 					// Unparseable client properties or a missing device id mean the server entry
 					// can't be used, so it is deleted from the server.
 					if (clientProps == null || string.IsNullOrEmpty(clientProps.DeviceId)) {
-						Log.Warn("Unsupported clientProperty(source) and delete. serverId={0}, clientProperty={1}", sds.Id, sds.ClientProperty);
-						_serverDelete.Add(sds.Id);
+						Log.Warn("Unsupported clientProperty(source) and delete. serverId={0}, clientProperty={1}", serverSource.Id, serverSource.ClientProperty);
+						_serverDelete.Add(serverSource.Id);
 						continue;
 					}
 					var siteType = RxTypeUtil.ToEnum<SiteType>(clientProps.SiteType, true, SiteType.Unknown);
 					// An unsupported site type is skipped but kept on the server, so another
 					// client type can still use it.
 					if (!_site.IsSupported(siteType)) {
-						Log.Warn("Unsupported siteType and skip. serverId={0}, clientProperty={1}", sds.Id, sds.ClientProperty);
+						Log.Warn("Unsupported siteType and skip. serverId={0}, clientProperty={1}", serverSource.Id, serverSource.ClientProperty);
 						continue;
 					}
 					DbImportSource exiDb;
 					// A server entry for a device that already has a local source is a duplicate
 					// and is removed from the server.
 					if (existDevices.TryGetValue(clientProps.DeviceId, out exiDb)) {
-						Log.Warn("ImportSource exists, delete. serverId={0}, deviceId={1}", sds.Id, clientProps.DeviceId);
-						_serverDelete.Add(sds.Id);
+						Log.Warn("ImportSource exists, delete. serverId={0}, deviceId={1}", serverSource.Id, clientProps.DeviceId);
+						_serverDelete.Add(serverSource.Id);
 						continue;
 					}
 
 					var dbSource = new DbImportSource();
-					dbSource.ServerId = sds.Id;
+					dbSource.ServerId = serverSource.Id;
 					dbSource.SiteType = siteType;
-					dbSource.ServerType = sds.Type;
+					dbSource.ServerType = serverSource.Type;
 					dbSource.DeviceId = clientProps.DeviceId;
-					dbSource.Path = sds.Path;
-					dbSource.Caption = sds.Name;
-					dbSource.Name = _site.GetNameByPath(siteType, sds.Path);
-					dbSource.ClientProperty = sds.ClientProperty;
+					dbSource.Path = serverSource.Path;
+					dbSource.Caption = serverSource.Name;
+					dbSource.Name = _site.GetNameByPath(siteType, serverSource.Path);
+					dbSource.ClientProperty = serverSource.ClientProperty;
 					dbSource.ClientId = _client.Id;
-					dbSource.SortKey = sds.SortKey;
+					dbSource.SortKey = serverSource.SortKey;
 					dbSource.DefaultScan = clientProps.DefaultScan;
 					dbSource.LastFetch = now;
 					source.CreateImportSource(dbSource);
 
-					var rootFolder = sds.RootFolder;
+					var rootFolder = serverSource.RootFolder;
 					var dbRootFolder = createRootFolder(sourceFolder, rootFolder, dbSource, now);
 					// createRootFolder already queued the server id for deletion, so only the
 					// local row is undone here.
@@ -164,8 +164,8 @@ namespace Scene.Model.Core.Logic.Sync.Source {
 				tx.Commit();
 			}
 
-			foreach (var rds in _addedSources) {
-				_client.AddSource(rds, true);
+			foreach (var addedSource in _addedSources) {
+				_client.AddSource(addedSource, true);
 			}
 			// Reversed because BeginSyncAddedSources takes items from the end; this keeps folder
 			// sync in SortKey order.

@@ -201,18 +201,18 @@ namespace Scene.Model.Site.Plugins.Util {
                                 }
                                 var awb = getInt32(meta, "System.Photo.WhiteBalance", path);
                                 if (awb != null) {
-                                    bool? awb2 = null;
+                                    bool? autoWhiteBalance = null;
                                     // Any white balance value other than 0 or 1 leaves
                                     // AutoWhiteBalance set to null rather than unset.
                                     switch (awb.Value) {
                                         case 0: // Auto
-                                            awb2 = true;
+                                            autoWhiteBalance = true;
                                             break;
                                         case 1: // Manual
-                                            awb2 = false;
+                                            autoWhiteBalance = false;
                                             break;
                                     }
-                                    full_props.AutoWhiteBalance = awb2;
+                                    full_props.AutoWhiteBalance = autoWhiteBalance;
                                 }
 
                                 // The exposure bias is read by its raw Exif path because it is a
