@@ -906,17 +906,15 @@ namespace Zalritia.Common.Util
 						if (e != null)
 						{
 							removed = true;
+							// The entry is added back at its new time and the earliest due
+							// time is recomputed. Threads are woken only if it changed.
+							e.schedule = newSchedule;
+							unsafeAddSchedule(e);
+							var first = unsafeGetFirstSchedule();
+							if (_nextSchedule != first.schedule)
 							{
-								// The entry is added back at its new time and the earliest due
-								// time is recomputed. Threads are woken only if it changed.
-								e.schedule = newSchedule;
-								unsafeAddSchedule(e);
-								var first = unsafeGetFirstSchedule();
-								if (_nextSchedule != first.schedule)
-								{
-									setNextSchedule(first.schedule);
-									wake = true;
-								}
+								setNextSchedule(first.schedule);
+								wake = true;
 							}
 						}
 					}

@@ -155,8 +155,8 @@ namespace Scene.Util.Converters {
             // Note: Tried CreateBitmapSourceFromMemorySection, Imaging.CreateBitmapSourceFromHBitmap, its transparent 
             // was still not supported.
             using (var ms = new MemoryStream()) {
-                // The image is saved in its own RawFormat (PNG for in-memory bitmaps) and decoded by WPF so the palette
-                // transparency of 8-bit images is kept.
+                // The image is saved in its own RawFormat (PNG for in-memory bitmaps) and decoded
+                // by WPF so the palette transparency of 8-bit images is kept.
                 bm.Save(ms, bm.RawFormat.Guid == ImageFormat.MemoryBmp.Guid ? ImageFormat.Png : bm.RawFormat);
                 ms.Seek(0, SeekOrigin.Begin);
                 return ConvertToBitmap(ms.ToArray());
