@@ -11,6 +11,7 @@ using Scene.Model.Core;
 using Scene.Model.Core.Db.Entities;
 using Scene.Model.Core.Entities;
 using Scene.Model.Server;
+using Scene.Model.UI;
 using Scene.Model.Values;
 using Scene.Tests.Runtime;
 using Zalritia.Common;
@@ -98,14 +99,18 @@ namespace Scene.Tests.Server
         }
 
         [Fact]
-        public void AddFolder_RegistersTheSourceWithItsRootFolderOnTheServer()
+        public void AddFolder_RegistersTheSourceWithItsRootFolderOnTheServer_AndSynchronizesIt()
         {
             string folder = NewPhotoFolder();
             var rt = SignedIn(TestRoot.NewTempDir());
             try
             {
                 var request = Wait(rt.SiteManager.BeginCreateLocalSite(folder, TaskPriority.High));
-                CImportSource source = Wait(rt.CoreService.ThisClient.RegisterSource(request, TaskPriority.High));
+                // Through the UI model's client and source, as the add-folder confirmation and the
+                // source's "Synchronize" call them.
+                IUIImportSource added = Wait(rt.UIModel.ThisClient.RegisterImportSource(request));
+                CImportSource source = rt.CoreService.ThisClient.Sources.Single(i => i.Id == added.Id);
+                Assert.NotNull(Wait(added.Synchronize()));
 
                 Assert.True(source.IsInServer);
                 JsonElement s = ServerSource(rt, source.ServerId);

@@ -267,7 +267,7 @@ namespace Scene.Model.UI.Impl {
 
         public IRxAsyncOperation<IPhotoSyncResult> Synchronize() {
             return new UIDelegatingOperation<IPhotoSyncResult>(this, true)
-                .AttachVoid(_entity.Synchronize(CImportSource.ScanMode.FullScan, false, TaskPriority.UILow));
+                .Attach(_entity.Synchronize(CImportSource.ScanMode.FullScan, false, TaskPriority.UILow));
         }
 
         /// <summary>

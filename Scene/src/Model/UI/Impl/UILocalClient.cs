@@ -176,13 +176,13 @@ namespace Scene.Model.UI.Impl {
 
         public bool IsAutoRun { get { return Host.IsAutoRun; } }
         /// <summary>
-        /// The returned operation carries no source result, because the core call is attached as
-        /// void.
+        /// The registered source comes back in a fresh UILocalSource.
         /// </summary>
         public IRxAsyncOperation<IUIImportSource> RegisterImportSource(IImportSourceCreateRequest request)
         {
             var op = new UIDelegatingOperation<IUIImportSource>(this, false);
-            op.AttachVoid(_entity.RegisterSource(request, TaskPriority.High));
+            op.AttachSucceeded(_entity.RegisterSource(request, TaskPriority.High),
+                source => op.Succeeded(new UILocalSource(Host.Source, source)));
             return op;
         }
 
