@@ -122,6 +122,19 @@ namespace Scene.Tests.Runtime
                     }
                 }
                 Assert.Equal(new[] { "d.jpg", "e.jpg" }, created);
+
+                // A nested scope commits and is disposed; the outer transaction still commits.
+                using (mappers.BeginWrite())
+                using (var outer = mappers.BeginTransaction())
+                {
+                    using (var inner = mappers.BeginTransaction())
+                    {
+                        AddPhoto(mgr, family, "f.jpg", "20210101120000", PhotoUploadStatus.WaitUpload);
+                        inner.Commit();
+                    }
+                    outer.Commit();
+                }
+                Assert.Equal(new[] { "d.jpg", "e.jpg", "f.jpg" }, created);
             }
         }
     }

@@ -70,8 +70,8 @@ namespace Scene.Model.Core.Db.Mappers {
       if (!dc.Write)
         throw new InvalidOperationException("In read operation.");
 
-      // Nested calls return the same Transaction with its count raised; each caller must Commit or
-      // Dispose exactly once.
+      // Nested calls return the same Transaction with its count raised; each caller must Dispose
+      // it exactly once, after its Commit if any.
       return dc.BeginTransaction();
     }
 
@@ -157,16 +157,16 @@ namespace Scene.Model.Core.Db.Mappers {
         _ref++;
       }
       public void Commit() {
-        // A nested Commit only decrements; the database commit runs once, when the outermost
-        // holder commits.
-        if (--_ref > 0) return;
+        // A nested Commit does nothing, as its holder's Dispose counts down; the database commit
+        // runs once, when the outermost holder commits.
+        if (_ref > 1) return;
         _owner.Commit(this);
       }
 
       public void Dispose() {
-        // Disposing a Transaction without committing counts down the same counter as Commit, so an
-        // inner scope that ends without Commit still lets the outer Commit reach zero; the
-        // rollback happens only when the outermost scope is disposed uncommitted.
+        // Every holder's Dispose counts down, committed or not, so an inner scope that ends
+        // without Commit still lets the outer Commit run; the rollback happens only when the
+        // outermost scope is disposed uncommitted.
         if (--_ref > 0) return;
         _owner.Rollback(this);
       }
