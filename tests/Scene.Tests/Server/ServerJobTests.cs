@@ -182,6 +182,7 @@ namespace Scene.Tests.Server
                     var pixnail = db.Pixnail.GetPixnailByServerId(pixnailId);
                     Assert.Equal(pixnail.SysId, photo.PixnailId);
                     Assert.Equal("cafe01", pixnail.Digest);
+                    Assert.Equal(3000000000L, pixnail.FileSize);
                 }
 
                 Directory.Delete(Path.Combine(folder, "Album"), true);
@@ -326,6 +327,7 @@ namespace Scene.Tests.Server
             content.Add(new StringContent(digest), "digest");
             content.Add(new StringContent(fileName), "file_name");
             content.Add(new StringContent(dateTaken), "date_taken");
+            content.Add(new StringContent("3000000000"), "original_file_size");
             var jpeg = new ByteArrayContent(new byte[] { 0xFF, 0xD8, 0xFF, 0xD9 });
             jpeg.Headers.ContentType = new MediaTypeHeaderValue("image/jpeg");
             content.Add(jpeg, "representation", "dummyName.jpg");

@@ -233,12 +233,8 @@ namespace Scene.Model.Server.Values
 		[JsonProperty("import_source_path")]
 		public string ImportSourcePath { get; set; }
 
-		/// <summary>
-		/// int here, while RnPixnailCreateRequest uses long? for the same field, so a file over
-		/// int.MaxValue bytes fails to deserialize in this type.
-		/// </summary>
 		[JsonProperty("original_file_size")]
-		public int? OriginalFileSize { get; set; }
+		public long? OriginalFileSize { get; set; }
 
 		[JsonProperty("original_file_property")]
 		public string OriginalFileProperty { get; set; }
