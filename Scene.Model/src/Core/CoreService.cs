@@ -1549,8 +1549,6 @@ namespace Scene.Model.Core
             _imageService = _host.CreateImageService(_account);
             _serverService = _host.CreateServerService();
             
-            _modelState.Refresh();
-            
             _modelMappers.Account.AccountUpdated += OnAccountUpdated;
             _modelMappers.Profile.ProfileUpdated += OnProfileUpdated;
             _modelMappers.Client.ClientUpdated += OnClientUpdated;
@@ -1564,8 +1562,9 @@ namespace Scene.Model.Core
             _modelMappers.Rollbacked += OnRollbacked;
             
             // Set after mapper events are subscribed. Until then, the guarded handlers and the
-            // accessors ignore calls or throw.
+            // accessors ignore calls or throw, so the model state is refreshed only after it.
             IsStarted = true;
+            _modelState.Refresh();
             
             _modelHost.UpdateMaxExecutions(true);
             _appState.Start();

@@ -74,7 +74,8 @@ namespace Scene.Tests.Server
         [Fact]
         public void SignInByPassword_WrongPasswordFails_ThenSignsIn_AndReauthorizes()
         {
-            var rt = Boot(TestRoot.NewTempDir());
+            string dir = TestRoot.NewTempDir(), installId = "device-" + Guid.NewGuid().ToString("N");
+            var rt = Boot(dir, installId);
             try
             {
                 var account = rt.CoreService.Account;
@@ -88,8 +89,24 @@ namespace Scene.Tests.Server
                 Assert.Equal(ServerClientId(rt), rt.CoreService.ThisClient.ServerId);
                 string refresh = ((IServerContext)account).RefreshToken;
 
+                // Started again without its token, the account shows unauthorized until it is
+                // reauthorized.
+                Shutdown(rt);
+                using (rt.Mappers.BeginWrite())
+                using (var tx = rt.Mappers.BeginTransaction())
+                {
+                    var row = rt.Mappers.CreateBuilder().GetAccountById(account.Id);
+                    row.AuthToken = null;
+                    rt.Mappers.CreateBuilder().UpdateAccount(row, new[] { "AuthToken" });
+                    tx.Commit();
+                }
+                rt = Boot(dir, installId);
+                account = rt.CoreService.Account;
+                Assert.True(rt.CoreService.ModelState.IsUnauthorized);
+
                 Wait(account.Reauthorize(SceneServerFixture.Email, SceneServerFixture.Password, TaskPriority.High));
                 Assert.True(account.IsAuthorized);
+                Assert.False(rt.CoreService.ModelState.IsUnauthorized);
                 Assert.NotEqual(refresh, ((IServerContext)account).RefreshToken);
             }
             finally
