@@ -329,12 +329,12 @@ namespace Scene.Model.Core.Logic.Sync
 					if (l.DelayedAction == PixnailAction.CancelChange)
 					{
 						if (r.DelayedAction != PixnailAction.CancelChange)
-							return 1;
+							return -1;
 					}
 					else
 					{
 						if (r.DelayedAction == PixnailAction.CancelChange)
-							return -1;
+							return 1;
 					}
 				}
 				else
@@ -350,6 +350,8 @@ namespace Scene.Model.Core.Logic.Sync
 				// chosen. Equal ids return 0.
 				if (l.SysId < r.SysId)
 					return 1;
+				if (l.SysId > r.SysId)
+					return -1;
 				return 0;
 			});
 
