@@ -156,7 +156,8 @@ namespace Scene.Model.Core.Logic.Sync.Photo
                     {
                         case PhotoStatus.Added:
                             HandleAdded(i);
-                            _addedCount++;
+                            if (i.Model != null)
+                                _addedCount++;
                             break;
                         case PhotoStatus.Changed:
                             HandleChanged(i);

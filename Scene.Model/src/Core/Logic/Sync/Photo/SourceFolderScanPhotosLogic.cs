@@ -158,8 +158,12 @@ namespace Scene.Model.Core.Logic.Sync.Photo
                     {
                         case PhotoStatus.Added:
                             HandleAdded(entry);
-                            _preparingChanges++;
-                            _addedCount++;
+                            // A file skipped for its name gets no record and is not counted.
+                            if (entry.Model != null)
+                            {
+                                _preparingChanges++;
+                                _addedCount++;
+                            }
                             break;
                         case PhotoStatus.Changed:
                             HandleChanged(entry);
