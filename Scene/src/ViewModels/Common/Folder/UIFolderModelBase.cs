@@ -175,7 +175,7 @@ namespace Scene.ViewModels.Common.Folder
 
         // note: This method is called on newly checked leaf folders programatically.
 
-        private void ensureChecked()
+        protected virtual void EnsureChecked()
         {
             if (! IsChecked)
             {
@@ -186,7 +186,7 @@ namespace Scene.ViewModels.Common.Folder
             RefreshMixed(false);
 
             if (Parent != null)
-                Parent.ensureChecked();
+                Parent.EnsureChecked();
         }
 
         protected virtual void OnCheckedChanged()
@@ -206,7 +206,7 @@ namespace Scene.ViewModels.Common.Folder
                 // A checked child forces its ancestors checked; an unchecked one only makes them
                 // re-evaluate mixed.
                 if (IsChecked)
-                    Parent.ensureChecked();
+                    Parent.EnsureChecked();
                 else
                     Parent.RefreshMixed(true);
             }

@@ -49,5 +49,14 @@ namespace Scene.ViewModels.Common.Folder
             // folders update first.
             _sourceFolder.Scan = IsChecked ? SourceFolderScanType.Scan : SourceFolderScanType.Excluded;
         }
+
+        protected override void EnsureChecked()
+        {
+            base.EnsureChecked();
+
+            // A checked child checks this folder without OnCheckedChanged, so its request folder
+            // is scanned here.
+            _sourceFolder.Scan = SourceFolderScanType.Scan;
+        }
     }
 }
