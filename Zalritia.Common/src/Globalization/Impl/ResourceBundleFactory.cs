@@ -27,12 +27,12 @@ namespace Zalritia.Common.Globalization.Impl
 		private static ResourceManager managerFromType( Type type )
 		{
 			Type t = type;
+			// The permission is asserted so that non-public ResourceManager properties, such
+			// as those in generated resource classes, can be read under restricted
+			// permissions. It is asserted once, before the loop, as a frame holds one assert.
+			new ReflectionPermission( ReflectionPermissionFlag.MemberAccess ).Assert();
 			do
 			{
-				// The permission is asserted so that non-public ResourceManager properties, such
-				// as those in generated resource classes, can be read under restricted
-				// permissions.
-				new ReflectionPermission( ReflectionPermissionFlag.MemberAccess ).Assert();
 				PropertyInfo propInfo = t.GetProperty( "ResourceManager", BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic );
 				if ( propInfo != null )
 				{
