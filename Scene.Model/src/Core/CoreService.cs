@@ -1562,7 +1562,8 @@ namespace Scene.Model.Core
             _modelMappers.Rollbacked += OnRollbacked;
             
             // Set after mapper events are subscribed. Until then, the guarded handlers and the
-            // accessors ignore calls or throw, so the model state is refreshed only after it.
+            // accessors ignore calls or throw.
+            // The model state is refreshed only after it, as its setters ignore calls until then.
             IsStarted = true;
             _modelState.Refresh();
             

@@ -29,7 +29,8 @@ namespace Zalritia.Common.Globalization.Impl
 			Type t = type;
 			// The permission is asserted so that non-public ResourceManager properties, such
 			// as those in generated resource classes, can be read under restricted
-			// permissions. It is asserted once, before the loop, as a frame holds one assert.
+			// permissions.
+			// It is asserted once, before the loop, as a frame holds one assert.
 			new ReflectionPermission( ReflectionPermissionFlag.MemberAccess ).Assert();
 			do
 			{

@@ -175,7 +175,7 @@ namespace Scene.ViewModels.Common.Folder
 
         // note: This method is called on newly checked leaf folders programatically.
 
-        protected virtual void EnsureChecked()
+        protected virtual void ensureChecked()
         {
             if (! IsChecked)
             {
@@ -186,7 +186,7 @@ namespace Scene.ViewModels.Common.Folder
             RefreshMixed(false);
 
             if (Parent != null)
-                Parent.EnsureChecked();
+                Parent.ensureChecked();
         }
 
         protected virtual void OnCheckedChanged()
@@ -206,7 +206,7 @@ namespace Scene.ViewModels.Common.Folder
                 // A checked child forces its ancestors checked; an unchecked one only makes them
                 // re-evaluate mixed.
                 if (IsChecked)
-                    Parent.EnsureChecked();
+                    Parent.ensureChecked();
                 else
                     Parent.RefreshMixed(true);
             }

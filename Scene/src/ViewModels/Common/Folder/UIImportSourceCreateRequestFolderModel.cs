@@ -50,9 +50,9 @@ namespace Scene.ViewModels.Common.Folder
             _sourceFolder.Scan = IsChecked ? SourceFolderScanType.Scan : SourceFolderScanType.Excluded;
         }
 
-        protected override void EnsureChecked()
+        protected override void ensureChecked()
         {
-            base.EnsureChecked();
+            base.ensureChecked();
 
             // A checked child checks this folder without OnCheckedChanged, so its request folder
             // is scanned here.
